@@ -1,0 +1,28 @@
+/*
+ * Declares three internal enums of plain values; member order fixes their underlying integers,
+ * counted from zero.
+ */
+namespace CalroTor.Windows;
+
+internal enum SubscriptionPlanIssue
+{
+    NoPlan,
+    Expired,
+    TrafficExhausted
+}
+
+internal enum SubscriptionPurchaseKind
+{
+    Buy,
+    Renew,
+    Upgrade
+}
+
+internal enum SupportTicketLoadState
+{
+    Idle,
+    Loading,
+    Loaded,
+    Failed,
+    Expired
+}
