@@ -6,6 +6,8 @@
  */
 namespace CalroTor.Core.Services;
 
+public enum WindowsUpdateDownloadError { InvalidInstaller, MissingChecksum, HashMismatch, WrongSize, Storage, TooLarge, Network }
+
 public sealed class WindowsUpdateDownloadException(WindowsUpdateDownloadError kind, string message, Exception? innerException = null) : Exception(message, innerException)
 {
     public WindowsUpdateDownloadError Kind { get; } = kind;
