@@ -426,7 +426,7 @@ public static class WindowsTunnelBroker
                 if (!TunnelProfile.IsNodeId(name) || active?.Nodes.Any(node => node.Id == name) != true
                     || engine is not { } verifier) throw new CoreException(CoreFailure.TunProfileUnsupported);
                 var result = await verifier.VerifyAsync(active, name, cancellationToken);
-                return TunnelWire.Value(new TunnelVerification(result.Proxy, result.Latency));
+                return TunnelWire.Value(new TunnelVerification(result.Name, result.Delay));
             }
             if (request.Operation == TunnelOperation.Traffic)
                 return TunnelWire.Value(Volatile.Read(ref traffic));
