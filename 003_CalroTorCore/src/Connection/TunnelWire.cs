@@ -9,6 +9,7 @@ using System.IO.Pipes;
 using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
 using System.Text.Json;
+using CalroTor.Core.Services;
 
 namespace CalroTor.Core.Connection;
 
