@@ -653,38 +653,4 @@ internal sealed partial class MainWindow : Window
 		internal bool restoring;
 		internal bool holdingHandoff;
 	}
-
-	private sealed partial record PageInfo
-	{
-		private readonly string key;
-		private readonly string chineseName;
-		private readonly string en;
-		private readonly string chineseDetail;
-		private readonly string enDetail;
-		private readonly string glyph;
-		private readonly Key shortcut;
-
-		/// <summary>
-		/// The constructor parameters are named in PascalCase and copied into the private fields.
-		/// </summary>
-		public PageInfo(string Key, string ChineseName, string EnglishName, string ZhDetail, string EnDetail, string Glyph, Key Shortcut)
-		{
-			key = Key;
-			chineseName = ChineseName;
-			en = EnglishName;
-			chineseDetail = ZhDetail;
-			enDetail = EnDetail;
-			glyph = Glyph;
-			shortcut = Shortcut;
-		}
-
-		/// <summary>
-		/// The init accessor lets a with-expression replace the key.
-		/// </summary>
-		public string Key
-		{
-			get => key;
-			init => key = value;
-		}
-	}
 }

@@ -95,20 +95,6 @@ internal sealed partial class WorkspaceViews : IDisposable
         public void Update() => Changed?.Invoke();
     }
 
-    private sealed partial record SupportTicketHistoryRow
-    {
-        /// <summary>
-        /// Controls of one history row, kept so UpdateSupportTicketRow can change them in place;
-        /// rowTicket holds the ticket last shown.
-        /// </summary>
-        private readonly Button button;
-        private readonly TextBlock rowSubject;
-        private readonly TextBlock rowSubtitle;
-        private readonly ContentControl badge2;
-        private readonly FrameworkElement rowDot;
-        private PanelSupportTicket? rowTicket;
-    }
-
     /// <summary>
     /// Pending is tested before Active, so an unpaid order gives the payment message even when
     /// another order is activating. An empty list, or one with no such orders, returns null and
