@@ -43,9 +43,9 @@ public enum RemoteConfigurationError
 
 public sealed class RemoteConfigurationException(RemoteConfigurationError error) : Exception(error.ToString())
 {
-    public RemoteConfigurationError Error { get; } = error;
+    public RemoteConfigurationError Kind { get; } = error;
 
-    public string LocalizedMessage(bool english) => Error switch
+    public string LocalizedMessage(bool english) => Kind switch
     {
         RemoteConfigurationError.Network => english ? "Could not reach the service. Check the network and try again." : "无法连接服务，请检查网络后重试。",
         RemoteConfigurationError.BrandResourceUnreadable => english ? "This installation is damaged. Reinstall the app." : "安装已损坏，请重新安装应用。",
