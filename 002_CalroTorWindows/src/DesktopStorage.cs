@@ -7,6 +7,7 @@
  */
 namespace CalroTor.Windows;
 
+using System.IO;
 using System.Security.Cryptography;
 using System.Text.Json;
 using CalroTor.Core.Services;

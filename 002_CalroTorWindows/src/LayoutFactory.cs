@@ -104,7 +104,7 @@ internal static class LayoutFactory
     /// so Gap(x, left: 8) yields Thickness(8, 0, 0, 0). The whole margin is replaced, so an earlier
     /// Gap on the same element is lost.
     /// </summary>
-    public static T Gap<T>(T item, double top = 0, double left = 0, double right = 0, double bottom = 0) where T : FrameworkElement
+    public static T Gap<T>(this T item, double top = 0, double left = 0, double right = 0, double bottom = 0) where T : FrameworkElement
     {
         item.Margin = new Thickness(left, top, right, bottom);
         return item;

@@ -27,7 +27,7 @@ sealed partial class MainWindow : Window
     {
         ConfigurationLoaded = 1,
         SessionChecked,
-        TicketReceived,
+        LoginChecked,
         ProfileFetched,
         NodesApplied
     }

@@ -1,5 +1,5 @@
 /*
- * Declares three internal enums of plain values; member order fixes their underlying integers,
+ * Declares four internal enums of plain values; member order fixes their underlying integers,
  * counted from zero.
  */
 namespace CalroTor.Windows;
@@ -13,7 +13,7 @@ internal enum SubscriptionPlanIssue
 
 internal enum SubscriptionPurchaseKind
 {
-    Buy,
+    Purchase,
     Renew,
     Upgrade
 }
@@ -25,4 +25,11 @@ internal enum SupportTicketLoadState
     Loaded,
     Failed,
     Expired
+}
+
+internal enum AccountMode
+{
+    SignIn,
+    Register,
+    Reset
 }
