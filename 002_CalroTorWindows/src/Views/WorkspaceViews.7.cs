@@ -21,7 +21,6 @@ using CalroTor.Core;
 using CalroTor.Core.Models;
 using CalroTor.Core.Services;
 using CalroTor.Windows.Localization;
-using CalroTor.Windows.I18n;
 using Forms = System.Windows.Forms;
 using Microsoft.Win32;
 using System.Windows;
