@@ -59,12 +59,12 @@ internal static class LayoutFactory
         return icon;
     }
 
-    public static Border Card(UIElement item, double padding = 16, string brush = "SurfaceBrush", double radius = 16)
+    public static Border Card(UIElement item, double paddingValue = 16, string brush = "SurfaceBrush", double radius = 16)
     {
         var border = new Border
         {
             Child = item,
-            Padding = new Thickness(padding),
+            Padding = new Thickness(paddingValue),
             CornerRadius = new CornerRadius(radius),
             BorderThickness = new Thickness(1),
             SnapsToDevicePixels = true
@@ -74,12 +74,12 @@ internal static class LayoutFactory
         return border;
     }
 
-    public static Button Button(object content, Action action, string? style = null, string? name = null)
+    public static Button Button(object content, Action action, string? style = null, string? automationName = null)
     {
         var button = new Button { Content = content };
         if (style != null) button.SetResourceReference(FrameworkElement.StyleProperty, style);
         // Gives the button an accessible name, which is needed when its content is only an icon.
-        if (name != null) AutomationProperties.SetName(button, name);
+        if (automationName != null) AutomationProperties.SetName(button, automationName);
         button.Click += (_, _) => action();
         return button;
     }

@@ -165,10 +165,10 @@ sealed partial class MainWindow : Window
 	/// The timer is stopped and started again so each new message gets the full display period
 	/// instead of what remained from the previous one.
 	/// </summary>
-	void ShowFeedback(string text, bool error = false)
+	void ShowFeedback(string text, bool isError = false)
 	{
 		feedbackText.Text = text;
-		feedbackText.SetResourceReference(TextBlock.ForegroundProperty, error ? "DangerBrush" : "AccentBrush");
+		feedbackText.SetResourceReference(TextBlock.ForegroundProperty, isError ? "DangerBrush" : "AccentBrush");
 		feedbackBar.Visibility = Visibility.Visible;
 		feedbackTimer.Stop();
 		feedbackTimer.Start();

@@ -130,16 +130,16 @@ internal sealed partial class WorkspaceViews : IDisposable
     /// With no client, shows a service notice whose retry button appears only when
     /// RefreshConfiguration is set; otherwise shows a sign-in prompt.
     /// </summary>
-    private void MissingAccount(StackPanel content, string signInDetail, Window? dialog = null, string? glyph = null)
+    private void MissingAccount(StackPanel content, string signInDetail, Window? dialog = null, string? icon = null)
     {
         content.Children.Clear();
         if (ClientProvider() is null)
         {
-            content.Children.Add(Message(Localize("服务暂不可用", "Service unavailable"), Localize("请稍后重试。", "Try again shortly."), RefreshConfiguration == null ? null : ActionButton(Localize("重试", "Try Again"), RefreshConfiguration), glyph));
+            content.Children.Add(Message(Localize("服务暂不可用", "Service unavailable"), Localize("请稍后重试。", "Try again shortly."), RefreshConfiguration == null ? null : ActionButton(Localize("重试", "Try Again"), RefreshConfiguration), icon));
             return;
         }
 
-        content.Children.Add(Message(Localize("请先登录", "Sign in to continue"), signInDetail, SignInButton(dialog), glyph));
+        content.Children.Add(Message(Localize("请先登录", "Sign in to continue"), signInDetail, SignInButton(dialog), icon));
     }
 
     /// <summary>
@@ -204,11 +204,11 @@ internal sealed partial class WorkspaceViews : IDisposable
     /// A null or whitespace message hides the block, so Report(feedback, null) clears earlier
     /// errors; a visible message raises LiveRegionChanged when an automation peer exists.
     /// </summary>
-    private static void Report(TextBlock feedback, string? message, bool error = false)
+    private static void Report(TextBlock feedback, string? message, bool isError = false)
     {
         feedback.Text = message ?? "";
         feedback.Visibility = string.IsNullOrWhiteSpace(message) ? Visibility.Collapsed : Visibility.Visible;
-        SetBrush(feedback, TextBlock.ForegroundProperty, error ? "DangerBrush" : "MutedBrush");
+        SetBrush(feedback, TextBlock.ForegroundProperty, isError ? "DangerBrush" : "MutedBrush");
         if (feedback.Visibility == Visibility.Visible)
         {
             UIElementAutomationPeer.FromElement(feedback)?.RaiseAutomationEvent(AutomationEvents.LiveRegionChanged);
@@ -296,7 +296,7 @@ internal sealed partial class WorkspaceViews : IDisposable
         content.Children.Add(Message(title, detail, action, glyph));
     }
 
-    private static Button MakeButton(string title, bool primary)
+    private static Button MakeButton(string title, bool primary = false)
     {
         Button button = new() { Content = title, Padding = new Thickness(14, 7, 14, 7), MinHeight = 34 };
         if (primary)
@@ -307,9 +307,9 @@ internal sealed partial class WorkspaceViews : IDisposable
         return button;
     }
 
-    private static Button ButtonFor(string title, Action action, bool primary = false)
+    private static Button ButtonFor(string title, Action action, bool isPrimary = false)
     {
-        Button button = MakeButton(title, primary);
+        Button button = MakeButton(title, isPrimary);
         button.Click += (_, _) => action();
         return button;
     }
@@ -318,9 +318,9 @@ internal sealed partial class WorkspaceViews : IDisposable
     /// Disables the button for the whole async action so repeated clicks cannot start overlapping
     /// runs; the button is enabled again even when the action throws.
     /// </summary>
-    private static Button ActionButton(string title, Func<Task> action, bool primary = false)
+    private static Button ActionButton(string title, Func<Task> action, bool isPrimary = false)
     {
-        Button button = MakeButton(title, primary);
+        Button button = MakeButton(title, isPrimary);
         button.Click += async (_, _) =>
         {
             if (!button.IsEnabled)
