@@ -6,6 +6,7 @@
 using System.Drawing;
 using System.Globalization;
 using System.IO;
+using System.Net.Http.Headers;
 using System.Windows.Controls;
 using System.Windows.Shapes;
 using System.Windows.Threading;
@@ -21,7 +22,7 @@ sealed partial class MainWindow
 	readonly CancellationTokenSource lifetime = new();
 	readonly BrandConfiguration brand = App.Brand;
 	readonly DesktopStorage storage = new(App.UserDataDirectory);
-	readonly string serviceUserAgent = App.Brand.DisplayName;
+	readonly IReadOnlyList<ProductInfoHeaderValue> serviceUserAgent = [new(App.Brand.InstallationId, App.Brand.Version)];
 	Preferences preferences = new();
 	RemoteConfiguration? configuration;
 	RemoteConfigurationException? configurationFailure;
