@@ -110,6 +110,14 @@ User("shop/orders", (account, request) =>
 User("shop/orders", (account, _) => Ok(account.Orders));
 app.MapGet("/api/v1/shop/orders/{number}", (string number, HttpRequest request) => Signed(request) is not { } account ? Fail("", 401, "Unauthorized")
     : account.Orders.FirstOrDefault(order => order.OrderNumber == number) is { } order ? Ok(order) : Fail("订单不存在 / No such order.", 404));
+app.MapPost("/api/v1/shop/orders/{number}/cancel", (string number, HttpRequest request) =>
+{
+    if (Signed(request) is not { } account) return Fail("", 401, "Unauthorized");
+    var index = account.Orders.FindIndex(order => order.OrderNumber == number && order.Status == "Pending");
+    if (index < 0) return Fail("订单无法取消 / This order can't be cancelled.");
+    account.Orders[index] = account.Orders[index] with { Status = "Canceled" };
+    return Ok(true);
+});
 // Payment is a billing service that this stand-in does not run: checkout only points at a payment
 // page, and the order stays pending.
 User("shop/checkout", (account, request) => account.Orders.Any(order => order.OrderNumber == Text(Body(request), "orderNumber") && order.Status == "Pending")

@@ -1,5 +1,5 @@
 /*
- * Builds the order history tab inside a given StackPanel. It checks for a signed-in account, loads
+ * Builds the order history page inside a given StackPanel. It checks for a signed-in account, loads
  * that account's orders behind a loading indicator, then rebuilds the panel with a refresh button
  * and one card per order, newest first. Pending orders that may still be cancelled get cancel and
  * pay buttons, and each button reloads the list when it finishes. Two small records serve the
@@ -14,62 +14,85 @@ namespace CalroTor.Windows.Views;
 
 internal sealed partial class WorkspaceViews : IDisposable
 {
-    private Task HistoryAsync(StackPanel root, CancellationToken token)
+    /// <summary>
+    /// The order history page's state for one load: the owning view, the page root and token.
+    /// </summary>
+    private sealed class LoadContext
     {
-        return LoadAsync();
+        public WorkspaceViews ViewHost = null!;
+        public CancellationToken token;
+        public StackPanel root = null!;
 
-        // The refresh and pay buttons reuse this local function, so every reload reads the current
+        // The refresh, cancel and pay buttons reuse this method, so every reload reads the current
         // account again instead of keeping the first one.
-        async Task LoadAsync()
+        internal async Task RefreshAsync()
         {
             if (token.IsCancellationRequested) return;
-            if (this.CurrentAccount() is not { } current)
+            if (ViewHost.CurrentAccount() is not { } current)
             {
-                MissingAccount(root, Localize("登录后可查看你的套餐订单和支付状态。", "Sign in to see your orders and payment statuses."), icon: "\uE8A5");
+                ViewHost.MissingAccount(root, ViewHost.Localize("登录后可查看你的套餐订单和支付状态。", "Sign in to see your orders and payment statuses."), icon: "\uE8A5");
                 return;
             }
-            await this.ShowLoad(root, token, Localize("正在加载订单…", "Loading orders…"), async () =>
-            {
-                var orders = await current.Item1.OrderHistoryAsync(current.Item2, token);
-                // Children are cleared only after the orders have loaded and ConfirmScope has run,
-                // so nothing already in root survives into the rebuilt list.
-                this.ConfirmScope(current.Item1, current.Item2, token); root.Children.Clear();
-                var refreshButton = CommerceAction(ActionButton(Localize("刷新", "Refresh"), LoadAsync, false), "\uE72C"); refreshButton.HorizontalAlignment = HorizontalAlignment.Right; refreshButton.SetResourceReference(Button.BackgroundProperty, "WindowBrush"); root.Children.Add(LayoutFactory.Gap(refreshButton, bottom: 12));
-                // With no orders, the refresh button stays and a single card links to the store,
-                // and no order cards are added.
-                if (orders.Count == 0) { var storeActionButton = CommerceAction(ButtonFor(Localize("购买套餐", "Buy a Plan"), () => this.Navigate.Invoke("store"), true), "\uE719"); root.Children.Add(Card(Column(WorkspaceStyle.WorkspaceSectionHeader("\uE8A5", Localize("暂无订单", "No orders yet"), Localize("购买的套餐和支付状态会显示在这里。", "Your plan purchases and payment statuses will appear here."), null), Actions(storeActionButton)), 16)); return; }
-                foreach (var order in orders.OrderByDescending(item => item.CreatedAt))
-                {
-                    var effective = this.EffectiveStatus(order);
-                    var panel = Column(this.OrderHistorySummary(order, effective));
-                    var automatic = this.LookupCheck(order.OrderNumber);
-                    // A note appears only while the automatic check is Checking or Failed; Failed
-                    // asks for a manual refresh.
-                    if (automatic is not null && automatic.Phase is CheckPhase.Checking or CheckPhase.Failed) Add(panel, Note(automatic.Phase == CheckPhase.Checking ? Localize("正在查询支付状态…", "Checking payment status…") : Localize("请手动刷新订单状态。", "Refresh the order status manually.")), 6);
-                    if (CanCancelPending(effective, automatic))
-                    {
-                        var feedback = Feedback();
-                        var cancelButton = CommerceAction(ActionButton(Localize("取消订单", "Cancel Order"), async () =>
-                        {
-                            MarkBusy(feedback, Localize("正在取消订单…", "Cancelling order…"));
-                            // After a successful cancel, cached data is dropped and the whole tab
-                            // is rebuilt with the same token; any exception goes to FailOrRetry
-                            // and the list stays as it is.
-                            try { await current.Item1.CancelOrderAsync(current.Item2, order, token); WorkspaceState.InvalidateCachedData(); Reply(feedback); await HistoryAsync(root, token); }
-                            catch (Exception exception) { FailOrRetry(feedback, exception, Localize("订单未取消，请晚些重试。", "The order was not cancelled. Please try again later.")); }
-                        }, false), "\uE711"); var continueButton = CommerceAction(ActionButton(Localize("继续支付", "Continue to Payment"), async () =>
-                        {
-                            // The list reloads once ShowCheckout returns, picking up any payment
-                            // made in it.
-                            this.ShowCheckout(Owner(root), current.Item1, current.Item2, null, null, 0, order, null, Localize("订单支付", "Order Payment"));
-                            await LoadAsync();
-                        }, true), "\uE8C7");
-                        Add(panel, Across(feedback, LayoutFactory.Row(cancelButton, LayoutFactory.Gap(continueButton, 0, 8))), 8);
-                    }
-                    root.Children.Add(Card(panel, 14));
-                }
-            }, "\uE8A5");
+            await ViewHost.ShowLoad(root, token, ViewHost.Localize("正在加载订单…", "Loading orders…"), new OrderListContext { Parent = this, current = current }.RenderAsync, "\uE8A5");
         }
+    }
+
+    private sealed class OrderListContext
+    {
+        public LoadContext Parent = null!;
+        public (PanelClient Client, AccountSession Session) current;
+
+        internal async Task RenderAsync()
+        {
+            var views = Parent.ViewHost;
+            var root = Parent.root;
+            var token = Parent.token;
+            var orders = await current.Client.OrdersAsync(current.Session, token);
+            // Children are cleared only after the orders have loaded and ConfirmScope has run,
+            // so nothing already in root survives into the rebuilt list.
+            views.ConfirmScope(current.Client, current.Session, token); root.Children.Clear();
+            var refreshButton = CommerceAction(ActionButton(views.Localize("刷新", "Refresh"), Parent.RefreshAsync, false), "\uE72C"); refreshButton.HorizontalAlignment = HorizontalAlignment.Right; refreshButton.SetResourceReference(Button.BackgroundProperty, "WindowBrush"); root.Children.Add(LayoutFactory.Gap(refreshButton, bottom: 12));
+            // With no orders, the refresh button stays and a single card links to the store,
+            // and no order cards are added.
+            if (orders.Count == 0) { var storeActionButton = CommerceAction(ButtonFor(views.Localize("购买套餐", "Buy a Plan"), () => views.Navigate.Invoke("store"), true), "\uE719"); root.Children.Add(Card(Column(WorkspaceStyle.WorkspaceSectionHeader("\uE8A5", views.Localize("暂无订单", "No orders yet"), views.Localize("购买的套餐和支付状态会显示在这里。", "Your plan purchases and payment statuses will appear here."), null), Actions(storeActionButton)), 16)); return; }
+            foreach (var order in orders.OrderByDescending(item => item.CreatedAt))
+            {
+                var entry = new OrderEntry { Orders2 = this, order = order };
+                var effective = views.EffectiveStatus(order);
+                var panel = Column(views.OrderHistorySummary(order, effective));
+                var automatic = views.LookupCheck(order.OrderNumber);
+                // A note appears only while the automatic check is Checking or Failed; Failed
+                // asks for a manual refresh.
+                if (automatic is not null && automatic.Phase is CheckPhase.Checking or CheckPhase.Failed) Add(panel, Note(automatic.Phase == CheckPhase.Checking ? views.Localize("正在查询支付状态…", "Checking payment status…") : views.Localize("请手动刷新订单状态。", "Refresh the order status manually.")), 6);
+                if (CanCancelPending(effective, automatic))
+                {
+                    var cancel = new CancelContext { OrderEntry = entry, feedback = Feedback() };
+                    var cancelButton = CommerceAction(ActionButton(views.Localize("取消订单", "Cancel Order"), cancel.CancelAsync, false), "\uE711"); var continueButton = CommerceAction(ActionButton(views.Localize("继续支付", "Continue to Payment"), entry.ContinueAsync, true), "\uE8C7");
+                    Add(panel, Across(cancel.feedback, LayoutFactory.Row(cancelButton, LayoutFactory.Gap(continueButton, 0, 8))), 8);
+                }
+                root.Children.Add(Card(panel, 14));
+            }
+        }
+    }
+
+    private sealed class OrderEntry
+    {
+        public OrderListContext Orders2 = null!;
+        public PanelOrder order = null!;
+
+        internal async Task ContinueAsync()
+        {
+            var parent = Orders2.Parent;
+            // The list reloads once ShowCheckout returns, picking up any payment made in it.
+            parent.ViewHost.ShowCheckout(Owner(parent.root), Orders2.current.Client, Orders2.current.Session, null, null, 0, order, null, parent.ViewHost.Localize("订单支付", "Order Payment"));
+            await parent.RefreshAsync();
+        }
+    }
+
+    private sealed partial class CancelContext
+    {
+        public OrderEntry OrderEntry = null!;
+        public TextBlock feedback = null!;
     }
 
     private sealed record SupportTicketHistoryRow(Button Button, TextBlock Subject, TextBlock Subtitle, ContentControl Badge, FrameworkElement Dot)

@@ -52,37 +52,43 @@ internal sealed partial class WorkspaceViews
         }
     }
 
-    private void ShowCommissionRequest(
-        string title,
-        TextBlock feedback,
-        PanelClient activeClient,
-        AccountSession activeSession,
-        CancellationToken token,
-        decimal available,
-        bool withdraw,
-        Window window,
-        CancellationTokenSource cancellation)
+    /// <summary>
+    /// The transfer and withdrawal dialog's state. ShowCommission fills the fields and attaches the
+    /// handlers before the dialog is shown.
+    /// </summary>
+    private sealed class CommissionDialogState
     {
-        var busy = false;
-        var submissionAttempted = false;
+        public WorkspaceViews Owner18 = null!;
+        public PanelClient activeClient = null!;
+        public AccountSession activeSession = null!;
+        public decimal available;
+        public bool withdraw;
+        public string title = null!;
+        public Window window = null!;
+        public StackPanel root = null!;
+        public CancellationTokenSource cancellation = null!;
+        public CancellationToken token;
+        public TextBlock feedback = null!;
+        public bool busy;
+        public bool submissionAttempted;
+
         // While a submission is running the window refuses to close, unless `lifetime` is already
         // cancelled.
-        window.Closing += (_, args) => args.Cancel = busy && !lifetime.IsCancellationRequested;
+        internal void OnWindowClosing(object? sender, System.ComponentModel.CancelEventArgs args) => args.Cancel = busy && !Owner18.lifetime.IsCancellationRequested;
         // Closing the dialog cancels `cancellation`, ending any work still waiting on it.
-        window.Closed += (_, _) => cancellation.Cancel();
+        internal void OnCancelRequested(object? sender, EventArgs e) => cancellation.Cancel();
 
-        async Task LoadOptionsAsync()
+        internal async Task LoadOptionsAsync()
         {
-            // The window's content must be a StackPanel; every render clears it and builds the
-            // view again from the heading down.
-            var root = (StackPanel)window.Content;
+            // Every render clears the dialog's content panel and builds the view again from the
+            // heading down.
             root.Children.Clear();
             Add(root, Heading(title));
-            Add(root, Note(L("正在查询佣金设置…", "Loading commission options…")));
+            Add(root, Note(Owner18.L("正在查询佣金设置…", "Loading commission options…")));
             try
             {
                 var latestOptions = await activeClient.CommissionOptionsAsync(activeSession, token);
-                ConfirmScope(activeClient, activeSession, token);
+                Owner18.ConfirmScope(activeClient, activeSession, token);
                 RenderCommission(latestOptions);
             }
             catch (OperationCanceledException) when (token.IsCancellationRequested)
@@ -93,21 +99,20 @@ internal sealed partial class WorkspaceViews
                 if (token.IsCancellationRequested) return;
                 root.Children.Clear();
                 Add(root, Heading(title));
-                Add(root, Note(ApiMessage(exception)));
+                Add(root, Note(Owner18.ApiMessage(exception)));
                 // Try Again runs this same loader again, so a failed fetch can be retried any
                 // number of times without reopening the dialog.
-                Add(root, Actions(ActionButton(L("重试", "Try Again"), LoadOptionsAsync), ButtonFor(L("关闭", "Close"), window.Close)));
+                Add(root, Actions(ActionButton(Owner18.L("重试", "Try Again"), LoadOptionsAsync), ButtonFor(Owner18.L("关闭", "Close"), window.Close)));
             }
         }
 
-        void RenderCommission(PanelCommissionOptions options)
+        internal void RenderCommission(PanelCommissionOptions options)
         {
-            var root = (StackPanel)window.Content;
             root.Children.Clear();
             Add(root, Heading(title));
             // `available` is the amount passed in when the dialog opened, formatted in the
             // currency from the fetched options.
-            Add(root, Card(Across(Note(L("可用佣金", "Available commission")), Text(Money(available, options.CurrencyCode), 18, "TextBrush", true))));
+            Add(root, Card(Across(Note(Owner18.L("可用佣金", "Available commission")), Text(Owner18.Money(available, options.CurrencyCode), 18, "TextBrush", true))));
             // In withdrawal mode this box holds the payment account; in transfer mode it holds the
             // amount.
             var amountTransfer = new TextBox();
@@ -118,40 +123,40 @@ internal sealed partial class WorkspaceViews
                 // Close is offered.
                 if (options.WithdrawalsClosed || options.WithdrawalMethods.Count == 0)
                 {
-                    Add(root, Note(L("暂时无法提现。", "Withdrawals are currently unavailable.")));
-                    Add(root, Actions(ButtonFor(L("关闭", "Close"), window.Close)));
+                    Add(root, Note(Owner18.L("暂时无法提现。", "Withdrawals are currently unavailable.")));
+                    Add(root, Actions(ButtonFor(Owner18.L("关闭", "Close"), window.Close)));
                     return;
                 }
-                Add(root, Note(L("提现申请将以工单形式提交，等待审核。", "Your withdrawal request will be submitted as a support ticket for review.")));
+                Add(root, Note(Owner18.L("提现申请将以工单形式提交，等待审核。", "Your withdrawal request will be submitted as a support ticket for review.")));
                 // The first method is preselected, which is safe because the check above ensures
                 // the list is not empty.
                 methods = Choice(options.WithdrawalMethods.Select(method => (method, method)), options.WithdrawalMethods[0]);
-                Add(root, Field(L("收款方式", "Payment method"), methods));
-                Add(root, Field(L("收款账号", "Payment account"), amountTransfer));
+                Add(root, Field(Owner18.L("收款方式", "Payment method"), methods));
+                Add(root, Field(Owner18.L("收款账号", "Payment account"), amountTransfer));
             }
             else
             {
-                Add(root, Note(L("佣金将划转至账户余额。", "Commission will be moved to your account balance.")));
-                Add(root, Field(L($"划转金额（{options.CurrencyCode}）", $"Transfer amount ({options.CurrencyCode})"), amountTransfer));
+                Add(root, Note(Owner18.L("佣金将划转至账户余额。", "Commission will be moved to your account balance.")));
+                Add(root, Field(Owner18.L($"划转金额（{options.CurrencyCode}）", $"Transfer amount ({options.CurrencyCode})"), amountTransfer));
             }
             Add(root, feedback);
-            var confirm = ActionButton(withdraw ? L("提交提现申请", "Submit Withdrawal") : L("确认划转", "Confirm Transfer"), async () =>
+            var confirm = ActionButton(withdraw ? Owner18.L("提交提现申请", "Submit Withdrawal") : Owner18.L("确认划转", "Confirm Transfer"), async () =>
             {
                 // Extra clicks while a submission is in progress are ignored.
                 if (busy) return;
                 var raw = amountTransfer.Text.Trim();
-                if (withdraw && (raw.Length == 0 || methods is null || SelectedRef(methods) is null))
+                if (withdraw && (raw.Length == 0 || methods is null || SelectedRef<string>(methods) is null))
                 {
-                    Report(feedback, L("请填写收款账号并选择收款方式。", "Select a payment method and enter your payment account."), true);
+                    Report(feedback, Owner18.L("请填写收款账号并选择收款方式。", "Select a payment method and enter your payment account."), true);
                     amountTransfer.Focus();
                     return;
                 }
                 var transferCents = withdraw
                     ? null
-                    : TransferCents(raw, available);
+                    : Owner18.TransferCents(raw, available);
                 if (!withdraw && transferCents is null)
                 {
-                    Report(feedback, L("请填写大于零、不超过可用佣金的金额，最多保留两位小数。", "Enter an amount above zero and within your available commission, with up to two decimal places."), true);
+                    Report(feedback, Owner18.L("请填写大于零、不超过可用佣金的金额，最多保留两位小数。", "Enter an amount above zero and within your available commission, with up to two decimal places."), true);
                     amountTransfer.Focus();
                     return;
                 }
@@ -160,38 +165,38 @@ internal sealed partial class WorkspaceViews
                 amountTransfer.IsEnabled = false;
                 if (methods is not null) methods.IsEnabled = false;
                 var completed = false;
-                Report(feedback, L("正在提交…", "Submitting…"));
+                Report(feedback, Owner18.L("正在提交…", "Submitting…"));
                 try
                 {
-                    ConfirmScope(activeClient, activeSession, token);
+                    Owner18.ConfirmScope(activeClient, activeSession, token);
                     // A fresh overview is fetched before any money moves. If its available
                     // commission differs from the figure the dialog opened with, nothing is
                     // submitted and the user must reopen the dialog.
                     var latest = await activeClient.InviteOverviewAsync(activeSession, token);
-                    ConfirmScope(activeClient, activeSession, token);
+                    Owner18.ConfirmScope(activeClient, activeSession, token);
                     if (latest.Statistics.AvailableCommissionCents != available)
                     {
                         submissionAttempted = true;
-                        Report(feedback, L("可用佣金已更新，请关闭窗口后重试。", "The available commission changed. Close this window and try again."), true);
+                        Report(feedback, Owner18.L("可用佣金已更新，请关闭窗口后重试。", "The available commission changed. Close this window and try again."), true);
                         return;
                     }
                     submissionAttempted = true;
                     // Only one of the two requests is sent: the withdrawal uses the selected
                     // method and the raw account text, and the transfer uses the validated cents.
                     if (withdraw)
-                        await activeClient.RequestCommissionWithdrawalAsync(SelectedRef(methods!)!, raw, activeSession, token);
+                        await activeClient.RequestCommissionWithdrawalAsync(SelectedRef<string>(methods!)!, raw, activeSession, token);
                     else
                         await activeClient.TransferCommissionAsync(transferCents!.Value, activeSession, token);
-                    ConfirmScope(activeClient, activeSession, token);
+                    Owner18.ConfirmScope(activeClient, activeSession, token);
                     completed = true;
-                    Notify?.Invoke(withdraw ? L("提现申请已提交。", "Withdrawal request submitted.") : L("佣金已划转至账户余额。", "Commission transferred to your account balance."));
+                    Owner18.Notify?.Invoke(withdraw ? Owner18.L("提现申请已提交。", "Withdrawal request submitted.") : Owner18.L("佣金已划转至账户余额。", "Commission transferred to your account balance."));
                 }
                 catch (OperationCanceledException) when (token.IsCancellationRequested)
                 {
                 }
                 catch (Exception exception)
                 {
-                    if (!token.IsCancellationRequested) Report(feedback, ApiMessage(exception), true);
+                    if (!token.IsCancellationRequested) Report(feedback, Owner18.ApiMessage(exception), true);
                 }
                 finally
                 {
@@ -203,59 +208,69 @@ internal sealed partial class WorkspaceViews
                 // Closing handler would cancel the close.
                 if (completed) window.Close();
             }, true);
-            Add(root, Actions(confirm, ButtonFor(L("关闭", "Close"), window.Close)));
+            Add(root, Actions(confirm, ButtonFor(Owner18.L("关闭", "Close"), window.Close)));
         }
 
         // Options are fetched once the window has loaded, so the dialog first shows a loading
         // note.
-        window.Loaded += async (_, _) => await LoadOptionsAsync();
+        internal async void OnLoadClicked(object sender, RoutedEventArgs e) => await LoadOptionsAsync();
     }
 
-    private async Task PlansAsync(StackPanel root, CancellationToken token, SubscriptionPurchaseAction? purchase)
+    /// <summary>
+    /// The store page's state for one Store call: the optional purchase and the owning view.
+    /// </summary>
+    private sealed class StorePageState
     {
+        public WorkspaceViews Owner20 = null!;
+        public SubscriptionPurchaseAction? purchase;
+
+        internal Task RenderPlansAsync(StackPanel root, CancellationToken token)
+            => new PlansContext { Owner21 = this, root = root, token = token }.LoadPlansAsync();
+    }
+
+    private sealed class PlansContext
+    {
+        public StorePageState Owner21 = null!;
+        public StackPanel root = null!;
+        public CancellationToken token;
         // Lives outside the loader, so a Refresh keeps the chosen period while it is still
         // offered.
-        PanelPeriod? selectedPeriod = null;
+        public PanelPeriod? selectedPeriod;
 
-        async Task LoadPlansAsync()
+        internal async Task LoadPlansAsync()
         {
+            var views = Owner21.Owner20;
             if (token.IsCancellationRequested) return;
-            if (!TryGetCurrentAccount(out var current))
+            if (!views.TryGetCurrentAccount(out var current))
             {
-                MissingAccount(root, L("登录后可浏览当前可购买的订阅。", "Sign in to browse available subscriptions."), null, "\uE719");
+                views.MissingAccount(root, views.L("登录后可浏览当前可购买的订阅。", "Sign in to browse available subscriptions."), null, "\uE719");
                 return;
             }
 
-            // Plans and orders are fetched one after the other, with a scope check after each, and
-            // nothing is rendered until both are available.
-            await ShowLoad(root, token, L("正在加载套餐…", "Loading plans…"), async () =>
-            {
-                ConfirmScope(current.Client, current.Session, token);
-                var plans = await current.Client.PlansAsync(current.Session, token);
-                ConfirmScope(current.Client, current.Session, token);
-                var orders = await current.Client.OrdersAsync(current.Session, token);
-                ConfirmScope(current.Client, current.Session, token);
-                RenderPlans(plans, orders, current.Client, current.Session);
-            }, "\uE719");
+            // Nothing is rendered until both plans and open orders are available.
+            await views.ShowLoad(root, token, views.L("正在加载套餐…", "Loading plans…"), new PlanLoadContext { current = current, Host = this }.LoadPlansAndOrdersAsync, "\uE719");
         }
 
-        void RenderPlans(IReadOnlyList<PanelPlan> plans, IReadOnlyList<PanelOrder> orders, PanelClient activeClient, AccountSession activeSession)
+        internal void RenderPlans(IReadOnlyList<PanelPlan> plans, IReadOnlyList<PanelOrder> orders, PanelClient activeClient, AccountSession activeSession)
         {
+            var views = Owner21.Owner20;
+            var purchase = Owner21.purchase;
             root.Children.Clear();
             // Only orders whose effective status is Pending or Processing count as open, and they
             // get a card above the plans.
-            var activeOrders = orders.Where(order => EffectiveStatus(order) is
+            var activeOrders = orders.Where(order => views.EffectiveStatus(order) is
                 PanelOrderStatus.Pending or PanelOrderStatus.Processing).ToArray();
             if (activeOrders.Length > 0)
-                root.Children.Add(Card(WorkspaceStyle.WorkspaceSectionHeader("\uE916", L("未结订单", "Open orders"), OrderBlock(activeOrders), CommerceAction(ButtonFor(L("查看订单记录", "Order History"), () => Navigate("orders")), "\uE8A5")), 12));
+                root.Children.Add(Card(WorkspaceStyle.WorkspaceSectionHeader("\uE916", views.L("未结订单", "Open orders"), views.OrderBlock(activeOrders), CommerceAction(ButtonFor(views.L("查看订单记录", "Order History"), () => views.Navigate("orders")), "\uE8A5")), 12));
+            var planCards = new PlanCards { activeOrders = activeOrders, activeClient = activeClient, activeSession = activeSession, plans = plans, Host = this };
             // Periods follow the enum's value order and include only those for which at least one
             // plan returns a price.
             var periods = Enum.GetValues<PanelPeriod>().Where(period => plans.Any(plan => plan.Purchasable(period) is not null)).ToArray();
             if (periods.Length == 0)
             {
-                root.Children.Add(Card(WorkspaceStyle.WorkspaceSectionHeader("\uE719", L("暂无可购买的套餐", "No plans available"), L("有新套餐上架时，会显示在这里。", "New plans will appear here when available."), CommerceAction(ActionButton(L("刷新", "Refresh"), LoadPlansAsync), "\uE72C")), 16));
+                root.Children.Add(Card(WorkspaceStyle.WorkspaceSectionHeader("\uE719", views.L("暂无可购买的套餐", "No plans available"), views.L("有新套餐上架时，会显示在这里。", "New plans will appear here when available."), CommerceAction(ActionButton(views.L("刷新", "Refresh"), LoadPlansAsync), "\uE72C")), 16));
                 // Open orders are still rendered even when no plan can be bought.
-                RenderActiveOrders(activeOrders, activeClient, activeSession);
+                planCards.RenderActiveOrders();
                 return;
             }
             // The filter does not depend on the period itself, so this is the first offered period
@@ -264,46 +279,25 @@ internal sealed partial class WorkspaceViews
             if (selectedPeriod is null || !periods.Contains(selectedPeriod.Value))
                 selectedPeriod = preferredPeriod ?? periods[0];
             var renewal = purchase?.Kind == SubscriptionPurchaseKind.Renew;
-            var emptyText = renewal && preferredPeriod is null ? L("当前套餐暂无可续费周期。", "Renewal is unavailable for your current plan.") : null;
-            var picker = Choice(periods.Select(period => (PanelPeriods.Title(period, PreferChineseMessages()), period)), selectedPeriod.Value);
-            var pickerLabel = LayoutFactory.Gap(LayoutFactory.Text(L("计费周期", "Billing period"), 12, "MutedBrush"), 0, 0, 8, 0);
+            var emptyText = renewal && preferredPeriod is null ? views.L("当前套餐暂无可续费周期。", "Renewal is unavailable for your current plan.") : null;
+            var picker = Choice(periods.Select(period => (PanelPeriods.Title(period, views.PreferChineseMessages()), period)), selectedPeriod.Value);
+            var pickerLabel = LayoutFactory.Gap(LayoutFactory.Text(views.L("计费周期", "Billing period"), 12, "MutedBrush"), 0, 0, 8, 0);
             // The combo box gets an accessible name because its visible label is a separate text
             // element.
-            AutomationProperties.SetName(picker, L("计费周期", "Billing period"));
-            root.Children.Add(Card(WorkspaceStyle.WorkspaceSectionHeader("\uE719", L("可选套餐", "Available plans"), emptyText, LayoutFactory.Row(pickerLabel, picker)), 14));
+            AutomationProperties.SetName(picker, views.L("计费周期", "Billing period"));
+            root.Children.Add(Card(WorkspaceStyle.WorkspaceSectionHeader("\uE719", views.L("可选套餐", "Available plans"), emptyText, LayoutFactory.Row(pickerLabel, picker)), 14));
             var cards = new UniformGrid { Columns = 2, Margin = new Thickness(-5, 0, -5, 0) };
             root.Children.Add(cards);
+            planCards.cards = cards;
+            planCards.picker = picker;
+            planCards.renewal = renewal;
 
-            void RebuildCards()
-            {
-                cards.Children.Clear();
-                if (selectedPeriod is null) return;
-                var selected = new List<(PanelPlan Plan, decimal Price)>();
-                foreach (var plan in plans)
-                    if (plan.Purchasable(selectedPeriod.Value) is { } price) selected.Add((plan, price));
-                // Cards are ordered by ascending price for the selected period; List.Sort does not
-                // keep the order of plans with equal prices.
-                selected.Sort((left, right) => left.Price.CompareTo(right.Price));
-                // Rows are computed as the count divided by columns, rounded up: 5 plans in 2
-                // columns give 3 rows, and 0 plans give 0. Max guards against a zero column count.
-                cards.Rows = (int)Math.Ceiling(selected.Count / (double)Math.Max(1, cards.Columns));
-                foreach (var item in selected)
-                    cards.Children.Add(PlanCard(item.Plan, item.Price, root, token));
-            }
-
-            RebuildCards();
-            // Every size change rebuilds all cards from the same plan list.
-            cards.SizeChanged += (_, _) => RebuildCards();
-            picker.SelectionChanged += (_, _) =>
-            {
-                if (picker.SelectedItem is not ComboChoice<PanelPeriod> choice) return;
-                // The new period is stored in the shared field, so a later reload keeps it.
-                selectedPeriod = choice.Ref;
-                RebuildCards();
-            };
-            RenderActiveOrders(activeOrders, activeClient, activeSession);
+            planCards.RebuildCards();
+            // Every size change reflows the cards; a new period, stored in selectedPeriod so a
+            // later reload keeps it, rebuilds them.
+            cards.SizeChanged += planCards.OnCardsSizeChanged;
+            picker.SelectionChanged += planCards.OnPeriodSelected;
+            planCards.RenderActiveOrders();
         }
-
-        await LoadPlansAsync();
     }
 }

@@ -31,6 +31,10 @@ public sealed partial class PanelClient
     public Task<PanelOrder> OrderDetailsAsync(string orderNumber, AccountSession session, CancellationToken token)
         => SendAsync<PanelOrder>(HttpMethod.Get, "shop/orders/" + Uri.EscapeDataString(orderNumber), null, session, token);
 
+    /// <summary>Cancels a pending order; the panel refuses orders that are no longer pending.</summary>
+    public Task CancelOrderAsync(string orderNumber, AccountSession session, CancellationToken token)
+        => SendAsync<JsonElement>(HttpMethod.Post, "shop/orders/" + Uri.EscapeDataString(orderNumber) + "/cancel", new { }, session, token);
+
     public Task<PanelInviteOverview> InviteOverviewAsync(AccountSession session, CancellationToken token)
         => SendAsync<PanelInviteOverview>(HttpMethod.Get, "invite", null, session, token);
 

@@ -36,7 +36,7 @@ public sealed record PanelOrder(string OrderNumber, PanelOrderStatus Status, str
 public sealed record PanelInviteStatistics(int InvitedCount, decimal? CommissionRatePercent, decimal? PendingCommissionCents,
     decimal? AvailableCommissionCents);
 public sealed record PanelInviteCode(string Code, Uri? ShareUrl, DateTimeOffset? CreatedAt);
-public sealed record PanelInviteOverview(PanelInviteStatistics Statistics, IReadOnlyList<PanelInviteCode> Codes);
+public sealed record PanelInviteOverview(PanelInviteStatistics Statistics, IReadOnlyList<PanelInviteCode> Codes, PanelCommissionOptions? CommissionOptions = null);
 public sealed record PanelCommissionOptions(string CurrencyCode, bool WithdrawalsClosed, IReadOnlyList<string> WithdrawalMethods);
 public sealed record PanelCommissionRecord(string OrderNumber, DateTimeOffset? CreatedAt, decimal OrderAmountCents, decimal CommissionAmountCents);
 public sealed record PanelCommissionPage(IReadOnlyList<PanelCommissionRecord> Records, bool HasMore);
