@@ -140,6 +140,108 @@ internal sealed partial class WorkspaceViews : IDisposable
     };
 
     /// <summary>
+    /// A pending order may be cancelled until a checkout has been attached to its check.
+    /// </summary>
+    private static bool CanCancelPending(PanelOrderStatus status, OrderCheck? check) => status == PanelOrderStatus.Pending && check?.Payment is null;
+
+    /// <summary>
+    /// Stops the check for good: its phase becomes Expired and any running check is cancelled.
+    /// </summary>
+    private static void Expire(OrderCheck check)
+    {
+        check.Phase = CheckPhase.Expired;
+        check.Cancellation?.Cancel();
+        check.Update();
+    }
+
+    /// <summary>
+    /// Stores the server's status on the check. A settled status finishes the check; an unsettled
+    /// one that nothing is watching pauses it, so the view offers a manual refresh.
+    /// </summary>
+    private Task RecordStatus(OrderCheck check, PanelOrderStatus status, bool watching)
+    {
+        check.Status = status;
+        if (status is not (PanelOrderStatus.Pending or PanelOrderStatus.Processing or PanelOrderStatus.Unknown))
+        {
+            check.Phase = CheckPhase.Finished;
+            check.Cancellation?.Cancel();
+        }
+        else if (!watching && check.Cancellation is null) check.Phase = CheckPhase.Paused;
+        check.Update();
+        return Task.CompletedTask;
+    }
+
+    /// <summary>
+    /// Reads the order every 5 seconds, at most 60 times, until its status settles. A check that is
+    /// already running or finished is left alone; the workspace lifetime and SessionChanged cancel
+    /// it.
+    /// </summary>
+    private void StartCheck(PanelClient activeClient, AccountSession activeSession, string orderNumber, OrderCheck check)
+    {
+        if (check.Cancellation is { IsCancellationRequested: false } || check.Phase is CheckPhase.Finished or CheckPhase.Expired) return;
+        var cancellation = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
+        check.Cancellation = cancellation;
+        check.Phase = CheckPhase.Checking;
+        check.Update();
+        _ = PollAsync();
+
+        async Task PollAsync()
+        {
+            var token = cancellation.Token;
+            try
+            {
+                for (var attempt = 0; attempt < 60 && check.Phase == CheckPhase.Checking; attempt++)
+                {
+                    await Task.Delay(TimeSpan.FromSeconds(5), token);
+                    ConfirmScope(activeClient, activeSession, token);
+                    var latest = await activeClient.OrderDetailsAsync(orderNumber, activeSession, token);
+                    ConfirmScope(activeClient, activeSession, token);
+                    await RecordStatus(check, latest.Status, true);
+                }
+                if (check.Phase == CheckPhase.Checking) { check.Phase = CheckPhase.Paused; check.Update(); }
+            }
+            catch (OperationCanceledException) { }
+            catch (PanelException exception) when (exception.Kind is PanelErrorKind.Unauthorized or PanelErrorKind.Unauthenticated) { Expire(check); }
+            catch (Exception) { check.Phase = CheckPhase.Failed; check.Update(); }
+            finally { if (check.Cancellation == cancellation) check.Cancellation = null; }
+        }
+    }
+
+    private enum CancelOutcome { Cancelled, Dismissed, Unavailable }
+
+    /// <summary>
+    /// Reads the order again and asks before cancelling it. An order that is no longer pending is
+    /// Unavailable, a No answer is Dismissed. The uncertain callback runs when the cancel request
+    /// fails, since the panel may still have cancelled the order. The order read after the cancel
+    /// is returned with the outcome.
+    /// </summary>
+    private async Task<(CancelOutcome, PanelOrder)> CancelPendingOrderAsync(Window? owner, PanelClient activeClient, AccountSession activeSession, string orderNumber, CancellationToken token, Action? uncertain = null)
+    {
+        ConfirmScope(activeClient, activeSession, token);
+        var order = await activeClient.OrderDetailsAsync(orderNumber, activeSession, token);
+        ConfirmScope(activeClient, activeSession, token);
+        if (order.Status != PanelOrderStatus.Pending || !CanCancelPending(order.Status, LookupCheck(orderNumber))) return (CancelOutcome.Unavailable, order);
+        var prompt = L("取消后需要重新下单才能购买。", "To buy the plan after cancelling, you will need a new order.");
+        var caption = L("取消此订单？", "Cancel this order?");
+        var answer = owner is null
+            ? System.Windows.MessageBox.Show(prompt, caption, MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No)
+            : System.Windows.MessageBox.Show(owner, prompt, caption, MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No);
+        if (answer != MessageBoxResult.Yes) return (CancelOutcome.Dismissed, order);
+        ConfirmScope(activeClient, activeSession, token);
+        try { await activeClient.CancelOrderAsync(orderNumber, activeSession, token); }
+        catch (Exception) when (!token.IsCancellationRequested) { uncertain?.Invoke(); throw; }
+        ConfirmScope(activeClient, activeSession, token);
+        var updated = await activeClient.OrderDetailsAsync(orderNumber, activeSession, token);
+        ConfirmScope(activeClient, activeSession, token);
+        return (updated.Status == PanelOrderStatus.Canceled ? CancelOutcome.Cancelled : CancelOutcome.Unavailable, updated);
+    }
+
+    /// <summary>
+    /// The panel reports no handling fee for a payment method, so none is added.
+    /// </summary>
+    private static decimal MethodFee(PanelPaymentMethod method, decimal amount) => 0m;
+
+    /// <summary>
     /// The text is split on CR and LF, empty lines are dropped, then leading bullet marks are
     /// trimmed. For example, "• Fast\r\n\r\n- 5 devices" gives "Fast" and "5 devices". Lines made
     /// only of bullet marks are removed.

@@ -521,7 +521,7 @@ internal sealed partial class WorkspaceViews : IDisposable
         public StackPanel root = null!;
         public StackPanel actions = null!;
         public PanelPlan plan = null!;
-        public int amount;
+        public decimal amount;
         public PanelPeriod? period;
         public Window window = null!;
         public string? orderNumber;

@@ -112,6 +112,67 @@ internal sealed partial class WorkspaceViews : IDisposable
         }
     }
 
+    /// <summary>
+    /// Shows the signed-in account with a sign-out button and a plan card offering a purchase.
+    /// </summary>
+    private Task ShowProfile(StackPanel root, AccountSession session, CancellationToken token)
+    {
+        var state = new ProfileState { Owner16 = this, token = token, root = root, message = Feedback() };
+        state.planBody = Column(WorkspaceStyle.WorkspaceSectionHeader("\uE719", Localize("套餐", "Plan"), Localize("购买或续费套餐后即可使用服务。", "Buy or renew a plan to use the service.")));
+        state.AddPurchaseButton(new SubscriptionPurchaseAction(SubscriptionPurchaseKind.Purchase));
+        var signOut = ActionButton(Localize("退出登录", "Sign Out"), state.RefreshAccountAsync);
+        root.Children.Add(Card(Column(WorkspaceStyle.WorkspaceSectionHeader("\uE77B", session.Email, Localize("已登录", "Signed in"), signOut), state.message)));
+        root.Children.Add(Card(state.planBody));
+        return Task.CompletedTask;
+    }
+
+    /// <summary>
+    /// Opens the store for the purchase in its own window.
+    /// </summary>
+    private void OpenPlanStore(SubscriptionPurchaseAction action)
+    {
+        var (window, _) = Dialog(System.Windows.Application.Current?.MainWindow, action.Title(PreferChineseMessages()), 860, 680);
+        window.Content = Store(action);
+        window.ShowDialog();
+    }
+
+    /// <summary>
+    /// Builds the sign-in form in root, in sign-in mode. Without a client the service notice is
+    /// shown instead.
+    /// </summary>
+    private Task ShowAccountForm(StackPanel root, CancellationToken token)
+    {
+        if (ClientProvider() is not { } client)
+        {
+            MissingAccount(root, "");
+            return Task.CompletedTask;
+        }
+        var form = new AccountForm
+        {
+            Workspace = this, root = root, token = token, activeClient = client, activeOrigin = client.GatewayOrigin, mode = AccountMode.SignIn,
+            email = new TextBox(), password = new PasswordBox(), clearPassword = new TextBox(), passwordSlot = new ContentControl(), verification = new TextBox(),
+            invitation = new TextBox(), feedback = Feedback(), form = new StackPanel(), formFields = new StackPanel(),
+            timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) }, canUseSaved = SavedCredentials.Exists(client.GatewayOrigin),
+        };
+        form.timer.Tick += form.OnTimerTick;
+        form.email.TextChanged += form.OnEmailTextChanged;
+        form.password.PasswordChanged += form.OnPasswordChanged;
+        form.clearPassword.TextChanged += form.OnClearPasswordTextChanged;
+        root.Unloaded += form.OnResetClicked;
+        form.RebuildForm();
+        root.Children.Add(Card(form.form));
+        return Task.CompletedTask;
+    }
+
+    /// <summary>
+    /// Restyles a button as a quiet secondary action of the account form.
+    /// </summary>
+    private static Button AccountSecondary(Button button)
+    {
+        button.SetResourceReference(FrameworkElement.StyleProperty, "FlatButton");
+        return button;
+    }
+
     private sealed partial class AccountForm
     {
         /// <summary>
@@ -429,7 +490,7 @@ internal sealed partial class WorkspaceViews : IDisposable
         /// </summary>
         internal Task SendCodeAsync()
         {
-            return SubmitActionAsync(AuthenticationAction.SendCode);
+            return SubmitAsync(AuthenticationAction.SendCode);
         }
 
         internal void OpenAccountWebsite()
@@ -439,7 +500,7 @@ internal sealed partial class WorkspaceViews : IDisposable
 
         internal Task SubmitAsync()
         {
-            return SubmitActionAsync(AuthenticationAction.Submit);
+            return SubmitAsync(AuthenticationAction.Submit);
         }
 
         internal void SwitchToRegister()

@@ -212,6 +212,20 @@ internal sealed partial class WorkspaceViews : IDisposable {
                     statistics.AvailableCommissionCents.Value, true))
                 await reload(null);
         }
+
+        internal Task GenerateCodeAsync() => views.GenerateInviteCodeAsync((client, account), root, token, feedback, reload);
+    }
+
+    /// <summary>
+    /// The invitations page for one load; LoadAsync shows the given result as feedback.
+    /// </summary>
+    private sealed class InvitePage
+    {
+        public WorkspaceViews views = null!;
+        public CancellationToken token;
+        public StackPanel root = null!;
+
+        internal Task LoadAsync(string? result) => views.ShowInvitationsAsync(root, token, result);
     }
 
     private async Task ShowInvitationsAsync(StackPanel root, CancellationToken token,

@@ -20,6 +20,32 @@ namespace CalroTor.Windows.Views;
 
 internal sealed partial class  WorkspaceViews : IDisposable
 {
+    /// <summary>
+    /// Opens the checkout window for a plan and period, or for an existing order, and blocks until
+    /// it closes. An existing order is read again once the window has loaded. View Order History
+    /// closes the window and then opens the orders page.
+    /// </summary>
+    private void ShowCheckout(Window? owner, PanelClient activeClient, AccountSession activeSession, PanelPlan? plan, PanelPeriod? period, decimal amount, PanelOrder? order, string? orderBlock, string? title)
+    {
+        var (window, content) = Dialog(owner, title ?? Localize("确认订单", "Confirm Order"), 560, 560);
+        using var cancellation = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
+        var state = new CheckoutState
+        {
+            Owner6 = this, activeClient = activeClient, activeSession = activeSession, plan = plan!, period = period, amount = amount,
+            order = order, orderNumber = order?.OrderNumber, orderBlock = orderBlock, window = window, root = new StackPanel(), actions = new StackPanel(),
+            feedback = Feedback(), cancellation = cancellation, token = cancellation.Token, methods = [],
+        };
+        content.Children.Add(state.root);
+        content.Children.Add(state.actions);
+        window.Closing += state.OnClosing;
+        window.Closed += state.OnClosed;
+        AccountScopeChanged += state.OnAccountChanged;
+        if (order is not null) window.Loaded += state.OnReloadClicked;
+        state.RenderActions();
+        window.ShowDialog();
+        if (state.closeForHistory) Navigate("orders");
+    }
+
     private sealed partial class CheckoutState
     {
         /// <summary>
@@ -89,7 +115,7 @@ internal sealed partial class  WorkspaceViews : IDisposable
                     var fee = Note("");
                     void RefreshFee()
                     {
-                        selectedMethod = SelectedRef(methodPicker);
+                        selectedMethod = SelectedRef<PanelPaymentMethod>(methodPicker);
                         if (selectedMethod is null) { fee.Text = ""; return; }
                         decimal usd = MethodFee(selectedMethod, order.AmountDue);
                         string total = Owner6.Money(order.AmountDue + usd, "CNY");
@@ -222,6 +248,28 @@ internal sealed partial class  WorkspaceViews : IDisposable
         });
 
         internal Task CreateOrderAsync() => RunBusyAction(Owner6.Localize("正在创建订单…", "Creating order…"), CreateOrderCore);
+
+        /// <summary>
+        /// After a creation with an unknown result, the open orders are read first: when one now
+        /// blocks a new order, orderBlock is set and nothing is created. A failed request other
+        /// than a panel refusal leaves uncertainCreation set.
+        /// </summary>
+        internal async Task CreateOrderCore()
+        {
+            if (period is not { } chosen) return;
+            if (uncertainCreation)
+            {
+                var open = await activeClient.PendingOrdersAsync(activeSession, token);
+                Owner6.ConfirmScope(activeClient, activeSession, token);
+                orderBlock = Owner6.OrderBlock(open);
+                uncertainCreation = false;
+                if (orderBlock is not null) return;
+            }
+            try { orderNumber = await activeClient.PlaceOrderAsync(plan.Id, chosen, activeSession, token); }
+            catch (Exception exception) when (exception is not PanelException && !token.IsCancellationRequested) { uncertainCreation = true; throw; }
+            Owner6.ConfirmScope(activeClient, activeSession, token);
+            await ReloadOrderCore();
+        }
 
         internal Task PreparePaymentAsync() => RunBusyAction(Owner6.Localize("正在准备支付…", "Preparing payment…"), PreparePaymentCore);
 

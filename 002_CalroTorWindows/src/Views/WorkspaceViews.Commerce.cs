@@ -32,7 +32,7 @@ internal sealed partial class WorkspaceViews
     private Border BuildInviteStatistics(PanelInviteStatistics statistics, string currency, Button transfer, Button withdraw)
     {
         var metrics = new UniformGrid { Columns = 2 };
-        metrics.Children.Add(WorkspaceStyle.WorkspaceMetric("\uE902", Localize("已邀请人数", "People invited"), statistics.InvitedCount?.ToString("N0", UiCulture) ?? "—", false));
+        metrics.Children.Add(WorkspaceStyle.WorkspaceMetric("\uE902", Localize("已邀请人数", "People invited"), statistics.InvitedCount.ToString("N0", UiCulture), false));
         // The value is a percent, and the "%" format multiplies by 100, so it is divided first:
         // 12.5 becomes 0.125 and shows as "12.5%", and 10 shows as "10%".
         metrics.Children.Add(WorkspaceStyle.WorkspaceMetric("\uE94C", Localize("佣金比例", "Commission rate"), statistics.CommissionRatePercent is { } rate ? (rate / 100m).ToString("0.##%", UiCulture) : "—", false));
@@ -295,7 +295,7 @@ internal sealed partial class WorkspaceViews
     /// name when one is given, the allowance line when TransferGb is positive, and at most
     /// maximumHighlights lines from the plan content. Prices are always shown in CNY.
     /// </summary>
-    private StackPanel PlanSummary(PanelPlan plan, int amount, PanelPeriod? period, int maximumHighlights = int.MaxValue, string? label = null)
+    private StackPanel PlanSummary(PanelPlan plan, decimal amount, PanelPeriod? period, int maximumHighlights = int.MaxValue, string? label = null)
     {
         Border? chip = null;
         if (label is not null)
