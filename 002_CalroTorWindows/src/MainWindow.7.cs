@@ -263,7 +263,7 @@ sealed partial class MainWindow : Window
         }
     }
 
-    async Task<bool> QuitAsync(Platform.WindowsUpdateInstaller.Handoff? update, bool forUninstall)
+    async Task<bool> QuitAsync(bool forUninstall = false, Platform.WindowsUpdateInstaller.Handoff? update = null)
     {
         // This rejects re-entry, and while an update handoff is pending it accepts only the quit
         // that carries that handoff.

@@ -40,7 +40,7 @@ sealed partial class MainWindow
 	(CancellationTokenSource Request, UpdateRoute Route)? automaticUpdateRequest;
 	(WindowsRelease Release, ReleaseVersion Version, UpdateScope Scope, UpdateRoute Route)? pendingAutomaticUpdate;
 	UpdateRoute? checkedConnectedUpdateRoute;
-	UpdateDialogController? updateDialog;
+	System.Windows.Window? updateDialog;
 	Action? refreshNodeDialog, refreshSettingsStatus;
 	HomeSnapshot? homeSnapshot;
 	TextBlock? uploadRate, downloadRate, sessionClock, homeDetail, headerStatus;

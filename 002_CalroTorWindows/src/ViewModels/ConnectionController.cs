@@ -41,6 +41,8 @@ internal sealed class ConnectionController(
     public IReadOnlyDictionary<string, int?> Latencies => latencies;
     public TrafficRates? Traffic { get; private set; }
     public DateTimeOffset? ConnectedAt { get; private set; }
+    /// <summary>The port the system proxy points at; null in Global Mode, where TUN carries the traffic.</summary>
+    public int? LocalProxyPort { get; private set; }
     public string StatusMessage { get; private set; } = "";
     public bool HasError { get; private set; }
     public bool HasPendingSystemProxyRestore => systemProxy.HasPendingRestore;
@@ -93,6 +95,7 @@ internal sealed class ConnectionController(
                 }
             }
             ConnectedAt = DateTimeOffset.UtcNow;
+            LocalProxyPort = global ? null : localPort;
             Set(ConnectionState.Connected, "Connected to " + node.Name);
             _ = ReadTrafficAsync(engine, cancel.Token);
         }
@@ -124,6 +127,7 @@ internal sealed class ConnectionController(
     {
         Traffic = null;
         ConnectedAt = null;
+        LocalProxyPort = null;
         try
         {
             if (OperatingSystem.IsWindows() && systemProxy.HasPendingRestore) systemProxy.Restore();
