@@ -20,6 +20,13 @@ sealed class DesktopStorage
     public DesktopStorage(string folder, bool createDirectory = true)
         => directory = createDirectory ? Directory.CreateDirectory(folder).FullName : Path.GetFullPath(folder);
 
+    /// <summary>The defaults stand in until preferences are first saved.</summary>
+    public Preferences ReadPreferences()
+    {
+        var path = Path.Combine(directory, "preferences.json");
+        return File.Exists(path) ? JsonSerializer.Deserialize<Preferences>(File.ReadAllBytes(path)) ?? new() : new();
+    }
+
     public void SavePreferences(Preferences value)
         => WriteAtomically(Path.Combine(directory, "preferences.json"), JsonSerializer.SerializeToUtf8Bytes(value));
 

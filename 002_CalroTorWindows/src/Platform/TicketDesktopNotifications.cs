@@ -298,6 +298,13 @@ internal sealed partial class TicketDesktopNotifications : IDisposable
         public int OnContextMenu(nint point) => 0;
     }
 
+    // The Shell's user notification class (CLSID_UserNotification).
+    [ComImport]
+    [Guid("0010890E-8789-413C-ADBC-48F5B511B3AF")]
+    class UserNotificationComObject
+    {
+    }
+
     [ComImport]
     [Guid("215913CC-57EB-4FAB-AB5A-E5FA7BEA2A6C")]
     [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]

@@ -113,6 +113,11 @@ internal sealed partial class WorkspaceViews : IDisposable
     }
 
     /// <summary>
+    /// The account page: the profile when signed in, otherwise the sign-in form.
+    /// </summary>
+    public FrameworkElement Account() => Page((root, token) => AccountProvider() is { } current ? ShowProfile(root, current, token) : ShowAccountForm(root, token));
+
+    /// <summary>
     /// Shows the signed-in account with a sign-out button and a plan card offering a purchase.
     /// </summary>
     private Task ShowProfile(StackPanel root, AccountSession session, CancellationToken token)

@@ -6,7 +6,11 @@ namespace CalroTor.Core.Connection;
 
 public enum RouteMode { Smart, Global }
 
-public sealed record ProxyNode(string Id, string Name, string Region, string Code, int? Latency, IReadOnlyList<string>? Tags);
+public sealed record ProxyNode(string Id, string Name, string Region, string Code, int? Latency, IReadOnlyList<string>? Tags)
+{
+    /// <summary>The two-letter region code NodeRegion finds from the tags, the code and the name.</summary>
+    public string? FlagCode => NodeRegion.FindCode(Name, Tags ?? [], Code);
+}
 
 public sealed record TrafficRates(long UploadBytesPerSecond, long DownloadBytesPerSecond);
 
