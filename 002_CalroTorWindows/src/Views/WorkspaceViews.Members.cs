@@ -16,7 +16,7 @@ internal sealed partial class WorkspaceViews
     private AccountSession? monitoredAccount;
     private readonly Func<string> language;
 
-    public WorkspaceViews(Func<PanelClient?> clientProvider, Func<AccountSession?> accountProvider, Func<AccountSession?, bool, Task> sessionSetter, Action<string> navigate, Func<string> language, Action<string>? notify = null, Func<Task>? refreshConfiguration = null)
+    public WorkspaceViews(Func<PanelClient?> clientProvider, Func<AccountSession?> accountProvider, Func<AccountSession?, bool, Task> sessionSetter, Action<string> navigate, Func<string> language, Action<string>? notify = null, Func<Task>? refreshConfiguration = null, TicketMonitor? ticketMonitor = null)
     {
         ClientProvider = clientProvider;
         AccountProvider = accountProvider;
@@ -25,6 +25,7 @@ internal sealed partial class WorkspaceViews
         this.language = language;
         Notify = notify;
         RefreshConfiguration = refreshConfiguration;
+        TicketMonitor = ticketMonitor ?? new();
     }
 
     public event Action? AccountScopeChanged;
@@ -35,6 +36,7 @@ internal sealed partial class WorkspaceViews
     public Action<string> Navigate { get; }
     public Action<string>? Notify { get; }
     public Func<Task>? RefreshConfiguration { get; }
+    public TicketMonitor TicketMonitor { get; }
 
     private CultureInfo UiCulture => UiLanguage.Culture(language());
 
