@@ -220,7 +220,7 @@ internal sealed partial class WorkspaceViews : IDisposable
         ConfirmScope(activeClient, activeSession, token);
         var order = await activeClient.OrderDetailsAsync(orderNumber, activeSession, token);
         ConfirmScope(activeClient, activeSession, token);
-        if (order.Status != PanelOrderStatus.Pending || !CanCancelPending(order.Status, LookupCheck(orderNumber))) return (CancelOutcome.Unavailable, order);
+        if (!CanCancelPending(order.Status, LookupCheck(orderNumber))) return (CancelOutcome.Unavailable, order);
         var prompt = L("取消后需要重新下单才能购买。", "To buy the plan after cancelling, you will need a new order.");
         var caption = L("取消此订单？", "Cancel this order?");
         var answer = owner is null
