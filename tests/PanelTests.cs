@@ -50,6 +50,11 @@ public class PanelTests
         Assert.Equal(nodes.Select(node => node.Name), MihomoProfile.Parse(bytes!).Nodes.Select(node => node.Name));
         var release = await client.WindowsReleaseAsync(None, session);
         using var download = await WindowsUpdateDownloader.DownloadAsync(release!, null, None);
+        var stage = Path.GetFileName(Path.GetDirectoryName(download.InstallerPath))!;
+        Assert.Matches(@"\ACalroTor-WindowsUpdate-[0-9a-f]{32}\z", stage);
+        Assert.Equal(Path.Combine(Path.GetTempPath(), stage, "update.exe"), download.InstallerPath);
+        Assert.Equal("CalroTor-Setup-1.2.0.exe", download.InstallerFileName);
+        Assert.False(BrandConfiguration.IsValidInstallationId("CalroTor.Desktop"));
         var tampered = release! with { Sha256 = new string('0', 64) };
         var error = await Assert.ThrowsAsync<WindowsUpdateDownloadException>(() => WindowsUpdateDownloader.DownloadAsync(tampered, null, None));
         Assert.Equal(WindowsUpdateDownloadError.HashMismatch, error.Kind);

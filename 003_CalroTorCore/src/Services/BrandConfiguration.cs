@@ -4,14 +4,15 @@
  * is the name that the tunnel broker, its service and its pipes are built from.
  */
 using System.Text.Json;
+using System.Text.RegularExpressions;
 
 namespace CalroTor.Core.Services;
 
 public sealed record BrandConfiguration(string InstallationId, string DisplayName, string Version, IReadOnlyList<Uri> OssUrls)
 {
-    /// <summary>Letters, digits and dots, starting with a letter, at most 64 characters.</summary>
-    public static bool IsValidInstallationId(string? id) => id is { Length: > 0 and <= 64 } && char.IsAsciiLetter(id[0])
-        && id.All(character => char.IsAsciiLetterOrDigit(character) || character == '.') && !id.EndsWith('.');
+    /// <summary>ASCII letters, digits, '_' and '-', at most 64 characters: the pattern the update installer applies.</summary>
+    public static bool IsValidInstallationId(string? id) => id is not null
+        && Regex.IsMatch(id, @"\A[A-Za-z0-9_-]{1,64}\z", RegexOptions.CultureInvariant);
 
     public static BrandConfiguration Load(Stream stream, IReadOnlyList<string>? ossUrls)
     {

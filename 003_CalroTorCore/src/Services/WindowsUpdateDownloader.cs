@@ -54,7 +54,8 @@ public sealed class WindowsUpdateDownload : IDisposable
 public sealed record WindowsRelease(string Version, string Url, string Sha256, long? Size = null);
 
 /// <summary>
-/// Downloads a release's installer into a fresh stage folder under the temporary directory,
+/// Downloads a release's installer as update.exe into a fresh stage folder
+/// (CalroTor-WindowsUpdate-&lt;32 hex digits&gt;) under the temporary directory, where the installer looks,
 /// through the connected route's local proxy port, directly, or through the system proxy. The
 /// file is checked against the release's size and SHA-256 and then held open as the lease.
 /// </summary>
@@ -70,8 +71,8 @@ public static class WindowsUpdateDownloader
         if (ConfigurationUrls.Https(release.Url, null, false) is not { } url || Path.GetFileName(url.AbsolutePath) is not { Length: > 4 } fileName
             || !fileName.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) || fileName.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
             throw new WindowsUpdateDownloadException(WindowsUpdateDownloadError.InvalidInstaller);
-        var directory = Path.Combine(Path.GetTempPath(), installationId, "update-" + Guid.NewGuid().ToString("N"));
-        var path = Path.Combine(directory, fileName);
+        var directory = Path.Combine(Path.GetTempPath(), "CalroTor-WindowsUpdate-" + Guid.NewGuid().ToString("N"));
+        var path = Path.Combine(directory, "update.exe");
         using var http = ServiceHttp.CreateClient(TimeSpan.FromSeconds(15), !direct,
             localProxyPort is { } port ? new System.Net.WebProxy($"http://127.0.0.1:{port}") : null);
         FileStream? lease = null;
