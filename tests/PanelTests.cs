@@ -66,11 +66,15 @@ public class PanelTests
         var (client, session) = await RegisterAsync();
         var plan = (await client.PlansAsync(session, None))[0];
         var number = await client.PlaceOrderAsync(plan.Id, PanelPeriod.Monthly, session, None);
-        var method = (await client.PaymentMethodsAsync(session, None))[0];
-        var checkout = await client.CheckoutAsync(number, method, session, None);
-        Assert.Equal(PanelCheckoutKind.External, checkout.Kind);
-        Assert.Equal(PanelOrderStatus.Pending, (await client.OrderDetailsAsync(number, session, None)).Status);
-        Assert.Equal(number, Assert.Single(await client.PendingOrdersAsync(session, None)).OrderNumber);
+        var second = await client.PlaceOrderAsync(plan.Id, PanelPeriod.Yearly, session, None);
+        var methods = await client.PaymentMethodsAsync(session, None);
+        Assert.Equal([(0m, 0m), (30m, 2.5m)], methods.Select(method => (method.FixedFeeCents, method.FeePercent)));
+        foreach (var placed in new[] { number, second })
+        {
+            Assert.Equal(PanelCheckoutKind.External, (await client.CheckoutAsync(placed, methods[1], session, None)).Kind);
+            Assert.Equal(PanelOrderStatus.Pending, (await client.OrderDetailsAsync(placed, session, None)).Status);
+        }
+        Assert.Equal([number, second], (await client.PendingOrdersAsync(session, None)).Select(order => order.OrderNumber));
         await client.CreateInviteCodeAsync(session, None);
         var overview = await client.InviteOverviewAsync(session, None);
         Assert.Single(overview.Codes);

@@ -3,7 +3,8 @@
 // PANEL_KEY) the remote configuration and every call PanelClient makes, from in-memory state:
 // accounts, e-mail codes (printed to the console), sessions, nodes (PANEL_NODES, "name=host:port"
 // comma-separated), the subscription built from them, traffic, announcements, a release file with
-// its SHA-256, plans, orders, invites, commission and tickets. It never marks an order paid.
+// its SHA-256, plans, payment methods with their fees, orders, invites, commission and tickets.
+// It never marks an order paid.
 using System.Collections.Concurrent;
 using System.Net;
 using System.Security.Cryptography;
@@ -96,7 +97,7 @@ User("user/notices", (_, request) =>
 app.MapGet("/api/v1/client/windows-release", () => Ok(Release()));
 
 User("shop/plans", (_, _) => Ok(state.Plans));
-User("shop/payment-methods", (_, _) => Ok(new[] { new { id = 1, name = "Card" } }));
+User("shop/payment-methods", (_, _) => Ok(state.PaymentMethods));
 User("shop/orders", (account, request) =>
 {
     var body = Body(request);
@@ -120,7 +121,7 @@ app.MapPost("/api/v1/shop/orders/{number}/cancel", (string number, HttpRequest r
 });
 // Payment is a billing service that this stand-in does not run: checkout only points at a payment
 // page, and the order stays pending.
-User("shop/checkout", (account, request) => account.Orders.Any(order => order.OrderNumber == Text(Body(request), "orderNumber") && order.Status == "Pending")
+User("shop/checkout", (account, request) => Text(Body(request), "orderNumber") is var number && account.Orders.Any(order => order.OrderNumber == number && order.Status == "Pending")
     ? Ok(new { kind = "External", url = origin + "/pay" }) : Fail("订单无法支付 / This order can't be paid."), true);
 
 User("invite", (account, _) => Ok(new
@@ -177,6 +178,7 @@ app.Run();
 
 record Credentials(string Email, string? Password, string? EmailCode);
 record Order(string OrderNumber, string Status, string PlanName, string Period, decimal AmountDue, decimal BalanceApplied, DateTimeOffset CreatedAt);
+record PaymentMethod(int Id, string Name, decimal FixedFeeCents, decimal FeePercent);
 record Plan(int Id, string Name, string Content, long TransferGb, Dictionary<string, decimal> Prices);
 record Message(int Id, string Text, bool IsFromCurrentUser, DateTimeOffset CreatedAt);
 
@@ -210,6 +212,7 @@ sealed class Panel
     public ConcurrentDictionary<string, string> Codes { get; } = new();
     public ConcurrentDictionary<string, Account> Sessions { get; } = new();
     public List<object> Notices { get; } = [new { id = 1, title = "Welcome", content = "The stand-in panel is running.", publishedAt = DateTimeOffset.UtcNow }];
+    public List<PaymentMethod> PaymentMethods { get; } = [new(1, "Card", 0, 0), new(2, "Wallet", 30, 2.5m)];
     public List<Plan> Plans { get; } =
     [
         new(1, "Standard", "100 GB a month", 100, new() { ["Monthly"] = 1500, ["Yearly"] = 15000 }),

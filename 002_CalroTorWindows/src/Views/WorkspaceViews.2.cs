@@ -237,9 +237,10 @@ internal sealed partial class WorkspaceViews : IDisposable
     }
 
     /// <summary>
-    /// The panel reports no handling fee for a payment method, so none is added.
+    /// The handling fee the panel states for the method: its fixed part plus its percentage of the
+    /// amount, in the amount's cents. For example 30 and 2.5% on 1000 give 55.
     /// </summary>
-    private static decimal MethodFee(PanelPaymentMethod method, decimal amount) => 0m;
+    private static decimal MethodFee(PanelPaymentMethod method, decimal amount) => method.FixedFeeCents + amount * method.FeePercent / 100m;
 
     /// <summary>
     /// The text is split on CR and LF, empty lines are dropped, then leading bullet marks are

@@ -27,7 +27,8 @@ public sealed record PanelPlan(int Id, string Name, string? Content, long? Trans
     public decimal? Purchasable(PanelPeriod period)
         => RemainingCapacity is null or > 0 && Prices.TryGetValue(period, out var price) ? price : null;
 }
-public sealed record PanelPaymentMethod(int Id, string Name);
+/// <summary>A way to pay; its fee is a fixed part plus a percentage of the amount, in the same cents as the amount.</summary>
+public sealed record PanelPaymentMethod(int Id, string Name, decimal FixedFeeCents, decimal FeePercent);
 public enum PanelCheckoutKind { External, AwaitingConfirmation }
 public sealed record PanelCheckout(PanelCheckoutKind Kind, Uri? Url);
 public enum PanelOrderStatus { Unknown, Pending, Processing, Active, Paid, Canceled, Completed, Credited, AccountCredited }
