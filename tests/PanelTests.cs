@@ -18,17 +18,26 @@ public class PanelTests
         var client = loaded.Configuration.CreatePanelClient(UserAgent)!;
         var email = Guid.NewGuid().ToString("N") + "@example.test";
         await client.SendEmailCodeAsync(email, null, None);
-        var code = Regex.Match(await File.ReadAllTextAsync(Environment.GetEnvironmentVariable("PANEL_LOG")!), $"code for {email}: (\\d+)").Groups[1].Value;
         await Assert.ThrowsAsync<PanelException>(() => client.RegisterAsync(email, "secret", "000000", "", null, None));
-        var session = await client.RegisterAsync(email, "secret", code, "", null, None);
+        var session = await client.RegisterAsync(email, "secret", await EmailCodeAsync(email), "", null, None);
         return (client, session);
     }
+
+    private static async Task<string> EmailCodeAsync(string email)
+        => Regex.Match(await File.ReadAllTextAsync(Environment.GetEnvironmentVariable("PANEL_LOG")!), $"code for {email}: (\\d+)").Groups[1].Value;
 
     [Fact]
     public async Task RegisteredAccountSignsInAndItsSessionValidates()
     {
         var (client, registered) = await RegisterAsync();
         Assert.Equal(client.GatewayOrigin, registered.PanelUrl);
+        Assert.Equal(new PanelRegistrationRequirements(RequiresEmailCode: true, RequiresInviteCode: false, RequiresCaptcha: false),
+            await client.RegistrationRequirementsAsync(None));
+        var invited = Guid.NewGuid().ToString("N") + "@example.test";
+        await client.SendEmailCodeAsync(invited, null, None);
+        var unknownInvite = await Assert.ThrowsAsync<PanelException>(async () =>
+            await client.RegisterAsync(invited, "secret", await EmailCodeAsync(invited), "NOT-A-CODE", null, None));
+        Assert.Contains("invite code is not valid", unknownInvite.LocalizedMessage(true));
         var wrong = await Assert.ThrowsAsync<PanelException>(() => client.LoginAsync(registered.Email, "wrong", None));
         Assert.Contains("Incorrect e-mail or password", wrong.LocalizedMessage(true));
         var session = await client.LoginAsync(registered.Email, "secret", None);

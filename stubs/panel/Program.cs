@@ -1,10 +1,10 @@
 // Stand-in for the panel web service, for tests and runs on this machine; not the real panel.
 // It serves over HTTPS on 127.0.0.1 (PANEL_PORT, default 8443, certificate from PANEL_CERT and
 // PANEL_KEY) the remote configuration and every call PanelClient makes, from in-memory state:
-// accounts, e-mail codes (printed to the console), sessions, nodes (PANEL_NODES, "name=host:port"
-// comma-separated), the subscription built from them, traffic, announcements, a release file with
-// its SHA-256, plans, payment methods with their fees, orders, invites, commission and tickets.
-// It never marks an order paid.
+// registration settings (which it enforces), accounts, e-mail codes (printed to the console),
+// sessions, nodes (PANEL_NODES, "name=host:port" comma-separated), the subscription built from
+// them, traffic, announcements, a release file with its SHA-256, plans, payment methods with their
+// fees, orders, invites, commission and tickets. It never marks an order paid.
 using System.Collections.Concurrent;
 using System.Net;
 using System.Security.Cryptography;
@@ -58,9 +58,13 @@ app.MapPost("/api/v1/passport/email-code", (Credentials body) =>
     Console.WriteLine($"e-mail code for {body.Email}: {code}");
     return Ok(true);
 });
+app.MapGet("/api/v1/passport/registration", () => Ok(state.Registration));
 app.MapPost("/api/v1/passport/register", (Credentials body) =>
 {
-    if (!CodeMatches(body.Email, body.EmailCode)) return Fail("邮箱验证码有误 / The e-mail code is wrong.");
+    if (state.Registration.RequiresEmailCode && !CodeMatches(body.Email, body.EmailCode)) return Fail("邮箱验证码有误 / The e-mail code is wrong.");
+    if (string.IsNullOrEmpty(body.InviteCode) ? state.Registration.RequiresInviteCode
+        : !state.Accounts.Values.Any(account => account.InviteCodes.Any(code => code.Code == body.InviteCode)))
+        return Fail("邀请码无效 / The invite code is not valid.");
     var account = new Account(body.Email, body.Password ?? "");
     if (!state.Accounts.TryAdd(body.Email, account)) return Fail("邮箱已被注册 / This e-mail is already registered.");
     state.Codes.TryRemove(body.Email, out _);
@@ -176,7 +180,8 @@ app.MapPost("/api/v1/tickets/{id:int}/{action}", (int id, string action, HttpReq
 Console.WriteLine($"panel stand-in listening on {origin}");
 app.Run();
 
-record Credentials(string Email, string? Password, string? EmailCode);
+record Credentials(string Email, string? Password, string? EmailCode, string? InviteCode);
+record RegistrationSettings(bool RequiresEmailCode, bool RequiresInviteCode, bool RequiresCaptcha);
 record Order(string OrderNumber, string Status, string PlanName, string Period, decimal AmountDue, decimal BalanceApplied, DateTimeOffset CreatedAt);
 record PaymentMethod(int Id, string Name, decimal FixedFeeCents, decimal FeePercent);
 record Plan(int Id, string Name, string Content, long TransferGb, Dictionary<string, decimal> Prices);
@@ -211,6 +216,7 @@ sealed class Panel
     public ConcurrentDictionary<string, Account> Accounts { get; } = new();
     public ConcurrentDictionary<string, string> Codes { get; } = new();
     public ConcurrentDictionary<string, Account> Sessions { get; } = new();
+    public RegistrationSettings Registration { get; } = new(RequiresEmailCode: true, RequiresInviteCode: false, RequiresCaptcha: false);
     public List<object> Notices { get; } = [new { id = 1, title = "Welcome", content = "The stand-in panel is running.", publishedAt = DateTimeOffset.UtcNow }];
     public List<PaymentMethod> PaymentMethods { get; } = [new(1, "Card", 0, 0), new(2, "Wallet", 30, 2.5m)];
     public List<Plan> Plans { get; } =

@@ -355,7 +355,44 @@ internal sealed partial class WorkspaceViews : IDisposable
             verification.Clear();
             invitation.Clear();
             Report(feedback, null);
+            // Entering registration loads its requirements, which lays the form out first.
+            if (next == AccountMode.Register && !requirementsLoading)
+            {
+                _ = LoadRequirementsAsync();
+                return;
+            }
             RebuildForm();
+        }
+
+        /// <summary>
+        /// Loads what the panel asks of a registration and lays the form out again from it; while a
+        /// submission runs, the finally block of SubmitAsync does that instead. A failed or cancelled
+        /// load leaves the earlier requirements, null at first, which the form treats as unknown.
+        /// </summary>
+        internal async Task LoadRequirementsAsync()
+        {
+            requirementsLoading = true;
+            RebuildForm();
+            try
+            {
+                requirements = await activeClient.RegistrationRequirementsAsync(token);
+            }
+            catch (Exception)
+            {
+            }
+            requirementsLoading = false;
+            if (token.IsCancellationRequested)
+            {
+                return;
+            }
+            if (busy)
+            {
+                requirementsChangedWhileBusy = true;
+            }
+            else
+            {
+                RebuildForm();
+            }
         }
 
         internal void RebuildForm()
