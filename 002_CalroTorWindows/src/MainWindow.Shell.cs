@@ -58,7 +58,7 @@ sealed partial class MainWindow
 		MinHeight = 600;
 		SetResourceReference(BackgroundProperty, "WindowBrush");
 		commerce = new(() => panel, () => session, SetSessionAsync, Navigate, () => preferences.Language,
-			text => ShowFeedback(text), RefreshConfigurationAsync, supportTickets);
+			text => ShowFeedback(text), RefreshConfigurationAsync, supportTickets, () => accountSubscription);
 		supportTickets.Changed += UpdateSupportNavigationUnread;
 		supportTickets.NewReply += OnNewSupportReply;
 		connection.Changed += ConnectionChanged;

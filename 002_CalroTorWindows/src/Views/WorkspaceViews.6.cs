@@ -118,15 +118,19 @@ internal sealed partial class WorkspaceViews : IDisposable
     public FrameworkElement Account() => Page((root, token) => AccountProvider() is { } current ? ShowProfile(root, current, token) : ShowAccountForm(root, token));
 
     /// <summary>
-    /// Shows the signed-in account with a sign-out button and a plan card offering a purchase.
+    /// Shows the signed-in account with announcements and sign-out buttons, and a plan card whose
+    /// button follows the known subscription: upgrade, renew, or purchase while none is known.
     /// </summary>
     private Task ShowProfile(StackPanel root, AccountSession session, CancellationToken token)
     {
         var state = new ProfileState { Owner16 = this, token = token, root = root, message = Feedback() };
         state.planBody = Column(WorkspaceStyle.WorkspaceSectionHeader("\uE719", Localize("套餐", "Plan"), Localize("购买或续费套餐后即可使用服务。", "Buy or renew a plan to use the service.")));
-        state.AddPurchaseButton(new SubscriptionPurchaseAction(SubscriptionPurchaseKind.Purchase));
+        state.AddPurchaseButton(SubscriptionProvider?.Invoke() is { } subscription
+            ? subscription.PurchaseAction(subscription.Issue(DateTimeOffset.Now))
+            : new SubscriptionPurchaseAction(SubscriptionPurchaseKind.Purchase));
+        var announcements = ButtonFor(Localize("公告", "Announcements"), () => ShowAnnouncements(Owner(root)));
         var signOut = ActionButton(Localize("退出登录", "Sign Out"), state.RefreshAccountAsync);
-        root.Children.Add(Card(Column(WorkspaceStyle.WorkspaceSectionHeader("\uE77B", session.Email, Localize("已登录", "Signed in"), signOut), state.message)));
+        root.Children.Add(Card(Column(WorkspaceStyle.WorkspaceSectionHeader("\uE77B", session.Email, Localize("已登录", "Signed in"), Actions(announcements, signOut)), state.message)));
         root.Children.Add(Card(state.planBody));
         return Task.CompletedTask;
     }

@@ -188,6 +188,25 @@ internal sealed partial class WorkspaceViews
     }
 
     /// <summary>
+    /// Opens the announcements window the way ShowCommission opens its dialog: Loaded fetches the
+    /// panel's first page, Closed cancels the requests, and the source is disposed after closing.
+    /// </summary>
+    private void ShowAnnouncements(System.Windows.Window? owner)
+    {
+        var panel = new AnnouncementPanel { Context = this, title = Localize("公告", "Announcements"), notices = new(), nextPage = 1, feedback = Feedback() };
+        (panel.window, panel.root) = Dialog(owner, panel.title, 640, 600);
+        panel.cancellation = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
+        try
+        {
+            panel.token = panel.cancellation.Token;
+            panel.window.Closed += panel.OnCancelRequested;
+            panel.window.Loaded += panel.OnRetryClicked;
+            panel.window.ShowDialog();
+        }
+        finally { panel.cancellation.Dispose(); }
+    }
+
+    /// <summary>
     /// Turns typed text into cents, or null if the text is invalid. The text must have a non-empty
     /// integer part, at most one UI-culture decimal separator, one or two fraction digits, and
     /// digits only. With "." as the separator, "12.5" gives 1250, while "12.", ".5", "1,000" and ""

@@ -1,7 +1,8 @@
 /*
- * The workspace's links to the window: the providers of the current client and account, the
- * navigation, notice and session callbacks, the interface language, the view's lifetime, the
- * scope check that every page runs after an await, and the map of local order payment checks.
+ * The workspace's links to the window: the providers of the current client, account and
+ * subscription, the navigation, notice and session callbacks, the interface language, the view's
+ * lifetime, the scope check that every page runs after an await, and the map of local order
+ * payment checks.
  */
 using System.Globalization;
 using CalroTor.Core.Services;
@@ -16,7 +17,7 @@ internal sealed partial class WorkspaceViews
     private AccountSession? monitoredAccount;
     private readonly Func<string> language;
 
-    public WorkspaceViews(Func<PanelClient?> clientProvider, Func<AccountSession?> accountProvider, Func<AccountSession?, bool, Task> sessionSetter, Action<string> navigate, Func<string> language, Action<string>? notify = null, Func<Task>? refreshConfiguration = null, TicketMonitor? ticketMonitor = null)
+    public WorkspaceViews(Func<PanelClient?> clientProvider, Func<AccountSession?> accountProvider, Func<AccountSession?, bool, Task> sessionSetter, Action<string> navigate, Func<string> language, Action<string>? notify = null, Func<Task>? refreshConfiguration = null, TicketMonitor? ticketMonitor = null, Func<PanelSubscription?>? subscriptionProvider = null)
     {
         ClientProvider = clientProvider;
         AccountProvider = accountProvider;
@@ -26,6 +27,7 @@ internal sealed partial class WorkspaceViews
         Notify = notify;
         RefreshConfiguration = refreshConfiguration;
         TicketMonitor = ticketMonitor ?? new();
+        SubscriptionProvider = subscriptionProvider;
     }
 
     public event Action? AccountScopeChanged;
@@ -37,6 +39,8 @@ internal sealed partial class WorkspaceViews
     public Action<string>? Notify { get; }
     public Func<Task>? RefreshConfiguration { get; }
     public TicketMonitor TicketMonitor { get; }
+    /// <summary>The account's subscription last seen by the window; null while none is known.</summary>
+    public Func<PanelSubscription?>? SubscriptionProvider { get; }
 
     private CultureInfo UiCulture => UiLanguage.Culture(language());
 
