@@ -3,7 +3,8 @@
  * into the run directory, starts the core executable on it and waits for its controller, which
  * listens on loopback behind a per-start secret. Selection, mode, delay tests, the tunnel switch
  * and traffic all go through that controller. The core's path is a setting: the corePath argument,
- * else the CALROTOR_CORE environment variable, else mihomo beside the application.
+ * else the CALROTOR_CORE environment variable, else core/mihomo beside the application, as the
+ * installed layout places it beside the app and the tunnel broker.
  */
 using System.Diagnostics;
 using System.Net;
@@ -30,7 +31,7 @@ public sealed class MihomoEngine(string runDirectory, string? corePath = null, s
     public bool IsRunning => process is { HasExited: false };
 
     public string CorePath { get; } = corePath ?? Environment.GetEnvironmentVariable("CALROTOR_CORE")
-        ?? Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "mihomo.exe" : "mihomo");
+        ?? Path.Combine(AppContext.BaseDirectory, "core", OperatingSystem.IsWindows() ? "mihomo.exe" : "mihomo");
 
     [SupportedOSPlatform("windows")]
     private static bool IsAdministrator()

@@ -72,18 +72,28 @@ internal static partial class TunnelWire
         }
     }
 
+    /// <summary>
+    /// Reads the process's full image path with limited-information access, which an unelevated
+    /// caller is granted even for an elevated broker or the service.
+    /// </summary>
+    [SupportedOSPlatform("windows")]
     private static bool HasImage(uint id, string image)
     {
-        try
-        {
-            using var process = Process.GetProcessById((int)id);
-            return string.Equals(process.MainModule?.FileName, image, StringComparison.OrdinalIgnoreCase);
-        }
-        catch (Exception error) when (error is ArgumentException or InvalidOperationException or System.ComponentModel.Win32Exception)
-        {
-            return false;
-        }
+        using var process = OpenProcess(ProcessQueryLimitedInformation, false, id);
+        var name = new char[32768];
+        var length = (uint)name.Length;
+        return !process.IsInvalid && QueryFullProcessImageName(process, 0, name, ref length)
+            && string.Equals(new string(name, 0, (int)length), image, StringComparison.OrdinalIgnoreCase);
     }
+
+    private const uint ProcessQueryLimitedInformation = 0x1000;
+
+    [LibraryImport("kernel32.dll", SetLastError = true)]
+    private static partial Microsoft.Win32.SafeHandles.SafeProcessHandle OpenProcess(uint access, [MarshalAs(UnmanagedType.Bool)] bool inheritHandle, uint processId);
+
+    [LibraryImport("kernel32.dll", EntryPoint = "QueryFullProcessImageNameW", SetLastError = true, StringMarshalling = StringMarshalling.Utf16)]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    private static partial bool QueryFullProcessImageName(Microsoft.Win32.SafeHandles.SafeProcessHandle process, uint flags, [Out] char[] name, ref uint size);
 
     [LibraryImport("kernel32.dll", SetLastError = true)]
     [return: MarshalAs(UnmanagedType.Bool)]
