@@ -2,7 +2,7 @@
  * Runs the tunnel worker as a Windows service named after the installation, sharing one
  * cancellation source between start, stop and shutdown. Start runs the worker on the thread pool
  * and blocks until it reports ready, while stop and shutdown cancel it and wait for it to finish.
- * A worker that faults sets exit code 1, and one that ends on its own stops the service.
+ * A worker that faults sets exit code 1 (a cancellation after a requested stop is no fault), and one that ends on its own stops the service.
  */
 using System.Runtime.Versioning;
 using System.ServiceProcess;
@@ -79,6 +79,9 @@ internal sealed class TunnelServiceHost : ServiceBase
         {
             await task;
         }
+        catch (OperationCanceledException) when (stopping.IsCancellationRequested)
+        {
+        }
         catch (Exception)
         {
             ExitCode = 1;
@@ -115,6 +118,10 @@ internal sealed class TunnelServiceHost : ServiceBase
             // A worker that is still running 18 seconds after cancellation ends the whole process
             // with exit code 1.
             Environment.Exit(1);
+        }
+        catch (OperationCanceledException)
+        {
+            // A worker that honours the cancellation by throwing has stopped cleanly.
         }
         catch (Exception)
         {

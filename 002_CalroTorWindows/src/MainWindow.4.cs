@@ -115,12 +115,12 @@ sealed partial class MainWindow : Window
         LayoutFactory.Put(grid, actions, column: 1);
 
         // With false, the actions sit in the second row across both columns. With true, they sit
-        // in row 0, column 1, while the label still spans both columns of row 0.
+        // in row 0, column 1, beside the label in column 0.
         void ApplyLayout(bool animate)
         {
             Grid.SetRow(label, 0);
             Grid.SetColumn(label, 0);
-            Grid.SetColumnSpan(label, 2);
+            Grid.SetColumnSpan(label, animate ? 1 : 2);
 
             Grid.SetRow(actions, animate ? 0 : 1);
             Grid.SetColumn(actions, animate ? 1 : 0);

@@ -560,9 +560,9 @@ if ($approved -and $failure -ne 0) {
             if ($p.english) { 'Could not install .NET Desktop Runtime 10. Run the official app installer, or install the matching runtime from Microsoft first.' }
             else { '未能安装 .NET Desktop Runtime 10。请运行官网安装包，或先从 Microsoft 安装对应架构的运行库。' }
         }
-        81 { if ($p.english) { 'Free up space on the installation drive and try again.' } else { '安装盘可用空间不足。请清理磁盘后重试。' } }
-        82 { if ($p.english) { 'Check write access to the installation folder and try again.' } else { '安装目录不可写。请检查目录权限后重试。' } }
-        83 { if ($p.english) { 'Close any programs using the app files and try again.' } else { '安装文件正在使用。请关闭占用文件的程序后重试。' } }
+        81 { if ($p.english) { 'Free up space on the installation drive and try again.' } else { '安装盘可用空间不足。请清理磁盘后重试。' }; break }
+        82 { if ($p.english) { 'Check write access to the installation folder and try again.' } else { '安装目录不可写。请检查目录权限后重试。' }; break }
+        83 { if ($p.english) { 'Close any programs using the app files and try again.' } else { '安装文件正在使用。请关闭占用文件的程序后重试。' }; break }
         { $_ -ge 71 } {
             if ($p.english) { ""The update failed (code $failure). Run the official installer again to repair the app."" }
             else { ""更新未完成（错误码 $failure）。请重新运行官网安装包进行修复。"" }

@@ -373,7 +373,7 @@ internal sealed partial class WorkspaceViews : IDisposable
         state.subject.KeyDown += state.OnKeyDown;
         state.subject.TextChanged += state.OnSubjectChanged;
         state.message.TextChanged += state.OnMessageChanged;
-        state.submit.Click += state.OnHistoryClick;
+        state.submit.Click += state.OnSubmitClick;
         // Runs once before showing, so the controls start in a state that matches the empty form.
         state.Validate();
         using var watchedPage = DismissSupportTicketWhenPageEnds(window, pageToken, state.token);

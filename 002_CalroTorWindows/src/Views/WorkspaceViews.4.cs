@@ -365,7 +365,7 @@ internal sealed partial class WorkspaceViews : IDisposable
 
         internal void OnMessageChanged(object sender, TextChangedEventArgs e) => Validate();
 
-        internal void OnHistoryClick(object sender, RoutedEventArgs e)
+        internal void OnSubmitClick(object sender, RoutedEventArgs e)
         {
             SubmitAsync();
         }

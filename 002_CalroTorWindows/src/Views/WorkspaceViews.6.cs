@@ -284,12 +284,13 @@ internal sealed partial class WorkspaceViews : IDisposable
         }
 
         /// <summary>
-        /// Stops any running countdown and empties both password controls.
+        /// Stops any running countdown, empties both password controls and shows the masked one.
         /// </summary>
         internal void OnResetClicked(object sender, RoutedEventArgs e)
         {
             timer.Stop();
             ClearPasswords();
+            passwordSlot.Content = BuildPasswordField();
         }
 
         internal void OnTimerTick(object sender, EventArgs e)
