@@ -2,7 +2,8 @@
  * Runs the tunnel worker as a Windows service named after the installation, sharing one
  * cancellation source between start, stop and shutdown. Start runs the worker on the thread pool
  * and blocks until it reports ready, while stop and shutdown cancel it and wait for it to finish.
- * A worker that faults sets exit code 1 (a cancellation after a requested stop is no fault), and one that ends on its own stops the service.
+ * A worker that faults sets exit code 1 (a cancellation after a requested stop is no fault), and
+ * one that ends on its own stops the service.
  */
 using System.Runtime.Versioning;
 using System.ServiceProcess;

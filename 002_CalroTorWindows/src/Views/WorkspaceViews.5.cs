@@ -58,7 +58,7 @@ internal sealed partial class WorkspaceViews : IDisposable
             catch (OperationCanceledException) when (token.IsCancellationRequested)
             {
             }
-            catch (OperationCanceledException error) when (error.InnerException is not TimeoutException)
+            catch (OperationCanceledException)
             {
                 ExpireScope(Workspace.SupportTicketScopeChanged());
             }
@@ -358,7 +358,7 @@ internal sealed partial class WorkspaceViews : IDisposable
             catch (OperationCanceledException) when (token.IsCancellationRequested)
             {
             }
-            catch (OperationCanceledException error) when (error.InnerException is not TimeoutException)
+            catch (OperationCanceledException)
             {
                 ShowExpired(Workspace.SupportTicketScopeChanged());
             }
@@ -448,7 +448,7 @@ internal sealed partial class WorkspaceViews : IDisposable
             catch (OperationCanceledException) when (token.IsCancellationRequested)
             {
             }
-            catch (OperationCanceledException error) when (error.InnerException is not TimeoutException)
+            catch (OperationCanceledException)
             {
                 ShowExpired(Workspace.SupportTicketScopeChanged());
             }

@@ -179,10 +179,10 @@ internal sealed partial class  WorkspaceViews : IDisposable
                 if (feedback.Text == progress) Report(feedback, null);
             }
             catch (OperationCanceledException) when (token.IsCancellationRequested) { }
-            catch (OperationCanceledException error) when (error.InnerException is not TimeoutException)
+            catch (OperationCanceledException)
             {
                 // An OperationCanceledException while the window's token is still live did not
-                // come from closing or a timed-out request, so it is reported as a changed sign-in.
+                // come from closing, so it is reported as a changed sign-in.
                 sessionExpired = true;
                 Report(feedback, Owner6.Localize("登录状态已更改，请重新登录。", "Your sign-in changed. Sign in again."), true);
             }

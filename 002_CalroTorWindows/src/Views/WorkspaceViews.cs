@@ -93,10 +93,10 @@ internal sealed partial class WorkspaceViews : IDisposable
         catch (OperationCanceledException) when (token.IsCancellationRequested)
         {
         }
-        catch (OperationCanceledException error) when (error.InnerException is not TimeoutException)
+        catch (OperationCanceledException)
         {
-            // Cancellation that did not come from this page's token or a timed-out request is
-            // shown as a changed sign-in state rather than passed to ApiMessage.
+            // Cancellation that did not come from this page's token is shown as a changed sign-in
+            // state rather than passed to ApiMessage.
             if (!token.IsCancellationRequested)
             {
                 Failure(content, Localize("登录状态已更改", "Sign-in status changed"), Localize("请重新打开此页面。", "Open this page again."), null, glyph);
