@@ -5,7 +5,7 @@
  * and clears it once ShowDialog returns. BuildTraffic starts network reads only when its page is
  * loaded, links them to the window's lifetime token and cancels them on unload; LoadTrafficAsync
  * then swaps the loading view for quota and record cards. BuildSettings wires the port box and
- * buttons to an AsyncStepHolder and publishes its UpdateRestoreButton through
+ * buttons to a SettingsPageState and publishes its UpdateRestoreButton through
  * refreshSettingsStatus.
  */
 using System;
@@ -466,7 +466,7 @@ internal sealed partial class MainWindow : Window
     private FrameworkElement BuildSettings()
     {
         // Holds the port box, its status text and the restore button for the handlers wired below.
-        var state = new AsyncStepHolder { Window = this };
+        var state = new SettingsPageState { Window = this };
         var theme = LayoutFactory.Row(
             ThemeButton("mint", "#254D3B", L("淡绿", "Mint")),
             LayoutFactory.Gap(ThemeButton("blue", "#25557D", L("浅蓝", "Blue")), left: 7),

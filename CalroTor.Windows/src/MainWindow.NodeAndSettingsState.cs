@@ -4,7 +4,7 @@
  * UpdateControls runs. During a latency test it keeps rows in a frozen order; afterwards it sorts
  * them by cached delay. Rows are rebuilt only when a composite key of the visible state changes;
  * otherwise their latency is refreshed in place. NodeRowState forwards a row click to the
- * connection's node selection, and AsyncStepHolder validates and saves the proxy port and shows a
+ * connection's node selection, and SettingsPageState validates and saves the proxy port and shows a
  * restore or cleanup button while the connection is faulted.
  */
 using System;
@@ -302,7 +302,7 @@ internal sealed partial class MainWindow : Window
         }
     }
 
-    private sealed partial class AsyncStepHolder
+    private sealed partial class SettingsPageState
     {
         public TextBox port = null!;
         public TextBlock portStatus = null!;
