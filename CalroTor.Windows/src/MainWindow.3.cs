@@ -516,8 +516,8 @@ internal sealed partial class MainWindow : Window
         ), 20, "SurfaceBrush");
 
         var checkLabel = L("检查更新", "Check for Updates");
-        // The update button is wired to the holder's RunCleanupAsync.
-        var checkButton = LayoutFactory.Button(WorkspaceStyle.WorkspaceActionLabel("\uE72C", checkLabel), state.RunCleanupAsync, null, checkLabel);
+        // The update button is wired to the holder's RunUpdateCheckAsync.
+        var checkButton = LayoutFactory.Button(WorkspaceStyle.WorkspaceActionLabel("\uE72C", checkLabel), state.RunUpdateCheckAsync, null, checkLabel);
         var versionValue = LayoutFactory.Text(brand.Version, 14, "AccentTextBrush");
         var about = LayoutFactory.Card(LayoutFactory.Stack(
             WorkspaceStyle.WorkspaceSectionHeader("\uE777", L("软件更新", "Software Updates"), null, checkButton),

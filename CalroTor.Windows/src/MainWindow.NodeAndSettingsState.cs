@@ -342,7 +342,7 @@ internal sealed partial class MainWindow : Window
         /// <summary>Disconnecting from the failed state restores the network settings.</summary>
         internal async void RunRestoreAsync() => await Window.RunConnectionAsync(Window.connection.DisconnectAsync);
 
-        internal async void RunCleanupAsync() => await Window.ShowUpdateDialogAsync();
+        internal async void RunUpdateCheckAsync() => await Window.ShowUpdateDialogAsync();
 
         internal void OnPortKeyDown(object sender, KeyEventArgs args)
         {
