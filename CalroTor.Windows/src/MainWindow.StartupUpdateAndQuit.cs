@@ -131,7 +131,7 @@ sealed partial class MainWindow : Window
                         ?? throw new WindowsUpdateDownloadException(WindowsUpdateDownloadError.InvalidInstaller);
                     // An installer whose version-info comment lacks this exact marker is not run
                     // in-app. The download is released and the user is sent to the download page.
-                    if (info.Comments != "CalroTor Desktop Update v1")
+                    if (info.Comments != Platform.WindowsUpdateInstaller.DesktopUpdateComment)
                     {
                         download.Dispose();
                         download = null;
