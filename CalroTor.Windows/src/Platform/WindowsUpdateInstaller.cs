@@ -204,18 +204,18 @@ internal static class WindowsUpdateInstaller
         string command = PowerShellOptions + BuildBootstrap(payload);
         // Windows PowerShell is started by its absolute path under the System folder, which also
         // serves as the working directory.
-        string powerShell = Environment.GetFolderPath(Environment.SpecialFolder.System);
+        string systemDirectory = Environment.GetFolderPath(Environment.SpecialFolder.System);
         // Keeps the command within the 32,767-character Windows command-line limit with room for
         // the executable path; an empty or relative System folder path is refused.
-        if (!Path.IsPathFullyQualified(powerShell) || command.Length > 30_000) throw new InvalidOperationException();
+        if (!Path.IsPathFullyQualified(systemDirectory) || command.Length > 30_000) throw new InvalidOperationException();
         // UseShellExecute false with CreateNoWindow starts powershell.exe directly without a
         // console window, which together with -WindowStyle Hidden keeps the helper invisible.
         var start = new ProcessStartInfo(
-            Path.Combine(powerShell, "WindowsPowerShell", "v1.0", "powershell.exe"), command)
+            Path.Combine(systemDirectory, "WindowsPowerShell", "v1.0", "powershell.exe"), command)
         {
             UseShellExecute = false,
             CreateNoWindow = true,
-            WorkingDirectory = powerShell
+            WorkingDirectory = systemDirectory
         };
 
         // Declared outside the try so the finally block can release whatever was opened before a
