@@ -379,9 +379,9 @@ internal sealed partial class WorkspaceViews : IDisposable
         using var watchedPage = DismissSupportTicketWhenPageEnds(window, pageToken, state.token);
         // The scope handler is attached only while the modal dialog runs and is removed in
         // finally, so it can't outlive the dialog.
-        AccountScopeChanged += state.ConfirmScope2;
+        AccountScopeChanged += state.ConfirmSessionScope;
         try { window.ShowDialog(); }
-        finally { AccountScopeChanged -= state.ConfirmScope2; }
+        finally { AccountScopeChanged -= state.ConfirmSessionScope; }
         // True only when the dialog asked for a history refresh and the page is still alive to use
         // it.
         return state.refreshHistory && !pageToken.IsCancellationRequested;

@@ -344,7 +344,7 @@ internal sealed partial class WorkspaceViews : IDisposable
             args.Cancel = submitting && !token.IsCancellationRequested;
 
         /// <summary>
-        /// After closed is set, Validate and ConfirmScope2 do nothing.
+        /// After closed is set, Validate and ConfirmSessionScope do nothing.
         /// </summary>
         internal void OnClosed(object sender, EventArgs e)
         {
@@ -370,7 +370,7 @@ internal sealed partial class WorkspaceViews : IDisposable
             SubmitAsync();
         }
 
-        internal void ConfirmScope2()
+        internal void ConfirmSessionScope()
         {
             if (closed) return;
             // A cancellation from ConfirmScope switches the window to the expired state with the
