@@ -57,7 +57,7 @@ internal sealed partial class WorkspaceViews : IDisposable
             if (orders.Count == 0) { var storeActionButton = CommerceAction(ButtonFor(views.Localize("购买套餐", "Buy a Plan"), () => views.Navigate.Invoke("store"), true), "\uE719"); root.Children.Add(Card(Column(WorkspaceStyle.WorkspaceSectionHeader("\uE8A5", views.Localize("暂无订单", "No orders yet"), views.Localize("购买的套餐和支付状态会显示在这里。", "Your plan purchases and payment statuses will appear here."), null), Actions(storeActionButton)), 16)); return; }
             foreach (var order in orders.OrderByDescending(item => item.CreatedAt))
             {
-                var entry = new OrderEntry { Orders2 = this, order = order };
+                var entry = new OrderEntry { OrderList = this, order = order };
                 var effective = views.EffectiveStatus(order);
                 var panel = Column(views.OrderHistorySummary(order, effective));
                 var automatic = views.LookupCheck(order.OrderNumber);
@@ -77,14 +77,14 @@ internal sealed partial class WorkspaceViews : IDisposable
 
     private sealed class OrderEntry
     {
-        public OrderListContext Orders2 = null!;
+        public OrderListContext OrderList = null!;
         public PanelOrder order = null!;
 
         internal async Task ContinueAsync()
         {
-            var parent = Orders2.Parent;
+            var parent = OrderList.Parent;
             // The list reloads once ShowCheckout returns, picking up any payment made in it.
-            parent.ViewHost.ShowCheckout(Owner(parent.root), Orders2.current.Client, Orders2.current.Session, null, null, 0, order, null, parent.ViewHost.Localize("订单支付", "Order Payment"));
+            parent.ViewHost.ShowCheckout(Owner(parent.root), OrderList.current.Client, OrderList.current.Session, null, null, 0, order, null, parent.ViewHost.Localize("订单支付", "Order Payment"));
             await parent.RefreshAsync();
         }
     }

@@ -27,8 +27,8 @@ internal sealed partial class WorkspaceViews : IDisposable
         /// </summary>
         internal async Task CancelAsync()
         {
-            var parent = OrderEntry.Orders2.Parent;
-            var (client, session) = OrderEntry.Orders2.current;
+            var parent = OrderEntry.OrderList.Parent;
+            var (client, session) = OrderEntry.OrderList.current;
             parent.root.IsEnabled = false;
             try
             {
