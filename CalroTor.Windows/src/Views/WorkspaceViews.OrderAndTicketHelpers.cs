@@ -215,7 +215,7 @@ internal sealed partial class WorkspaceViews : IDisposable
     /// fails, since the panel may still have cancelled the order. The order read after the cancel
     /// is returned with the outcome.
     /// </summary>
-    private async Task<(CancelOutcome, PanelOrder)> CancelPendingOrderAsync(Window? owner, PanelClient activeClient, AccountSession activeSession, string orderNumber, CancellationToken token, Action? uncertain = null)
+    private async Task<(CancelOutcome Outcome, PanelOrder UpdatedOrder)> CancelPendingOrderAsync(Window? owner, PanelClient activeClient, AccountSession activeSession, string orderNumber, CancellationToken token, Action? uncertain = null)
     {
         ConfirmScope(activeClient, activeSession, token);
         var order = await activeClient.OrderDetailsAsync(orderNumber, activeSession, token);

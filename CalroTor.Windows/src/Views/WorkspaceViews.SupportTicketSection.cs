@@ -35,7 +35,7 @@ internal sealed partial class WorkspaceViews : IDisposable
                 // Only the outcome, the first tuple element, is used. Dismissed skips the refresh,
                 // and Unavailable shows a notice before refreshing. Any other outcome goes
                 // straight to the refresh.
-                switch ((await parent.ViewHost.CancelPendingOrderAsync(Owner(parent.root), client, session, OrderEntry.order.OrderNumber, parent.token)).Item1)
+                switch ((await parent.ViewHost.CancelPendingOrderAsync(Owner(parent.root), client, session, OrderEntry.order.OrderNumber, parent.token)).Outcome)
                 {
                     case CancelOutcome.Dismissed:
                         return;
