@@ -27,15 +27,15 @@ internal sealed partial class WorkspaceViews : IDisposable
         /// </summary>
         internal async Task CancelAsync()
         {
-            var parent = OrderEntry.Orders2.Parent;
-            var (client, session) = OrderEntry.Orders2.current;
+            var parent = OrderEntry.OrderList.Parent;
+            var (client, session) = OrderEntry.OrderList.current;
             parent.root.IsEnabled = false;
             try
             {
                 // Only the outcome, the first tuple element, is used. Dismissed skips the refresh,
                 // and Unavailable shows a notice before refreshing. Any other outcome goes
                 // straight to the refresh.
-                switch ((await parent.ViewHost.CancelPendingOrderAsync(Owner(parent.root), client, session, OrderEntry.order.OrderNumber, parent.token)).Item1)
+                switch ((await parent.ViewHost.CancelPendingOrderAsync(Owner(parent.root), client, session, OrderEntry.order.OrderNumber, parent.token)).Outcome)
                 {
                     case CancelOutcome.Dismissed:
                         return;
@@ -344,7 +344,7 @@ internal sealed partial class WorkspaceViews : IDisposable
             args.Cancel = submitting && !token.IsCancellationRequested;
 
         /// <summary>
-        /// After closed is set, Validate and ConfirmScope2 do nothing.
+        /// After closed is set, Validate and ConfirmSessionScope do nothing.
         /// </summary>
         internal void OnClosed(object sender, EventArgs e)
         {
@@ -370,7 +370,7 @@ internal sealed partial class WorkspaceViews : IDisposable
             SubmitAsync();
         }
 
-        internal void ConfirmScope2()
+        internal void ConfirmSessionScope()
         {
             if (closed) return;
             // A cancellation from ConfirmScope switches the window to the expired state with the

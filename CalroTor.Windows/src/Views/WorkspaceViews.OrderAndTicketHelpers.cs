@@ -215,7 +215,7 @@ internal sealed partial class WorkspaceViews : IDisposable
     /// fails, since the panel may still have cancelled the order. The order read after the cancel
     /// is returned with the outcome.
     /// </summary>
-    private async Task<(CancelOutcome, PanelOrder)> CancelPendingOrderAsync(Window? owner, PanelClient activeClient, AccountSession activeSession, string orderNumber, CancellationToken token, Action? uncertain = null)
+    private async Task<(CancelOutcome Outcome, PanelOrder UpdatedOrder)> CancelPendingOrderAsync(Window? owner, PanelClient activeClient, AccountSession activeSession, string orderNumber, CancellationToken token, Action? uncertain = null)
     {
         ConfirmScope(activeClient, activeSession, token);
         var order = await activeClient.OrderDetailsAsync(orderNumber, activeSession, token);
@@ -379,9 +379,9 @@ internal sealed partial class WorkspaceViews : IDisposable
         using var watchedPage = DismissSupportTicketWhenPageEnds(window, pageToken, state.token);
         // The scope handler is attached only while the modal dialog runs and is removed in
         // finally, so it can't outlive the dialog.
-        AccountScopeChanged += state.ConfirmScope2;
+        AccountScopeChanged += state.ConfirmSessionScope;
         try { window.ShowDialog(); }
-        finally { AccountScopeChanged -= state.ConfirmScope2; }
+        finally { AccountScopeChanged -= state.ConfirmSessionScope; }
         // True only when the dialog asked for a history refresh and the page is still alive to use
         // it.
         return state.refreshHistory && !pageToken.IsCancellationRequested;
