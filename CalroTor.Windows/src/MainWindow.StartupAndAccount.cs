@@ -116,15 +116,15 @@ sealed partial class MainWindow : Window
 
         // With false, the actions sit in the second row across both columns. With true, they sit
         // in row 0, column 1, beside the label in column 0.
-        void ApplyLayout(bool animate)
+        void ApplyLayout(bool besideLabel)
         {
             Grid.SetRow(label, 0);
             Grid.SetColumn(label, 0);
-            Grid.SetColumnSpan(label, animate ? 1 : 2);
+            Grid.SetColumnSpan(label, besideLabel ? 1 : 2);
 
-            Grid.SetRow(actions, animate ? 0 : 1);
-            Grid.SetColumn(actions, animate ? 1 : 0);
-            Grid.SetColumnSpan(actions, animate ? 1 : 2);
+            Grid.SetRow(actions, besideLabel ? 0 : 1);
+            Grid.SetColumn(actions, besideLabel ? 1 : 0);
+            Grid.SetColumnSpan(actions, besideLabel ? 1 : 2);
         }
 
         // Every size change, including the first layout pass that gives the grid a size, calls
