@@ -88,13 +88,13 @@ internal sealed partial class MainWindow : Window
 			automaticUpdateRequest = (request, route);
 			try
 			{
-				(WindowsRelease? release, bool useBundledRelease) = await ResolveWindowsReleaseAsync(scope, request.Token, route);
+				(WindowsRelease? release, bool fromCache) = await ResolveWindowsReleaseAsync(scope, request.Token, route);
 				ReleaseVersion? published = release is null ? null : ReleaseVersion.Parse(release.Version);
 				// A release that is not strictly newer is dropped. For example, installed 1.2.0
 				// and published 1.2.0 compare to 0, so nothing is queued. A release taken from
 				// cached configuration, or a version already shown in this process, is never
 				// prompted.
-				if (request.IsCancellationRequested || !IsCurrentAutomaticUpdate(scope, route) || useBundledRelease ||
+				if (request.IsCancellationRequested || !IsCurrentAutomaticUpdate(scope, route) || fromCache ||
 					release is null || published is null ||
 					published.CompareTo(installed) <= 0 || shownUpdateVersions.Contains(published)) return;
 				// Let the startup surface stabilize before interrupting.
@@ -130,7 +130,7 @@ internal sealed partial class MainWindow : Window
 	// Prefers the service's release metadata. On a panel failure or an
 	// unparsable version it falls back to the release in the remote
 	// configuration, flagged when that configuration came from the cache.
-	private async Task<(WindowsRelease? release, bool useBundledRelease)>
+	private async Task<(WindowsRelease? release, bool fromCache)>
 		ResolveWindowsReleaseAsync(UpdateScope scope, CancellationToken cancellationToken,
 			UpdateRoute? route = null)
 	{
@@ -164,12 +164,12 @@ internal sealed partial class MainWindow : Window
 		}
 
 		// The configuration is loaded on the thread pool. Its IsCached flag becomes
-		// useBundledRelease, which CheckAutomaticUpdateAsync treats as a reason not to prompt.
-		var cached = await Task.Run(
+		// fromCache, which CheckAutomaticUpdateAsync treats as a reason not to prompt.
+		var loaded = await Task.Run(
 			() => LoadRemoteConfigurationAsync(cancellationToken),
 			cancellationToken);
 		ThrowIfUpdateSuperseded(scope, cancellationToken);
-		return (cached.Configuration.WindowsUpdate, cached.IsCached);
+		return (loaded.Configuration.WindowsUpdate, loaded.IsCached);
 	}
 
 	private void QueueAutomaticUpdatePrompt()
