@@ -673,7 +673,7 @@ sealed partial class MainWindow : Window
                 ).Task;
             // Remembers the last subscription passed in and returns true when SubscriptionPlans
             // finds no issue with it at this moment.
-            bool IsPlanUnissued(PanelSubscription subscription)
+            bool PlanHasNoIssue(PanelSubscription subscription)
             {
                 observedPlan = subscription;
                 return SubscriptionPlans.Issue(
@@ -684,7 +684,7 @@ sealed partial class MainWindow : Window
             var bytes = await client.ProxyProfileAsync(
                 active,
                 starting ? QueueTicketReceivedOnUi : null,
-                IsPlanUnissued,
+                PlanHasNoIssue,
                 request.Token
             );
             request.Token.ThrowIfCancellationRequested();
