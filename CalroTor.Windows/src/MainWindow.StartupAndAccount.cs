@@ -925,7 +925,7 @@ sealed partial class MainWindow : Window
     /// True only when the startup bar reached its maximum of 5. After FinishStartup clears the bar,
     /// it is always false.
     /// </summary>
-    bool StartupNodesReady => startupProgress?.Value == 5;
+    bool StartupNodesReady => startupProgress?.Value == (int)StartupStep.NodesApplied;
 
     /// <summary>
     /// Builds the startup card and stores its progress bar in startupProgress, the bar that
@@ -962,7 +962,7 @@ sealed partial class MainWindow : Window
         startupProgress = new()
         {
             Minimum = 0,
-            Maximum = 5,
+            Maximum = (int)StartupStep.NodesApplied,
             Height = 5,
             Width = 304,
             HorizontalAlignment = HorizontalAlignment.Center
