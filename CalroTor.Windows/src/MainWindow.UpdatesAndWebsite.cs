@@ -242,7 +242,6 @@ internal sealed partial class MainWindow : Window
 		// A resource reference, unlike a copied value, follows later changes to the theme brush.
 		dialog.SetResourceReference(Control.BackgroundProperty, "WindowBrush");
 		using CancellationTokenSource request = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
-		CancellationToken token = request.Token;
 		string checking = L("正在检查更新…", "Checking for Updates…");
 		TextBlock headline = LayoutFactory.Text(initialRelease is null ? checking : L("发现新版本", "Update Available"),
 			19, "TextBrush", true);
@@ -307,7 +306,7 @@ internal sealed partial class MainWindow : Window
 			scope = scope,
 			dialog = dialog,
 			request = request,
-			token = token,
+			token = request.Token,
 			checking = checking,
 			headline = headline,
 			notice = notice,
