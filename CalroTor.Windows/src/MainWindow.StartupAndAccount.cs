@@ -116,15 +116,15 @@ sealed partial class MainWindow : Window
 
         // With false, the actions sit in the second row across both columns. With true, they sit
         // in row 0, column 1, beside the label in column 0.
-        void ApplyLayout(bool animate)
+        void ApplyLayout(bool besideLabel)
         {
             Grid.SetRow(label, 0);
             Grid.SetColumn(label, 0);
-            Grid.SetColumnSpan(label, animate ? 1 : 2);
+            Grid.SetColumnSpan(label, besideLabel ? 1 : 2);
 
-            Grid.SetRow(actions, animate ? 0 : 1);
-            Grid.SetColumn(actions, animate ? 1 : 0);
-            Grid.SetColumnSpan(actions, animate ? 1 : 2);
+            Grid.SetRow(actions, besideLabel ? 0 : 1);
+            Grid.SetColumn(actions, besideLabel ? 1 : 0);
+            Grid.SetColumnSpan(actions, besideLabel ? 1 : 2);
         }
 
         // Every size change, including the first layout pass that gives the grid a size, calls
@@ -673,7 +673,7 @@ sealed partial class MainWindow : Window
                 ).Task;
             // Remembers the last subscription passed in and returns true when SubscriptionPlans
             // finds no issue with it at this moment.
-            bool IsPlanUnissued(PanelSubscription subscription)
+            bool PlanHasNoIssue(PanelSubscription subscription)
             {
                 observedPlan = subscription;
                 return SubscriptionPlans.Issue(
@@ -684,7 +684,7 @@ sealed partial class MainWindow : Window
             var bytes = await client.ProxyProfileAsync(
                 active,
                 starting ? QueueTicketReceivedOnUi : null,
-                IsPlanUnissued,
+                PlanHasNoIssue,
                 request.Token
             );
             request.Token.ThrowIfCancellationRequested();
@@ -925,7 +925,7 @@ sealed partial class MainWindow : Window
     /// True only when the startup bar reached its maximum of 5. After FinishStartup clears the bar,
     /// it is always false.
     /// </summary>
-    bool StartupNodesReady => startupProgress?.Value == 5;
+    bool StartupNodesReady => startupProgress?.Value == (int)StartupStep.NodesApplied;
 
     /// <summary>
     /// Builds the startup card and stores its progress bar in startupProgress, the bar that
@@ -962,7 +962,7 @@ sealed partial class MainWindow : Window
         startupProgress = new()
         {
             Minimum = 0,
-            Maximum = 5,
+            Maximum = (int)StartupStep.NodesApplied,
             Height = 5,
             Width = 304,
             HorizontalAlignment = HorizontalAlignment.Center
