@@ -2,7 +2,7 @@
  * Drives an account screen: cancelling a pending order, refreshing the signed-in account with plan
  * purchase buttons, and a form that switches between sign-in, registration and password reset.
  * CancelOrderFlow and ProfileState do their work through the owning WorkspaceViews reached via
- * their Owner14 and Owner16 fields. AccountForm keeps the form's controls and state in public
+ * their Owner14 and Workspace fields. AccountForm keeps the form's controls and state in public
  * fields. SetMode resets the input and calls RebuildForm, which lays the form out again from mode,
  * requirements, canUseSaved and requirementsLoading. A DispatcherTimer updates the send-code
  * countdown until codeAvailableAt passes. Saved sign-in details are read and written through
@@ -57,7 +57,7 @@ internal sealed partial class WorkspaceViews : IDisposable
     /// </summary>
     private sealed class ProfileState
     {
-        public WorkspaceViews Owner16;
+        public WorkspaceViews Workspace;
 
         public CancellationToken token;
 
@@ -75,8 +75,8 @@ internal sealed partial class WorkspaceViews : IDisposable
         {
             try
             {
-                await Owner16.SessionSetter(null, false);
-                Owner16.SessionChanged();
+                await Workspace.SessionSetter(null, false);
+                Workspace.SessionChanged();
                 // If the view was cancelled during the await, root is left alone rather than
                 // rebuilt.
                 if (token.IsCancellationRequested)
@@ -86,7 +86,7 @@ internal sealed partial class WorkspaceViews : IDisposable
                 // Root is emptied first so the account form replaces the old content instead of
                 // being appended below it.
                 root.Children.Clear();
-                await Owner16.ShowAccountForm(root, token);
+                await Workspace.ShowAccountForm(root, token);
             }
             catch (Exception ex)
             {
@@ -94,7 +94,7 @@ internal sealed partial class WorkspaceViews : IDisposable
                 // cancellation is dropped.
                 if (!token.IsCancellationRequested)
                 {
-                    Report(message, Owner16.ApiMessage(ex), isError: true);
+                    Report(message, Workspace.ApiMessage(ex), isError: true);
                 }
             }
         }
@@ -105,9 +105,9 @@ internal sealed partial class WorkspaceViews : IDisposable
         /// </summary>
         internal void AddPurchaseButton(SubscriptionPurchaseAction action)
         {
-            Add(planBody, Actions(ButtonFor(action.Title(Owner16.PreferChineseMessages()), delegate
+            Add(planBody, Actions(ButtonFor(action.Title(Workspace.PreferChineseMessages()), delegate
             {
-                Owner16.OpenPlanStore(action);
+                Workspace.OpenPlanStore(action);
             }, isPrimary: true)), 12.0);
         }
     }
@@ -123,7 +123,7 @@ internal sealed partial class WorkspaceViews : IDisposable
     /// </summary>
     private Task ShowProfile(StackPanel root, AccountSession session, CancellationToken token)
     {
-        var state = new ProfileState { Owner16 = this, token = token, root = root, message = Feedback() };
+        var state = new ProfileState { Workspace = this, token = token, root = root, message = Feedback() };
         state.planBody = Column(WorkspaceStyle.WorkspaceSectionHeader("\uE719", Localize("套餐", "Plan"), Localize("购买或续费套餐后即可使用服务。", "Buy or renew a plan to use the service.")));
         state.AddPurchaseButton(SubscriptionProvider?.Invoke() is { } subscription
             ? subscription.PurchaseAction(subscription.Issue(DateTimeOffset.Now))
