@@ -162,7 +162,7 @@ internal sealed partial class WorkspaceViews
     private bool ShowCommission(System.Windows.Window owner, PanelClient activeClient, AccountSession activeSession, decimal available, bool withdraw)
     {
         var state = new CommissionDialogState();
-        state.Owner18 = this;
+        state.Workspace = this;
         state.activeClient = activeClient;
         state.activeSession = activeSession;
         state.available = available;

@@ -58,7 +58,7 @@ internal sealed partial class WorkspaceViews
     /// </summary>
     private sealed class CommissionDialogState
     {
-        public WorkspaceViews Owner18 = null!;
+        public WorkspaceViews Workspace = null!;
         public PanelClient activeClient = null!;
         public AccountSession activeSession = null!;
         public decimal available;
@@ -74,7 +74,7 @@ internal sealed partial class WorkspaceViews
 
         // While a submission is running the window refuses to close, unless `lifetime` is already
         // cancelled.
-        internal void OnWindowClosing(object? sender, System.ComponentModel.CancelEventArgs args) => args.Cancel = busy && !Owner18.lifetime.IsCancellationRequested;
+        internal void OnWindowClosing(object? sender, System.ComponentModel.CancelEventArgs args) => args.Cancel = busy && !Workspace.lifetime.IsCancellationRequested;
         // Closing the dialog cancels `cancellation`, ending any work still waiting on it.
         internal void OnCancelRequested(object? sender, EventArgs e) => cancellation.Cancel();
 
@@ -84,11 +84,11 @@ internal sealed partial class WorkspaceViews
             // heading down.
             root.Children.Clear();
             Add(root, Heading(title));
-            Add(root, Note(Owner18.L("正在查询佣金设置…", "Loading commission options…")));
+            Add(root, Note(Workspace.L("正在查询佣金设置…", "Loading commission options…")));
             try
             {
                 var latestOptions = await activeClient.CommissionOptionsAsync(activeSession, token);
-                Owner18.ConfirmScope(activeClient, activeSession, token);
+                Workspace.ConfirmScope(activeClient, activeSession, token);
                 RenderCommission(latestOptions);
             }
             catch (OperationCanceledException) when (token.IsCancellationRequested)
@@ -99,10 +99,10 @@ internal sealed partial class WorkspaceViews
                 if (token.IsCancellationRequested) return;
                 root.Children.Clear();
                 Add(root, Heading(title));
-                Add(root, Note(Owner18.ApiMessage(exception)));
+                Add(root, Note(Workspace.ApiMessage(exception)));
                 // Try Again runs this same loader again, so a failed fetch can be retried any
                 // number of times without reopening the dialog.
-                Add(root, Actions(ActionButton(Owner18.L("重试", "Try Again"), LoadOptionsAsync), ButtonFor(Owner18.L("关闭", "Close"), window.Close)));
+                Add(root, Actions(ActionButton(Workspace.L("重试", "Try Again"), LoadOptionsAsync), ButtonFor(Workspace.L("关闭", "Close"), window.Close)));
             }
         }
 
@@ -112,7 +112,7 @@ internal sealed partial class WorkspaceViews
             Add(root, Heading(title));
             // `available` is the amount passed in when the dialog opened, formatted in the
             // currency from the fetched options.
-            Add(root, Card(Across(Note(Owner18.L("可用佣金", "Available commission")), Text(Owner18.Money(available, options.CurrencyCode), 18, "TextBrush", true))));
+            Add(root, Card(Across(Note(Workspace.L("可用佣金", "Available commission")), Text(Workspace.Money(available, options.CurrencyCode), 18, "TextBrush", true))));
             // In withdrawal mode this box holds the payment account; in transfer mode it holds the
             // amount.
             var amountTransfer = new TextBox();
@@ -123,40 +123,40 @@ internal sealed partial class WorkspaceViews
                 // Close is offered.
                 if (options.WithdrawalsClosed || options.WithdrawalMethods.Count == 0)
                 {
-                    Add(root, Note(Owner18.L("暂时无法提现。", "Withdrawals are currently unavailable.")));
-                    Add(root, Actions(ButtonFor(Owner18.L("关闭", "Close"), window.Close)));
+                    Add(root, Note(Workspace.L("暂时无法提现。", "Withdrawals are currently unavailable.")));
+                    Add(root, Actions(ButtonFor(Workspace.L("关闭", "Close"), window.Close)));
                     return;
                 }
-                Add(root, Note(Owner18.L("提现申请将以工单形式提交，等待审核。", "Your withdrawal request will be submitted as a support ticket for review.")));
+                Add(root, Note(Workspace.L("提现申请将以工单形式提交，等待审核。", "Your withdrawal request will be submitted as a support ticket for review.")));
                 // The first method is preselected, which is safe because the check above ensures
                 // the list is not empty.
                 methods = Choice(options.WithdrawalMethods.Select(method => (method, method)), options.WithdrawalMethods[0]);
-                Add(root, Field(Owner18.L("收款方式", "Payment method"), methods));
-                Add(root, Field(Owner18.L("收款账号", "Payment account"), amountTransfer));
+                Add(root, Field(Workspace.L("收款方式", "Payment method"), methods));
+                Add(root, Field(Workspace.L("收款账号", "Payment account"), amountTransfer));
             }
             else
             {
-                Add(root, Note(Owner18.L("佣金将划转至账户余额。", "Commission will be moved to your account balance.")));
-                Add(root, Field(Owner18.L($"划转金额（{options.CurrencyCode}）", $"Transfer amount ({options.CurrencyCode})"), amountTransfer));
+                Add(root, Note(Workspace.L("佣金将划转至账户余额。", "Commission will be moved to your account balance.")));
+                Add(root, Field(Workspace.L($"划转金额（{options.CurrencyCode}）", $"Transfer amount ({options.CurrencyCode})"), amountTransfer));
             }
             Add(root, feedback);
-            var confirm = ActionButton(withdraw ? Owner18.L("提交提现申请", "Submit Withdrawal") : Owner18.L("确认划转", "Confirm Transfer"), async () =>
+            var confirm = ActionButton(withdraw ? Workspace.L("提交提现申请", "Submit Withdrawal") : Workspace.L("确认划转", "Confirm Transfer"), async () =>
             {
                 // Extra clicks while a submission is in progress are ignored.
                 if (busy) return;
                 var raw = amountTransfer.Text.Trim();
                 if (withdraw && (raw.Length == 0 || methods is null || SelectedRef<string>(methods) is null))
                 {
-                    Report(feedback, Owner18.L("请填写收款账号并选择收款方式。", "Select a payment method and enter your payment account."), true);
+                    Report(feedback, Workspace.L("请填写收款账号并选择收款方式。", "Select a payment method and enter your payment account."), true);
                     amountTransfer.Focus();
                     return;
                 }
                 var transferCents = withdraw
                     ? null
-                    : Owner18.TransferCents(raw, available);
+                    : Workspace.TransferCents(raw, available);
                 if (!withdraw && transferCents is null)
                 {
-                    Report(feedback, Owner18.L("请填写大于零、不超过可用佣金的金额，最多保留两位小数。", "Enter an amount above zero and within your available commission, with up to two decimal places."), true);
+                    Report(feedback, Workspace.L("请填写大于零、不超过可用佣金的金额，最多保留两位小数。", "Enter an amount above zero and within your available commission, with up to two decimal places."), true);
                     amountTransfer.Focus();
                     return;
                 }
@@ -165,19 +165,19 @@ internal sealed partial class WorkspaceViews
                 amountTransfer.IsEnabled = false;
                 if (methods is not null) methods.IsEnabled = false;
                 var completed = false;
-                Report(feedback, Owner18.L("正在提交…", "Submitting…"));
+                Report(feedback, Workspace.L("正在提交…", "Submitting…"));
                 try
                 {
-                    Owner18.ConfirmScope(activeClient, activeSession, token);
+                    Workspace.ConfirmScope(activeClient, activeSession, token);
                     // A fresh overview is fetched before any money moves. If its available
                     // commission differs from the figure the dialog opened with, nothing is
                     // submitted and the user must reopen the dialog.
                     var latest = await activeClient.InviteOverviewAsync(activeSession, token);
-                    Owner18.ConfirmScope(activeClient, activeSession, token);
+                    Workspace.ConfirmScope(activeClient, activeSession, token);
                     if (latest.Statistics.AvailableCommissionCents != available)
                     {
                         submissionAttempted = true;
-                        Report(feedback, Owner18.L("可用佣金已更新，请关闭窗口后重试。", "The available commission changed. Close this window and try again."), true);
+                        Report(feedback, Workspace.L("可用佣金已更新，请关闭窗口后重试。", "The available commission changed. Close this window and try again."), true);
                         return;
                     }
                     submissionAttempted = true;
@@ -187,16 +187,16 @@ internal sealed partial class WorkspaceViews
                         await activeClient.RequestCommissionWithdrawalAsync(SelectedRef<string>(methods!)!, raw, activeSession, token);
                     else
                         await activeClient.TransferCommissionAsync(transferCents!.Value, activeSession, token);
-                    Owner18.ConfirmScope(activeClient, activeSession, token);
+                    Workspace.ConfirmScope(activeClient, activeSession, token);
                     completed = true;
-                    Owner18.Notify?.Invoke(withdraw ? Owner18.L("提现申请已提交。", "Withdrawal request submitted.") : Owner18.L("佣金已划转至账户余额。", "Commission transferred to your account balance."));
+                    Workspace.Notify?.Invoke(withdraw ? Workspace.L("提现申请已提交。", "Withdrawal request submitted.") : Workspace.L("佣金已划转至账户余额。", "Commission transferred to your account balance."));
                 }
                 catch (OperationCanceledException) when (token.IsCancellationRequested)
                 {
                 }
                 catch (Exception exception)
                 {
-                    if (!token.IsCancellationRequested) Report(feedback, Owner18.ApiMessage(exception), true);
+                    if (!token.IsCancellationRequested) Report(feedback, Workspace.ApiMessage(exception), true);
                 }
                 finally
                 {
@@ -208,7 +208,7 @@ internal sealed partial class WorkspaceViews
                 // Closing handler would cancel the close.
                 if (completed) window.Close();
             }, true);
-            Add(root, Actions(confirm, ButtonFor(Owner18.L("关闭", "Close"), window.Close)));
+            Add(root, Actions(confirm, ButtonFor(Workspace.L("关闭", "Close"), window.Close)));
         }
 
         // Options are fetched once the window has loaded, so the dialog first shows a loading
