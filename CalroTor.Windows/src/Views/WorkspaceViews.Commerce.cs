@@ -254,7 +254,7 @@ internal sealed partial class WorkspaceViews
     public FrameworkElement Store(SubscriptionPurchaseAction? purchase = null)
     {
         var state = new StorePageState();
-        state.Owner20 = this;
+        state.Workspace = this;
         state.purchase = purchase;
         return Page(state.RenderPlansAsync);
     }

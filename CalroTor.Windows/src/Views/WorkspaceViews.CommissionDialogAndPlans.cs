@@ -221,7 +221,7 @@ internal sealed partial class WorkspaceViews
     /// </summary>
     private sealed class StorePageState
     {
-        public WorkspaceViews Owner20 = null!;
+        public WorkspaceViews Workspace = null!;
         public SubscriptionPurchaseAction? purchase;
 
         internal Task RenderPlansAsync(StackPanel root, CancellationToken token)
@@ -239,7 +239,7 @@ internal sealed partial class WorkspaceViews
 
         internal async Task LoadPlansAsync()
         {
-            var views = Owner21.Owner20;
+            var views = Owner21.Workspace;
             if (token.IsCancellationRequested) return;
             if (!views.TryGetCurrentAccount(out var current))
             {
@@ -253,7 +253,7 @@ internal sealed partial class WorkspaceViews
 
         internal void RenderPlans(IReadOnlyList<PanelPlan> plans, IReadOnlyList<PanelOrder> orders, PanelClient activeClient, AccountSession activeSession)
         {
-            var views = Owner21.Owner20;
+            var views = Owner21.Workspace;
             var purchase = Owner21.purchase;
             root.Children.Clear();
             // Only orders whose effective status is Pending or Processing count as open, and they
