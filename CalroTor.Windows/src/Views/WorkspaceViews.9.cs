@@ -32,7 +32,7 @@ internal sealed partial class WorkspaceViews
             var plansTask = current.Client.PlansAsync(current.Session, Host.token);
             var activeTask = ReadOpenOrders(current.Client, current.Session, Host.token);
             await Task.WhenAll(plansTask, activeTask);
-            Host.Owner21.Workspace.ConfirmScope(current.Client, current.Session, Host.token);
+            Host.StorePage.Workspace.ConfirmScope(current.Client, current.Session, Host.token);
             var plans = await plansTask;
             var orders = await activeTask;
             Host.RenderPlans(plans, orders, current.Client, current.Session);
@@ -59,7 +59,7 @@ internal sealed partial class WorkspaceViews
         internal void RenderActiveOrders()
         {
             if (activeOrders.Length == 0) return;
-            var views = Host.Owner21.Workspace;
+            var views = Host.StorePage.Workspace;
             var resume = Column(WorkspaceStyle.WorkspaceSectionHeader("\uE8A5", views.Localize("继续处理订单", "Resume an Order"), null, null));
             foreach (var order in activeOrders)
             {
@@ -86,7 +86,7 @@ internal sealed partial class WorkspaceViews
 
         internal bool HasPreferredPlan(PanelPeriod period)
         {
-            return plans.Any(plan => IsPreferredStorePlan(plan, period, Host.Owner21.purchase));
+            return plans.Any(plan => IsPreferredStorePlan(plan, period, Host.StorePage.purchase));
         }
 
         /// <summary>
@@ -110,7 +110,7 @@ internal sealed partial class WorkspaceViews
 
         internal void RebuildCards()
         {
-            var views = Host.Owner21.Workspace;
+            var views = Host.StorePage.Workspace;
             cards.Children.Clear();
             // With no period selected, GetValueOrDefault falls back to the default PanelPeriod
             // value.
@@ -120,7 +120,7 @@ internal sealed partial class WorkspaceViews
             // so plans keep their incoming order within each group.
             var visiblePlans = plans
                 .Where(plan => plan.Prices.ContainsKey(period))
-                .Select(plan => (Plan: plan, Recommended: IsPreferredStorePlan(plan, period, Host.Owner21.purchase)))
+                .Select(plan => (Plan: plan, Recommended: IsPreferredStorePlan(plan, period, Host.StorePage.purchase)))
                 .OrderByDescending(item => item.Recommended);
             foreach (var item in visiblePlans)
             {

@@ -225,12 +225,12 @@ internal sealed partial class WorkspaceViews
         public SubscriptionPurchaseAction? purchase;
 
         internal Task RenderPlansAsync(StackPanel root, CancellationToken token)
-            => new PlansContext { Owner21 = this, root = root, token = token }.LoadPlansAsync();
+            => new PlansContext { StorePage = this, root = root, token = token }.LoadPlansAsync();
     }
 
     private sealed class PlansContext
     {
-        public StorePageState Owner21 = null!;
+        public StorePageState StorePage = null!;
         public StackPanel root = null!;
         public CancellationToken token;
         // Lives outside the loader, so a Refresh keeps the chosen period while it is still
@@ -239,7 +239,7 @@ internal sealed partial class WorkspaceViews
 
         internal async Task LoadPlansAsync()
         {
-            var views = Owner21.Workspace;
+            var views = StorePage.Workspace;
             if (token.IsCancellationRequested) return;
             if (!views.TryGetCurrentAccount(out var current))
             {
@@ -253,8 +253,8 @@ internal sealed partial class WorkspaceViews
 
         internal void RenderPlans(IReadOnlyList<PanelPlan> plans, IReadOnlyList<PanelOrder> orders, PanelClient activeClient, AccountSession activeSession)
         {
-            var views = Owner21.Workspace;
-            var purchase = Owner21.purchase;
+            var views = StorePage.Workspace;
+            var purchase = StorePage.purchase;
             root.Children.Clear();
             // Only orders whose effective status is Pending or Processing count as open, and they
             // get a card above the plans.
