@@ -430,7 +430,7 @@ internal sealed partial class WorkspaceViews : IDisposable
         state.detail = null; state.pending = null;
         state.acknowledged = state.verified = state.reading = state.writing = state.closed = state.expired = state.refreshHistory = false;
         // The conversation loads once the window appears, using the refresh handler.
-        window.Loaded += state.OnRefreshClicked;
+        window.Loaded += state.OnWindowLoaded;
         window.Closing += state.OnClosing;
         window.Closed += state.OnClosed;
         state.reply.TextChanged += state.OnReplyTextChanged;

@@ -151,7 +151,7 @@ internal sealed partial class WorkspaceViews : IDisposable
         public bool acknowledged;
         public bool refreshHistory;
 
-        internal async void OnRefreshClicked(object sender, RoutedEventArgs e)
+        internal async void OnWindowLoaded(object sender, RoutedEventArgs e)
         {
             await ReloadTicketAsync();
         }
