@@ -167,7 +167,7 @@ internal sealed partial class WorkspaceViews : IDisposable
         form.email.TextChanged += form.OnEmailTextChanged;
         form.password.PasswordChanged += form.OnPasswordChanged;
         form.clearPassword.TextChanged += form.OnClearPasswordTextChanged;
-        root.Unloaded += form.OnResetClicked;
+        root.Unloaded += form.OnRootUnloaded;
         form.RebuildForm();
         root.Children.Add(Card(form.form));
         return Task.CompletedTask;
@@ -286,7 +286,7 @@ internal sealed partial class WorkspaceViews : IDisposable
         /// <summary>
         /// Stops any running countdown, empties both password controls and shows the masked one.
         /// </summary>
-        internal void OnResetClicked(object sender, RoutedEventArgs e)
+        internal void OnRootUnloaded(object sender, RoutedEventArgs e)
         {
             timer.Stop();
             ClearPasswords();
