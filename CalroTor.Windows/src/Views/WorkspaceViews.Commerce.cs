@@ -180,7 +180,7 @@ internal sealed partial class WorkspaceViews
             state.submissionAttempted = false;
             state.window.Closing += state.OnWindowClosing;
             state.window.Closed += state.OnCancelRequested;
-            state.window.Loaded += state.OnLoadClicked;
+            state.window.Loaded += state.OnWindowLoaded;
             state.window.ShowDialog();
             return state.submissionAttempted;
         }

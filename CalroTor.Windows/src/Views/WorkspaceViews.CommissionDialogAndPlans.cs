@@ -213,7 +213,7 @@ internal sealed partial class WorkspaceViews
 
         // Options are fetched once the window has loaded, so the dialog first shows a loading
         // note.
-        internal async void OnLoadClicked(object sender, RoutedEventArgs e) => await LoadOptionsAsync();
+        internal async void OnWindowLoaded(object sender, RoutedEventArgs e) => await LoadOptionsAsync();
     }
 
     /// <summary>
