@@ -179,7 +179,7 @@ internal sealed partial class WorkspaceViews
             state.busy = false;
             state.submissionAttempted = false;
             state.window.Closing += state.OnWindowClosing;
-            state.window.Closed += state.OnCancelRequested;
+            state.window.Closed += state.OnWindowClosed;
             state.window.Loaded += state.OnWindowLoaded;
             state.window.ShowDialog();
             return state.submissionAttempted;

@@ -76,7 +76,7 @@ internal sealed partial class WorkspaceViews
         // cancelled.
         internal void OnWindowClosing(object? sender, System.ComponentModel.CancelEventArgs args) => args.Cancel = busy && !Workspace.lifetime.IsCancellationRequested;
         // Closing the dialog cancels `cancellation`, ending any work still waiting on it.
-        internal void OnCancelRequested(object? sender, EventArgs e) => cancellation.Cancel();
+        internal void OnWindowClosed(object? sender, EventArgs e) => cancellation.Cancel();
 
         internal async Task LoadOptionsAsync()
         {
