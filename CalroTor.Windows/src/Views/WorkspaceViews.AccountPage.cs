@@ -28,25 +28,25 @@ internal sealed partial class WorkspaceViews : IDisposable
     private sealed partial class CancelOrderFlow
     {
         /// <summary>
-        /// Asks Owner6 to cancel the order, then stores the returned order, updates the check from
+        /// Asks Workspace to cancel the order, then stores the returned order, updates the check from
         /// its new status and records whether the cancel succeeded. Only the Unavailable outcome
         /// shows an error here; any other outcome that isn't Cancelled leaves the feedback text
         /// unchanged.
         /// </summary>
         internal async Task RunCancelAsync()
         {
-            (CancelOutcome Outcome, PanelOrder UpdatedOrder) result = await Owner14.Owner6.CancelPendingOrderAsync(Owner14.window, Owner14.activeClient, Owner14.activeSession, activeOrder.OrderNumber, Owner14.token, Owner14.CompletionCallback ??= delegate
+            (CancelOutcome Outcome, PanelOrder UpdatedOrder) result = await Owner14.Workspace.CancelPendingOrderAsync(Owner14.window, Owner14.activeClient, Owner14.activeSession, activeOrder.OrderNumber, Owner14.token, Owner14.CompletionCallback ??= delegate
             {
                 Owner14.needsPaymentReview = true;
             });
             Owner14.order = result.UpdatedOrder;
-            Owner14.SetCheck(Owner14.Owner6.GetCheck(activeOrder.OrderNumber, Owner14.activeSession, result.UpdatedOrder.Status));
+            Owner14.SetCheck(Owner14.Workspace.GetCheck(activeOrder.OrderNumber, Owner14.activeSession, result.UpdatedOrder.Status));
             // True only for CancelOutcome.Cancelled, so Unavailable and any other outcome both
             // leave it false.
             cancelled = result.Outcome == CancelOutcome.Cancelled;
             if (result.Outcome == CancelOutcome.Unavailable)
             {
-                Report(Owner14.feedback, Owner14.Owner6.Localize("此订单目前无法取消。", "This order can no longer be canceled."), isError: true);
+                Report(Owner14.feedback, Owner14.Workspace.Localize("此订单目前无法取消。", "This order can no longer be canceled."), isError: true);
             }
         }
     }

@@ -501,7 +501,7 @@ internal sealed partial class WorkspaceViews : IDisposable
         /// Supplies the scope checks, current-account lookup, link opening, and AccountScopeChanged
         /// event used below.
         /// </summary>
-        public WorkspaceViews Owner6 = null!;
+        public WorkspaceViews Workspace = null!;
         public bool closing;
         public CancellationTokenSource cancellation = null!;
         /// <summary>
@@ -536,9 +536,9 @@ internal sealed partial class WorkspaceViews : IDisposable
 
         internal void OnClosing(object sender, CancelEventArgs args)
         {
-            // The guard checks Owner6.lifetime, not this window's own token. A busy checkout can
+            // The guard checks Workspace.lifetime, not this window's own token. A busy checkout can
             // still close once that lifetime is cancelled.
-            args.Cancel = busy && !Owner6.lifetime.IsCancellationRequested;
+            args.Cancel = busy && !Workspace.lifetime.IsCancellationRequested;
         }
 
         internal void OnClosed(object sender, EventArgs e)
@@ -547,7 +547,7 @@ internal sealed partial class WorkspaceViews : IDisposable
             // re-render a closed window or keep it referenced.
             closing = true;
             cancellation.Cancel();
-            Owner6.AccountScopeChanged -= OnAccountChanged;
+            Workspace.AccountScopeChanged -= OnAccountChanged;
             if (check != null)
             {
                 check.Changed -= RefreshIfIdle;
@@ -570,7 +570,7 @@ internal sealed partial class WorkspaceViews : IDisposable
 
         internal void OnAccountChanged()
         {
-            var account = Owner6.CurrentAccount();
+            var account = Workspace.CurrentAccount();
             // If CurrentAccount returns null, Item2 is null and fails to match, so the session is
             // treated as expired.
             if (account?.Item2 == activeSession)
@@ -592,8 +592,8 @@ internal sealed partial class WorkspaceViews : IDisposable
             {
                 // The scope is confirmed immediately before opening, so a link from the previous
                 // account is not opened; a cancellation is handled as an account change.
-                Owner6.ConfirmScope(activeClient, activeSession, token);
-                Owner6.OpenUrl(url, feedback);
+                Workspace.ConfirmScope(activeClient, activeSession, token);
+                Workspace.OpenUrl(url, feedback);
             }
             catch (OperationCanceledException)
             {
