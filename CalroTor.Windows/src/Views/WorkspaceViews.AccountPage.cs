@@ -269,7 +269,7 @@ internal sealed partial class WorkspaceViews : IDisposable
         /// </summary>
         internal void UpdateSendCodeButton()
         {
-            if (!(sendCode == null))
+            if (sendCode != null)
             {
                 TimeSpan remaining = codeAvailableAt - DateTimeOffset.UtcNow;
                 int secondsLeft = ((remaining > TimeSpan.Zero) ? ((int)Math.Ceiling(remaining.TotalSeconds)) : 0);
@@ -346,7 +346,7 @@ internal sealed partial class WorkspaceViews : IDisposable
             string label = ((mode == AccountMode.Reset) ? Workspace.Localize("新密码", "New password") : Workspace.Localize("密码", "Password"));
             Button button = AccountSecondary(ButtonFor(passwordRevealed ? Workspace.Localize("隐藏", "Hide") : Workspace.Localize("显示", "Show"), TogglePasswordVisibility));
             AutomationProperties.SetName(button, passwordRevealed ? Workspace.Localize("隐藏密码", "Hide password") : Workspace.Localize("显示密码", "Show password"));
-            return FieldRow(label, passwordRevealed ? clearPassword : (Control)password, button);
+            return FieldRow(label, passwordRevealed ? clearPassword : password, button);
         }
 
         /// <summary>
@@ -532,7 +532,7 @@ internal sealed partial class WorkspaceViews : IDisposable
         }
 
         /// <summary>
-        /// Send Code and submit both go through SubmitActionAsync and differ only in the action
+        /// Send Code and submit both go through SubmitAsync and differ only in the action
         /// passed.
         /// </summary>
         internal Task SendCodeAsync()
