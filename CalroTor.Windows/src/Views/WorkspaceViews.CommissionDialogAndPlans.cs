@@ -115,7 +115,7 @@ internal sealed partial class WorkspaceViews
             Add(root, Card(Across(Note(Workspace.L("可用佣金", "Available commission")), Text(Workspace.Money(available, options.CurrencyCode), 18, "TextBrush", true))));
             // In withdrawal mode this box holds the payment account; in transfer mode it holds the
             // amount.
-            var amountTransfer = new TextBox();
+            var amountOrAccount = new TextBox();
             ComboBox? methods = null;
             if (withdraw)
             {
@@ -132,23 +132,23 @@ internal sealed partial class WorkspaceViews
                 // the list is not empty.
                 methods = Choice(options.WithdrawalMethods.Select(method => (method, method)), options.WithdrawalMethods[0]);
                 Add(root, Field(Workspace.L("收款方式", "Payment method"), methods));
-                Add(root, Field(Workspace.L("收款账号", "Payment account"), amountTransfer));
+                Add(root, Field(Workspace.L("收款账号", "Payment account"), amountOrAccount));
             }
             else
             {
                 Add(root, Note(Workspace.L("佣金将划转至账户余额。", "Commission will be moved to your account balance.")));
-                Add(root, Field(Workspace.L($"划转金额（{options.CurrencyCode}）", $"Transfer amount ({options.CurrencyCode})"), amountTransfer));
+                Add(root, Field(Workspace.L($"划转金额（{options.CurrencyCode}）", $"Transfer amount ({options.CurrencyCode})"), amountOrAccount));
             }
             Add(root, feedback);
             var confirm = ActionButton(withdraw ? Workspace.L("提交提现申请", "Submit Withdrawal") : Workspace.L("确认划转", "Confirm Transfer"), async () =>
             {
                 // Extra clicks while a submission is in progress are ignored.
                 if (busy) return;
-                var raw = amountTransfer.Text.Trim();
+                var raw = amountOrAccount.Text.Trim();
                 if (withdraw && (raw.Length == 0 || methods is null || SelectedRef<string>(methods) is null))
                 {
                     Report(feedback, Workspace.L("请填写收款账号并选择收款方式。", "Select a payment method and enter your payment account."), true);
-                    amountTransfer.Focus();
+                    amountOrAccount.Focus();
                     return;
                 }
                 var transferCents = withdraw
@@ -157,12 +157,12 @@ internal sealed partial class WorkspaceViews
                 if (!withdraw && transferCents is null)
                 {
                     Report(feedback, Workspace.L("请填写大于零、不超过可用佣金的金额，最多保留两位小数。", "Enter an amount above zero and within your available commission, with up to two decimal places."), true);
-                    amountTransfer.Focus();
+                    amountOrAccount.Focus();
                     return;
                 }
 
                 busy = true;
-                amountTransfer.IsEnabled = false;
+                amountOrAccount.IsEnabled = false;
                 if (methods is not null) methods.IsEnabled = false;
                 var completed = false;
                 Report(feedback, Workspace.L("正在提交…", "Submitting…"));
@@ -201,7 +201,7 @@ internal sealed partial class WorkspaceViews
                 finally
                 {
                     busy = false;
-                    amountTransfer.IsEnabled = true;
+                    amountOrAccount.IsEnabled = true;
                     if (methods is not null) methods.IsEnabled = true;
                 }
                 // Close runs only after the finally block has cleared `busy`; otherwise the
