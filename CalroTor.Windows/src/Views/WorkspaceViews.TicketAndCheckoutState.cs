@@ -293,7 +293,7 @@ internal sealed partial class WorkspaceViews : IDisposable
             {
                 // Scrolling is queued at Loaded priority so the new cards are laid out before
                 // ScrollToEnd measures the content.
-                window.Dispatcher.InvokeAsync(new Action(ScrollToBottom), DispatcherPriority.Loaded);
+                window.Dispatcher.InvokeAsync(ScrollToBottom, DispatcherPriority.Loaded);
             }
         }
 
