@@ -443,10 +443,7 @@ internal sealed partial class WorkspaceViews : IDisposable
                 // A reset always needs the code; registration needs it only when RequiresEmailCode
                 // is set. With null requirements, the label marks the code as optional.
                 bool codeRequired = mode == AccountMode.Reset || (requirements?.RequiresEmailCode ?? false);
-                sendCode = ActionButton(Workspace.Localize("发送验证码", "Send Code"), delegate
-                {
-                    return SendCodeAsync();
-                });
+                sendCode = ActionButton(Workspace.Localize("发送验证码", "Send Code"), SendCodeAsync);
                 Add(formFields, FieldRow(codeRequired ? Workspace.Localize("邮箱验证码", "Email verification code") : Workspace.Localize("邮箱验证码（如需验证）", "Email code (if required)"), verification, sendCode), 10.0);
                 // Applies the current countdown to the new button, so rebuilding during a
                 // countdown still shows the seconds left.
