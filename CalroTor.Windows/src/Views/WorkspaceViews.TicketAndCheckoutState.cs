@@ -560,12 +560,11 @@ internal sealed partial class WorkspaceViews : IDisposable
         /// </summary>
         internal PanelOrderStatus? CurrentStatus()
         {
-            var current = check;
-            if (current == null)
+            if (check == null)
             {
                 return order?.Status;
             }
-            return current.Status;
+            return check.Status;
         }
 
         internal void OnAccountChanged()
