@@ -162,7 +162,7 @@ internal sealed partial class WorkspaceViews
     private bool ShowCommission(System.Windows.Window owner, PanelClient activeClient, AccountSession activeSession, decimal available, bool withdraw)
     {
         var state = new CommissionDialogState();
-        state.Owner18 = this;
+        state.Workspace = this;
         state.activeClient = activeClient;
         state.activeSession = activeSession;
         state.available = available;
@@ -179,8 +179,8 @@ internal sealed partial class WorkspaceViews
             state.busy = false;
             state.submissionAttempted = false;
             state.window.Closing += state.OnWindowClosing;
-            state.window.Closed += state.OnCancelRequested;
-            state.window.Loaded += state.OnLoadClicked;
+            state.window.Closed += state.OnWindowClosed;
+            state.window.Loaded += state.OnWindowLoaded;
             state.window.ShowDialog();
             return state.submissionAttempted;
         }
@@ -254,7 +254,7 @@ internal sealed partial class WorkspaceViews
     public FrameworkElement Store(SubscriptionPurchaseAction? purchase = null)
     {
         var state = new StorePageState();
-        state.Owner20 = this;
+        state.Workspace = this;
         state.purchase = purchase;
         return Page(state.RenderPlansAsync);
     }

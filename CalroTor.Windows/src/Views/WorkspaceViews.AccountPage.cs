@@ -2,7 +2,7 @@
  * Drives an account screen: cancelling a pending order, refreshing the signed-in account with plan
  * purchase buttons, and a form that switches between sign-in, registration and password reset.
  * CancelOrderFlow and ProfileState do their work through the owning WorkspaceViews reached via
- * their Owner14 and Owner16 fields. AccountForm keeps the form's controls and state in public
+ * their Owner14 and Workspace fields. AccountForm keeps the form's controls and state in public
  * fields. SetMode resets the input and calls RebuildForm, which lays the form out again from mode,
  * requirements, canUseSaved and requirementsLoading. A DispatcherTimer updates the send-code
  * countdown until codeAvailableAt passes. Saved sign-in details are read and written through
@@ -28,25 +28,25 @@ internal sealed partial class WorkspaceViews : IDisposable
     private sealed partial class CancelOrderFlow
     {
         /// <summary>
-        /// Asks Owner6 to cancel the order, then stores the returned order, updates the check from
+        /// Asks Workspace to cancel the order, then stores the returned order, updates the check from
         /// its new status and records whether the cancel succeeded. Only the Unavailable outcome
         /// shows an error here; any other outcome that isn't Cancelled leaves the feedback text
         /// unchanged.
         /// </summary>
         internal async Task RunCancelAsync()
         {
-            (CancelOutcome Outcome, PanelOrder UpdatedOrder) result = await Owner14.Owner6.CancelPendingOrderAsync(Owner14.window, Owner14.activeClient, Owner14.activeSession, activeOrder.OrderNumber, Owner14.token, Owner14.CompletionCallback ??= delegate
+            (CancelOutcome Outcome, PanelOrder UpdatedOrder) result = await Owner14.Workspace.CancelPendingOrderAsync(Owner14.window, Owner14.activeClient, Owner14.activeSession, activeOrder.OrderNumber, Owner14.token, Owner14.CompletionCallback ??= delegate
             {
                 Owner14.needsPaymentReview = true;
             });
             Owner14.order = result.UpdatedOrder;
-            Owner14.SetCheck(Owner14.Owner6.GetCheck(activeOrder.OrderNumber, Owner14.activeSession, result.UpdatedOrder.Status));
+            Owner14.SetCheck(Owner14.Workspace.GetCheck(activeOrder.OrderNumber, Owner14.activeSession, result.UpdatedOrder.Status));
             // True only for CancelOutcome.Cancelled, so Unavailable and any other outcome both
             // leave it false.
             cancelled = result.Outcome == CancelOutcome.Cancelled;
             if (result.Outcome == CancelOutcome.Unavailable)
             {
-                Report(Owner14.feedback, Owner14.Owner6.Localize("此订单目前无法取消。", "This order can no longer be canceled."), isError: true);
+                Report(Owner14.feedback, Owner14.Workspace.Localize("此订单目前无法取消。", "This order can no longer be canceled."), isError: true);
             }
         }
     }
@@ -57,7 +57,7 @@ internal sealed partial class WorkspaceViews : IDisposable
     /// </summary>
     private sealed class ProfileState
     {
-        public WorkspaceViews Owner16;
+        public WorkspaceViews Workspace;
 
         public CancellationToken token;
 
@@ -75,8 +75,8 @@ internal sealed partial class WorkspaceViews : IDisposable
         {
             try
             {
-                await Owner16.SessionSetter(null, false);
-                Owner16.SessionChanged();
+                await Workspace.SessionSetter(null, false);
+                Workspace.SessionChanged();
                 // If the view was cancelled during the await, root is left alone rather than
                 // rebuilt.
                 if (token.IsCancellationRequested)
@@ -86,7 +86,7 @@ internal sealed partial class WorkspaceViews : IDisposable
                 // Root is emptied first so the account form replaces the old content instead of
                 // being appended below it.
                 root.Children.Clear();
-                await Owner16.ShowAccountForm(root, token);
+                await Workspace.ShowAccountForm(root, token);
             }
             catch (Exception ex)
             {
@@ -94,7 +94,7 @@ internal sealed partial class WorkspaceViews : IDisposable
                 // cancellation is dropped.
                 if (!token.IsCancellationRequested)
                 {
-                    Report(message, Owner16.ApiMessage(ex), isError: true);
+                    Report(message, Workspace.ApiMessage(ex), isError: true);
                 }
             }
         }
@@ -105,9 +105,9 @@ internal sealed partial class WorkspaceViews : IDisposable
         /// </summary>
         internal void AddPurchaseButton(SubscriptionPurchaseAction action)
         {
-            Add(planBody, Actions(ButtonFor(action.Title(Owner16.PreferChineseMessages()), delegate
+            Add(planBody, Actions(ButtonFor(action.Title(Workspace.PreferChineseMessages()), delegate
             {
-                Owner16.OpenPlanStore(action);
+                Workspace.OpenPlanStore(action);
             }, isPrimary: true)), 12.0);
         }
     }
@@ -123,7 +123,7 @@ internal sealed partial class WorkspaceViews : IDisposable
     /// </summary>
     private Task ShowProfile(StackPanel root, AccountSession session, CancellationToken token)
     {
-        var state = new ProfileState { Owner16 = this, token = token, root = root, message = Feedback() };
+        var state = new ProfileState { Workspace = this, token = token, root = root, message = Feedback() };
         state.planBody = Column(WorkspaceStyle.WorkspaceSectionHeader("\uE719", Localize("套餐", "Plan"), Localize("购买或续费套餐后即可使用服务。", "Buy or renew a plan to use the service.")));
         state.AddPurchaseButton(SubscriptionProvider?.Invoke() is { } subscription
             ? subscription.PurchaseAction(subscription.Issue(DateTimeOffset.Now))
@@ -167,7 +167,7 @@ internal sealed partial class WorkspaceViews : IDisposable
         form.email.TextChanged += form.OnEmailTextChanged;
         form.password.PasswordChanged += form.OnPasswordChanged;
         form.clearPassword.TextChanged += form.OnClearPasswordTextChanged;
-        root.Unloaded += form.OnResetClicked;
+        root.Unloaded += form.OnRootUnloaded;
         form.RebuildForm();
         root.Children.Add(Card(form.form));
         return Task.CompletedTask;
@@ -269,7 +269,7 @@ internal sealed partial class WorkspaceViews : IDisposable
         /// </summary>
         internal void UpdateSendCodeButton()
         {
-            if (!(sendCode == null))
+            if (sendCode != null)
             {
                 TimeSpan remaining = codeAvailableAt - DateTimeOffset.UtcNow;
                 int secondsLeft = ((remaining > TimeSpan.Zero) ? ((int)Math.Ceiling(remaining.TotalSeconds)) : 0);
@@ -286,7 +286,7 @@ internal sealed partial class WorkspaceViews : IDisposable
         /// <summary>
         /// Stops any running countdown, empties both password controls and shows the masked one.
         /// </summary>
-        internal void OnResetClicked(object sender, RoutedEventArgs e)
+        internal void OnRootUnloaded(object sender, RoutedEventArgs e)
         {
             timer.Stop();
             ClearPasswords();
@@ -346,7 +346,7 @@ internal sealed partial class WorkspaceViews : IDisposable
             string label = ((mode == AccountMode.Reset) ? Workspace.Localize("新密码", "New password") : Workspace.Localize("密码", "Password"));
             Button button = AccountSecondary(ButtonFor(passwordRevealed ? Workspace.Localize("隐藏", "Hide") : Workspace.Localize("显示", "Show"), TogglePasswordVisibility));
             AutomationProperties.SetName(button, passwordRevealed ? Workspace.Localize("隐藏密码", "Hide password") : Workspace.Localize("显示密码", "Show password"));
-            return FieldRow(label, passwordRevealed ? clearPassword : (Control)password, button);
+            return FieldRow(label, passwordRevealed ? clearPassword : password, button);
         }
 
         /// <summary>
@@ -443,10 +443,7 @@ internal sealed partial class WorkspaceViews : IDisposable
                 // A reset always needs the code; registration needs it only when RequiresEmailCode
                 // is set. With null requirements, the label marks the code as optional.
                 bool codeRequired = mode == AccountMode.Reset || (requirements?.RequiresEmailCode ?? false);
-                sendCode = ActionButton(Workspace.Localize("发送验证码", "Send Code"), delegate
-                {
-                    return SendCodeAsync();
-                });
+                sendCode = ActionButton(Workspace.Localize("发送验证码", "Send Code"), SendCodeAsync);
                 Add(formFields, FieldRow(codeRequired ? Workspace.Localize("邮箱验证码", "Email verification code") : Workspace.Localize("邮箱验证码（如需验证）", "Email code (if required)"), verification, sendCode), 10.0);
                 // Applies the current countdown to the new button, so rebuilding during a
                 // countdown still shows the seconds left.
@@ -532,7 +529,7 @@ internal sealed partial class WorkspaceViews : IDisposable
         }
 
         /// <summary>
-        /// Send Code and submit both go through SubmitActionAsync and differ only in the action
+        /// Send Code and submit both go through SubmitAsync and differ only in the action
         /// passed.
         /// </summary>
         internal Task SendCodeAsync()
