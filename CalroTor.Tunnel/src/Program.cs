@@ -8,8 +8,7 @@ internal static class Program
     private static async Task<int> Main(string[] args)
     {
         // The packaged assembly name decides which tunnel identity this host serves.
-        string assemblyName = System.Reflection.Assembly.GetExecutingAssembly().GetName().Name;
-        if (assemblyName is not { } name || !name.EndsWith(".Tunnel", StringComparison.Ordinal))
+        if (System.Reflection.Assembly.GetExecutingAssembly().GetName().Name is not { } name || !name.EndsWith(".Tunnel", StringComparison.Ordinal))
         {
             return 2;
         }
