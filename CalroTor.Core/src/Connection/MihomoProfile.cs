@@ -402,13 +402,13 @@ public sealed class MihomoProfile
     {
         proxy["server"] = replacement;
         var type = proxy["type"] as string;
-        var server = proxy.GetValueOrDefault("servername") as string ?? proxy.GetValueOrDefault("server-name") as string ?? original;
+        var serverName = proxy.GetValueOrDefault("servername") as string ?? proxy.GetValueOrDefault("server-name") as string ?? original;
         var usesTls = proxy.GetValueOrDefault("tls") is true || proxy.ContainsKey("reality-opts");
         if (type is "trojan" or "anytls" or "hysteria" or "hysteria2" or "tuic" || (type == "http" && usesTls))
         {
-            if (string.IsNullOrEmpty(proxy.GetValueOrDefault("sni") as string)) proxy["sni"] = server;
+            if (string.IsNullOrEmpty(proxy.GetValueOrDefault("sni") as string)) proxy["sni"] = serverName;
         }
-        else if (usesTls && string.IsNullOrEmpty(proxy.GetValueOrDefault("servername") as string)) proxy["servername"] = proxy.GetValueOrDefault("sni") as string ?? server;
+        else if (usesTls && string.IsNullOrEmpty(proxy.GetValueOrDefault("servername") as string)) proxy["servername"] = proxy.GetValueOrDefault("sni") as string ?? serverName;
 
         // WebSocket and xhttp transports get the old host as Host header or host option unless one
         // is already set. The Host header check ignores case.
