@@ -453,7 +453,7 @@ public sealed class MihomoProfile
             if (target is not null) aliases[name] = target;
         }
 
-        var direct = new List<string>(LocalRules);
+        var rules = new List<string>(LocalRules);
         // At most 12000 rules are read. Ones over 1024 bytes or with control characters are
         // skipped, and so are unlisted kinds and ones with the wrong field count or an extra field
         // other than no-resolve.
@@ -464,15 +464,15 @@ public sealed class MihomoProfile
             var kind = parts[0].ToUpperInvariant();
             // A MATCH with one target ends the list, so later subscription rules are ignored and
             // no MATCH,GLOBAL is appended.
-            if (kind == "MATCH" && parts.Length == 2 && parts[1].Length > 0) { direct.Add($"MATCH,{ManagedTarget(parts[1], aliases)}"); return direct; }
+            if (kind == "MATCH" && parts.Length == 2 && parts[1].Length > 0) { rules.Add($"MATCH,{ManagedTarget(parts[1], aliases)}"); return rules; }
             if (parts.Length is < 3 or > 4 || !RuleKinds.Contains(kind) || parts[1].Length == 0 || parts[2].Length == 0
                 || parts.Length == 4 && !parts[3].Equals("no-resolve", StringComparison.OrdinalIgnoreCase)) continue;
             var suffix = parts.Length == 4 ? ",no-resolve" : "";
-            direct.Add($"{kind},{parts[1]},{ManagedTarget(parts[2], aliases)}{suffix}");
+            rules.Add($"{kind},{parts[1]},{ManagedTarget(parts[2], aliases)}{suffix}");
         }
         // Without a MATCH rule, unmatched traffic falls through to the GLOBAL group.
-        direct.Add("MATCH,GLOBAL");
-        return direct;
+        rules.Add("MATCH,GLOBAL");
+        return rules;
     }
 
     /// <summary>
