@@ -117,7 +117,7 @@ public sealed class MihomoProfile
         var occupied = entries.Children.OfType<YamlMappingNode>().Select(entry => Text(Get(entry, "name"))).OfType<string>().ToHashSet(StringComparer.Ordinal);
         foreach (var entry in entries.Children.OfType<YamlMappingNode>())
         {
-            var name = Text(Get(entry, "name")); var rawType = Text(Get(entry, "type")); var type = rawType?.ToLowerInvariant(); var server = Text(Get(entry, "server"));
+            var name = Text(Get(entry, "name")); var type = Text(Get(entry, "type"))?.ToLowerInvariant(); var server = Text(Get(entry, "server"));
             // Entries are skipped silently. Reasons include a blank name, a name over 512 UTF-8
             // bytes or with control characters, a reserved, duplicate or hidden name, or an
             // unknown type. Shadowsocks is skipped when showShadowsocks is off. A missing or
