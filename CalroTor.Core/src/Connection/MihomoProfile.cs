@@ -117,7 +117,7 @@ public sealed class MihomoProfile
         var occupied = entries.Children.OfType<YamlMappingNode>().Select(entry => Text(Get(entry, "name"))).OfType<string>().ToHashSet(StringComparer.Ordinal);
         foreach (var entry in entries.Children.OfType<YamlMappingNode>())
         {
-            var name = Text(Get(entry, "name")); var rawType = Text(Get(entry, "type")); var type = rawType?.ToLowerInvariant(); var server = Text(Get(entry, "server"));
+            var name = Text(Get(entry, "name")); var type = Text(Get(entry, "type"))?.ToLowerInvariant(); var server = Text(Get(entry, "server"));
             // Entries are skipped silently. Reasons include a blank name, a name over 512 UTF-8
             // bytes or with control characters, a reserved, duplicate or hidden name, or an
             // unknown type. Shadowsocks is skipped when showShadowsocks is off. A missing or
@@ -402,13 +402,13 @@ public sealed class MihomoProfile
     {
         proxy["server"] = replacement;
         var type = proxy["type"] as string;
-        var server = proxy.GetValueOrDefault("servername") as string ?? proxy.GetValueOrDefault("server-name") as string ?? original;
+        var serverName = proxy.GetValueOrDefault("servername") as string ?? proxy.GetValueOrDefault("server-name") as string ?? original;
         var usesTls = proxy.GetValueOrDefault("tls") is true || proxy.ContainsKey("reality-opts");
         if (type is "trojan" or "anytls" or "hysteria" or "hysteria2" or "tuic" || (type == "http" && usesTls))
         {
-            if (string.IsNullOrEmpty(proxy.GetValueOrDefault("sni") as string)) proxy["sni"] = server;
+            if (string.IsNullOrEmpty(proxy.GetValueOrDefault("sni") as string)) proxy["sni"] = serverName;
         }
-        else if (usesTls && string.IsNullOrEmpty(proxy.GetValueOrDefault("servername") as string)) proxy["servername"] = proxy.GetValueOrDefault("sni") as string ?? server;
+        else if (usesTls && string.IsNullOrEmpty(proxy.GetValueOrDefault("servername") as string)) proxy["servername"] = proxy.GetValueOrDefault("sni") as string ?? serverName;
 
         // WebSocket and xhttp transports get the old host as Host header or host option unless one
         // is already set. The Host header check ignores case.
@@ -453,7 +453,7 @@ public sealed class MihomoProfile
             if (target is not null) aliases[name] = target;
         }
 
-        var direct = new List<string>(LocalRules);
+        var rules = new List<string>(LocalRules);
         // At most 12000 rules are read. Ones over 1024 bytes or with control characters are
         // skipped, and so are unlisted kinds and ones with the wrong field count or an extra field
         // other than no-resolve.
@@ -464,15 +464,15 @@ public sealed class MihomoProfile
             var kind = parts[0].ToUpperInvariant();
             // A MATCH with one target ends the list, so later subscription rules are ignored and
             // no MATCH,GLOBAL is appended.
-            if (kind == "MATCH" && parts.Length == 2 && parts[1].Length > 0) { direct.Add($"MATCH,{ManagedTarget(parts[1], aliases)}"); return direct; }
+            if (kind == "MATCH" && parts.Length == 2 && parts[1].Length > 0) { rules.Add($"MATCH,{ManagedTarget(parts[1], aliases)}"); return rules; }
             if (parts.Length is < 3 or > 4 || !RuleKinds.Contains(kind) || parts[1].Length == 0 || parts[2].Length == 0
                 || parts.Length == 4 && !parts[3].Equals("no-resolve", StringComparison.OrdinalIgnoreCase)) continue;
             var suffix = parts.Length == 4 ? ",no-resolve" : "";
-            direct.Add($"{kind},{parts[1]},{ManagedTarget(parts[2], aliases)}{suffix}");
+            rules.Add($"{kind},{parts[1]},{ManagedTarget(parts[2], aliases)}{suffix}");
         }
         // Without a MATCH rule, unmatched traffic falls through to the GLOBAL group.
-        direct.Add("MATCH,GLOBAL");
-        return direct;
+        rules.Add("MATCH,GLOBAL");
+        return rules;
     }
 
     /// <summary>
