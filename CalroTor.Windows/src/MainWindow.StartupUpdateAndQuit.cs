@@ -46,10 +46,10 @@ sealed partial class MainWindow : Window
                 // shows the retry message.
                 try
                 {
-                    var (release, current) = await Window.ResolveWindowsReleaseAsync(scope, token, null);
+                    var (release, cached) = await Window.ResolveWindowsReleaseAsync(scope, token, null);
                     // The dialog may have closed while the release was being resolved.
                     if (IsDialogCurrent())
-                        ShowRelease(release, current);
+                        ShowRelease(release, cached);
                 }
                 catch(OperationCanceledException) when(!IsDialogCurrent())
                 {
