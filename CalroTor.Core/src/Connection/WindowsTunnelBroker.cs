@@ -97,7 +97,7 @@ public static class WindowsTunnelBroker
             // entry for each.
             foreach (var ace in acl)
                 if (ace is not CommonAce { AceQualifier: AceQualifier.AccessAllowed, IsCallback: false,
-                        AccessMask: 0x1F0001 } rule
+                        AccessMask: (int)MutexRights.FullControl } rule
                     || (rule.SecurityIdentifier != administrators && rule.SecurityIdentifier != system)
                     || !seen.Add(rule.SecurityIdentifier))
                     throw new CoreException(CoreFailure.UntrustedInstallation);
