@@ -462,9 +462,9 @@ public static class WindowsTunnelBroker
                         // Accepts a name matching either the core name or the original name of a
                         // node in the active profile. Having no active profile also gives
                         // NodeUnavailable.
-                        if (!TunnelProfile.IsNodeId(select.Name) || profile is not { } selection2
-                            || !selection2.Nodes.Any(node => selection2.CoreName(node.Id) == select.Name
-                                || selection2.OriginalName(node.Id) == select.Name))
+                        if (!TunnelProfile.IsNodeId(select.Name) || profile is not { } active
+                            || !active.Nodes.Any(node => active.CoreName(node.Id) == select.Name
+                                || active.OriginalName(node.Id) == select.Name))
                             throw new CoreException(CoreFailure.NodeUnavailable);
                         await RequireEngine().SelectAsync(select.Name, select.Reset, cancellationToken);
                         return TunnelWire.Value(true);
