@@ -249,7 +249,7 @@ public static class WindowsTunnelBroker
             var serving = new List<Task>();
             var clientWatch = WatchClientAsync();
             var watchdog = WatchActivityAsync();
-            var reason = 0;
+            var exitCode = 0;
             NamedPipeServerStream? accept = null;
             NamedPipeServerStream? current = null;
             try
@@ -278,7 +278,7 @@ public static class WindowsTunnelBroker
                     }
                 }
                 catch (OperationCanceledException) when (lifetime.IsCancellationRequested) { }
-                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or Win32Exception) { reason = 2; }
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or Win32Exception) { exitCode = 2; }
             }
             finally
             {
@@ -297,10 +297,10 @@ public static class WindowsTunnelBroker
                 {
                     // This runs even if awaiting the workers throws.
                     try { await StopAsync(); }
-                    catch (CoreException) { reason = 3; }
+                    catch (CoreException) { exitCode = 3; }
                 }
             }
-            return reason;
+            return exitCode;
         }
 
         /// <summary>
