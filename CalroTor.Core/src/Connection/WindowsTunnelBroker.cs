@@ -97,7 +97,7 @@ public static class WindowsTunnelBroker
             // entry for each.
             foreach (var ace in acl)
                 if (ace is not CommonAce { AceQualifier: AceQualifier.AccessAllowed, IsCallback: false,
-                        AccessMask: 0x1F0001 } rule
+                        AccessMask: (int)MutexRights.FullControl } rule
                     || (rule.SecurityIdentifier != administrators && rule.SecurityIdentifier != system)
                     || !seen.Add(rule.SecurityIdentifier))
                     throw new CoreException(CoreFailure.UntrustedInstallation);
@@ -249,7 +249,7 @@ public static class WindowsTunnelBroker
             var serving = new List<Task>();
             var clientWatch = WatchClientAsync();
             var watchdog = WatchActivityAsync();
-            var reason = 0;
+            var exitCode = 0;
             NamedPipeServerStream? accept = null;
             NamedPipeServerStream? current = null;
             try
@@ -278,7 +278,7 @@ public static class WindowsTunnelBroker
                     }
                 }
                 catch (OperationCanceledException) when (lifetime.IsCancellationRequested) { }
-                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or Win32Exception) { reason = 2; }
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or Win32Exception) { exitCode = 2; }
             }
             finally
             {
@@ -297,10 +297,10 @@ public static class WindowsTunnelBroker
                 {
                     // This runs even if awaiting the workers throws.
                     try { await StopAsync(); }
-                    catch (CoreException) { reason = 3; }
+                    catch (CoreException) { exitCode = 3; }
                 }
             }
-            return reason;
+            return exitCode;
         }
 
         /// <summary>
@@ -462,9 +462,9 @@ public static class WindowsTunnelBroker
                         // Accepts a name matching either the core name or the original name of a
                         // node in the active profile. Having no active profile also gives
                         // NodeUnavailable.
-                        if (!TunnelProfile.IsNodeId(select.Name) || profile is not { } selection2
-                            || !selection2.Nodes.Any(node => selection2.CoreName(node.Id) == select.Name
-                                || selection2.OriginalName(node.Id) == select.Name))
+                        if (!TunnelProfile.IsNodeId(select.Name) || profile is not { } active
+                            || !active.Nodes.Any(node => active.CoreName(node.Id) == select.Name
+                                || active.OriginalName(node.Id) == select.Name))
                             throw new CoreException(CoreFailure.NodeUnavailable);
                         await RequireEngine().SelectAsync(select.Name, select.Reset, cancellationToken);
                         return TunnelWire.Value(true);
