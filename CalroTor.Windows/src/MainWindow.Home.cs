@@ -52,9 +52,9 @@ internal sealed partial class MainWindow : Window
         // The badge is compared with the localized timeout text to pick the warning brush. An
         // empty badge (no latency measured) or the online text keeps the accent brush, so this
         // test depends on SelectedNodeBadge using the same L pair.
-        var status2 = LayoutFactory.Row(LayoutFactory.Text(badge, 11d, badge == L("超时", "Timeout") ? "WarningBrush" : "AccentBrush", true),
+        var nodeStatus = LayoutFactory.Row(LayoutFactory.Text(badge, 11d, badge == L("超时", "Timeout") ? "WarningBrush" : "AccentBrush", true),
                              LayoutFactory.Gap(LayoutFactory.Icon("\uE76C", 11d, "AccentBrush"), left: 8d));
-        LayoutFactory.Put(currentNode, status2, 2);
+        LayoutFactory.Put(currentNode, nodeStatus, 2);
         // The accessible name joins the node name and the action, so assistive tools announce both
         // while the tooltip shows only the name.
         var nodeButton = LayoutFactory.Button(currentNode, () => ShowNodes(), null, nodeName + " · " + L("查看节点线路", "View nodes"));
