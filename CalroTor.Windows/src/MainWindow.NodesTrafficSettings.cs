@@ -356,7 +356,7 @@ internal sealed partial class MainWindow : Window
         }
         content.Children.Add(LayoutFactory.Card(monthly, 20, "SurfaceBrush"));
 
-        var records2 = LayoutFactory.Stack(WorkspaceStyle.WorkspaceSectionHeader("\uE8A5", L("本月流量记录", "This Month’s Traffic"), null));
+        var history = LayoutFactory.Stack(WorkspaceStyle.WorkspaceSectionHeader("\uE8A5", L("本月流量记录", "This Month’s Traffic"), null));
         // Only a non-empty list builds the table. An empty list shows a muted "no records" note,
         // while null, meaning the read failed, shows a warning.
         if (records.Value is { Count: > 0 } record)
@@ -386,16 +386,16 @@ internal sealed partial class MainWindow : Window
                     row.CountedBytes is { } counted ? FormatBytes(counted) : "—"
                 }, names));
             }
-            records2.Children.Add(LayoutFactory.Gap(rowsPanel, top: 12));
+            history.Children.Add(LayoutFactory.Gap(rowsPanel, top: 12));
         }
         else
         {
             bool unavailable = records.Value is null;
-            records2.Children.Add(LayoutFactory.Gap(TrafficNotice(unavailable
+            history.Children.Add(LayoutFactory.Gap(TrafficNotice(unavailable
                 ? L("暂时无法读取本月流量记录。", "This month’s records are temporarily unavailable.")
                 : L("本月暂无流量记录。", "There are no traffic records for this month."), unavailable), top: 12));
         }
-        content.Children.Add(LayoutFactory.Gap(LayoutFactory.Card(records2, 20, "SurfaceBrush"), top: 12));
+        content.Children.Add(LayoutFactory.Gap(LayoutFactory.Card(history, 20, "SurfaceBrush"), top: 12));
     }
 
     /// <summary>
