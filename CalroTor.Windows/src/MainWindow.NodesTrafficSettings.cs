@@ -359,7 +359,7 @@ internal sealed partial class MainWindow : Window
         var history = LayoutFactory.Stack(WorkspaceStyle.WorkspaceSectionHeader("\uE8A5", L("本月流量记录", "This Month’s Traffic"), null));
         // Only a non-empty list builds the table. An empty list shows a muted "no records" note,
         // while null, meaning the read failed, shows a warning.
-        if (records.Value is { Count: > 0 } record)
+        if (records.Value is { Count: > 0 } entries)
         {
             string[] names =
             {
@@ -372,7 +372,7 @@ internal sealed partial class MainWindow : Window
             /// The header row goes in its own tinted card, with a divider before each record row.
             /// </summary>
             var rowsPanel = LayoutFactory.Stack(LayoutFactory.Card(TrafficRow(names), 0, "SurfaceAltBrush", 9));
-            foreach (var row in record)
+            foreach (var row in entries)
             {
                 rowsPanel.Children.Add(LayoutFactory.Divider());
                 // Dates are converted to local time and printed in the culture's short date form;
