@@ -227,9 +227,9 @@ sealed partial class MainWindow : Window
 	{
 		try
 		{
-			using RegistryKey base_ = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine,
+			using RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine,
 				Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32);
-			using RegistryKey? uninstall = base_.OpenSubKey($@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{App.Brand.InstallationId}");
+			using RegistryKey? uninstall = baseKey.OpenSubKey($@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{App.Brand.InstallationId}");
 			if (uninstall?.GetValue("InstallLayout") is int layoutMarker &&
 				layoutMarker == 2 &&
 				uninstall.GetValue("InstallLocation", null,
@@ -348,9 +348,9 @@ sealed partial class MainWindow : Window
 		try
 		{
 			using WindowsIdentity currentUser = WindowsIdentity.GetCurrent();
-			using RegistryKey base_ = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine,
+			using RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine,
 				Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32);
-			using RegistryKey? uninstall = base_.OpenSubKey($@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{App.Brand.InstallationId}");
+			using RegistryKey? uninstall = baseKey.OpenSubKey($@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{App.Brand.InstallationId}");
 			if (uninstall?.GetValue("DesktopTunnelService") is not int marker ||
 				marker != 1 || currentUser.User is not { } owner ||
 				!string.Equals(uninstall.GetValue("DesktopOwnerSid") as string,
