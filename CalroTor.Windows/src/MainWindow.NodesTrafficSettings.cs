@@ -270,11 +270,11 @@ internal sealed partial class MainWindow : Window
             return LayoutFactory.Scroll(content);
         }
 
-        var page = LayoutFactory.Scroll(content);
+        var view = LayoutFactory.Scroll(content);
         // Shared by the Loaded and Unloaded handlers; it is non-null only while a read started by
         // this page is running.
         CancellationTokenSource? request = null;
-        page.Loaded += async (_, _) =>
+        view.Loaded += async (_, _) =>
         {
             // Selecting the page again while it is open must not start a second live read.
             if (request is not null) return;
@@ -300,13 +300,13 @@ internal sealed partial class MainWindow : Window
                 if (request == load) request = null;
             }
         };
-        page.Unloaded += (_, _) =>
+        view.Unloaded += (_, _) =>
         {
             // Cancels a running read and frees the slot, so the next Loaded starts a fresh one.
             request?.Cancel();
             request = null;
         };
-        return page;
+        return view;
     }
 
     /// <summary>
