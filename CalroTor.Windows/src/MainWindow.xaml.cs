@@ -38,11 +38,11 @@ internal sealed partial class MainWindow : Window
         string QuickNodesKey,
         bool Updating,
         bool ServiceReady,
-        bool RefreshingConfiguration,
+        bool LoadingConfiguration,
         bool SignedIn,
-        bool Loading,
-        bool LoadingAfterSignIn,
-        bool ActionsBlocked);
+        bool NodesLoading,
+        bool LoadingSignInNodes,
+        bool UpdateHandoffPending);
 
     private sealed record NodeRow(
         Button Button,
