@@ -368,9 +368,7 @@ internal sealed partial class MainWindow : Window
                 L("下载", "Download"),
                 L("计入流量", "Counted Total")
             };
-            /// <summary>
-            /// The header row goes in its own tinted card, with a divider before each record row.
-            /// </summary>
+            // The header row goes in its own tinted card, with a divider before each record row.
             var rowsPanel = LayoutFactory.Stack(LayoutFactory.Card(TrafficRow(names), 0, "SurfaceAltBrush", 9));
             foreach (var row in entries)
             {
