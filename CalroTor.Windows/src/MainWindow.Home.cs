@@ -109,8 +109,7 @@ internal sealed partial class MainWindow : Window
         // enable rule below disables the button.
         if (connection.State == ConnectionState.Disconnecting)
         {
-            var progress = new System.Windows.Controls.ProgressBar { Width = 49d, Height = 4d, IsIndeterminate = true, HorizontalAlignment = System.Windows.HorizontalAlignment.Center, VerticalAlignment = System.Windows.VerticalAlignment.Center, Foreground = Brushes.White };
-            root.Children.Add(progress);
+            root.Children.Add(new System.Windows.Controls.ProgressBar { Width = 49d, Height = 4d, IsIndeterminate = true, HorizontalAlignment = System.Windows.HorizontalAlignment.Center, VerticalAlignment = System.Windows.VerticalAlignment.Center, Foreground = Brushes.White });
         }
         else root.Children.Add(icon);
         var text = LayoutFactory.Gap(LayoutFactory.Text(ConnectionAction, 13d, accent, true), top: 7d);
@@ -336,8 +335,7 @@ internal sealed partial class MainWindow : Window
     {
         var stack = LayoutFactory.Stack(LayoutFactory.Text(label, 11d, "MutedBrush", false, true), LayoutFactory.Gap(value, top: 3d));
         stack.VerticalAlignment = System.Windows.VerticalAlignment.Center;
-        var border = new System.Windows.Controls.Border { Child = stack, Padding = new Thickness(9d, 5d, 8d, 5d), MinHeight = 56d };
-        return border;
+        return new System.Windows.Controls.Border { Child = stack, Padding = new Thickness(9d, 5d, 8d, 5d), MinHeight = 56d };
     }
 
     private void UpdateHomeRates()

@@ -502,8 +502,7 @@ sealed partial class MainWindow : Window
 		previousConnectionNotice = notice;
 		if (string.IsNullOrWhiteSpace(notice))
 			return;
-		string text = TranslateConnectionMessage(notice);
-		ShowFeedback(text, connection.HasError);
+		ShowFeedback(TranslateConnectionMessage(notice), connection.HasError);
 	}
 	/// <summary>
 	/// Arm order matters: the connection state wins first, then configuration loading, then a
