@@ -265,7 +265,7 @@ internal sealed partial class MainWindow : Window
         {
             content.Children.Add(TrafficState("\uE77B", L("登录后查看流量明细", "Sign in to see data usage"),
                 L($"登录 {brand.DisplayName} 账户后可查看套餐用量和流量记录。",
-                  $"Sign in to view your plan allowance and usage history."),
+                  "Sign in to view your plan allowance and usage history."),
                 TrafficAction("\uE77B", L("前往登录", "Sign In"), () => Navigate("account"), true)));
             return LayoutFactory.Scroll(content);
         }
