@@ -265,16 +265,16 @@ internal sealed partial class MainWindow : Window
         {
             content.Children.Add(TrafficState("\uE77B", L("登录后查看流量明细", "Sign in to see data usage"),
                 L($"登录 {brand.DisplayName} 账户后可查看套餐用量和流量记录。",
-                  $"Sign in to view your plan allowance and usage history."),
+                  "Sign in to view your plan allowance and usage history."),
                 TrafficAction("\uE77B", L("前往登录", "Sign In"), () => Navigate("account"), true)));
             return LayoutFactory.Scroll(content);
         }
 
-        var page = LayoutFactory.Scroll(content);
+        var view = LayoutFactory.Scroll(content);
         // Shared by the Loaded and Unloaded handlers; it is non-null only while a read started by
         // this page is running.
         CancellationTokenSource? request = null;
-        page.Loaded += async (_, _) =>
+        view.Loaded += async (_, _) =>
         {
             // Selecting the page again while it is open must not start a second live read.
             if (request is not null) return;
@@ -300,13 +300,13 @@ internal sealed partial class MainWindow : Window
                 if (request == load) request = null;
             }
         };
-        page.Unloaded += (_, _) =>
+        view.Unloaded += (_, _) =>
         {
             // Cancels a running read and frees the slot, so the next Loaded starts a fresh one.
             request?.Cancel();
             request = null;
         };
-        return page;
+        return view;
     }
 
     /// <summary>
@@ -356,10 +356,10 @@ internal sealed partial class MainWindow : Window
         }
         content.Children.Add(LayoutFactory.Card(monthly, 20, "SurfaceBrush"));
 
-        var records2 = LayoutFactory.Stack(WorkspaceStyle.WorkspaceSectionHeader("\uE8A5", L("本月流量记录", "This Month’s Traffic"), null));
+        var history = LayoutFactory.Stack(WorkspaceStyle.WorkspaceSectionHeader("\uE8A5", L("本月流量记录", "This Month’s Traffic"), null));
         // Only a non-empty list builds the table. An empty list shows a muted "no records" note,
         // while null, meaning the read failed, shows a warning.
-        if (records.Value is { Count: > 0 } record)
+        if (records.Value is { Count: > 0 } entries)
         {
             string[] names =
             {
@@ -368,11 +368,9 @@ internal sealed partial class MainWindow : Window
                 L("下载", "Download"),
                 L("计入流量", "Counted Total")
             };
-            /// <summary>
-            /// The header row goes in its own tinted card, with a divider before each record row.
-            /// </summary>
+            // The header row goes in its own tinted card, with a divider before each record row.
             var rowsPanel = LayoutFactory.Stack(LayoutFactory.Card(TrafficRow(names), 0, "SurfaceAltBrush", 9));
-            foreach (var row in record)
+            foreach (var row in entries)
             {
                 rowsPanel.Children.Add(LayoutFactory.Divider());
                 // Dates are converted to local time and printed in the culture's short date form;
@@ -386,16 +384,16 @@ internal sealed partial class MainWindow : Window
                     row.CountedBytes is { } counted ? FormatBytes(counted) : "—"
                 }, names));
             }
-            records2.Children.Add(LayoutFactory.Gap(rowsPanel, top: 12));
+            history.Children.Add(LayoutFactory.Gap(rowsPanel, top: 12));
         }
         else
         {
             bool unavailable = records.Value is null;
-            records2.Children.Add(LayoutFactory.Gap(TrafficNotice(unavailable
+            history.Children.Add(LayoutFactory.Gap(TrafficNotice(unavailable
                 ? L("暂时无法读取本月流量记录。", "This month’s records are temporarily unavailable.")
                 : L("本月暂无流量记录。", "There are no traffic records for this month."), unavailable), top: 12));
         }
-        content.Children.Add(LayoutFactory.Gap(LayoutFactory.Card(records2, 20, "SurfaceBrush"), top: 12));
+        content.Children.Add(LayoutFactory.Gap(LayoutFactory.Card(history, 20, "SurfaceBrush"), top: 12));
     }
 
     /// <summary>
