@@ -2,7 +2,7 @@
  * Drives an account screen: cancelling a pending order, refreshing the signed-in account with plan
  * purchase buttons, and a form that switches between sign-in, registration and password reset.
  * CancelOrderFlow and ProfileState do their work through the owning WorkspaceViews reached via
- * their Owner14 and Owner16 fields. AccountForm keeps the form's controls and state in public
+ * their Checkout and Owner16 fields. AccountForm keeps the form's controls and state in public
  * fields. SetMode resets the input and calls RebuildForm, which lays the form out again from mode,
  * requirements, canUseSaved and requirementsLoading. A DispatcherTimer updates the send-code
  * countdown until codeAvailableAt passes. Saved sign-in details are read and written through
@@ -35,18 +35,18 @@ internal sealed partial class WorkspaceViews : IDisposable
         /// </summary>
         internal async Task RunCancelAsync()
         {
-            (CancelOutcome Outcome, PanelOrder UpdatedOrder) result = await Owner14.Owner6.CancelPendingOrderAsync(Owner14.window, Owner14.activeClient, Owner14.activeSession, activeOrder.OrderNumber, Owner14.token, Owner14.CompletionCallback ??= delegate
+            (CancelOutcome Outcome, PanelOrder UpdatedOrder) result = await Checkout.Owner6.CancelPendingOrderAsync(Checkout.window, Checkout.activeClient, Checkout.activeSession, activeOrder.OrderNumber, Checkout.token, Checkout.CompletionCallback ??= delegate
             {
-                Owner14.needsPaymentReview = true;
+                Checkout.needsPaymentReview = true;
             });
-            Owner14.order = result.UpdatedOrder;
-            Owner14.SetCheck(Owner14.Owner6.GetCheck(activeOrder.OrderNumber, Owner14.activeSession, result.UpdatedOrder.Status));
+            Checkout.order = result.UpdatedOrder;
+            Checkout.SetCheck(Checkout.Owner6.GetCheck(activeOrder.OrderNumber, Checkout.activeSession, result.UpdatedOrder.Status));
             // True only for CancelOutcome.Cancelled, so Unavailable and any other outcome both
             // leave it false.
             cancelled = result.Outcome == CancelOutcome.Cancelled;
             if (result.Outcome == CancelOutcome.Unavailable)
             {
-                Report(Owner14.feedback, Owner14.Owner6.Localize("此订单目前无法取消。", "This order can no longer be canceled."), isError: true);
+                Report(Checkout.feedback, Checkout.Owner6.Localize("此订单目前无法取消。", "This order can no longer be canceled."), isError: true);
             }
         }
     }

@@ -306,7 +306,7 @@ internal sealed partial class  WorkspaceViews : IDisposable
 
         internal async Task CancelOrderAsync()
         {
-            var flow = new CancelOrderFlow { Owner14 = this };
+            var flow = new CancelOrderFlow { Checkout = this };
             // Rechecked at click time because the check can change after the button was drawn.
             if (order is null || CurrentStatus() != PanelOrderStatus.Pending || !CanCancelPending(PanelOrderStatus.Pending, check)) return;
             flow.activeOrder = order;
@@ -332,6 +332,6 @@ internal sealed partial class  WorkspaceViews : IDisposable
         /// </summary>
         public PanelOrder activeOrder = null!;
         public bool cancelled;
-        public CheckoutState Owner14 = null!;
+        public CheckoutState Checkout = null!;
     }
 }
