@@ -40,7 +40,7 @@ internal sealed partial class  WorkspaceViews : IDisposable
         window.Closing += state.OnClosing;
         window.Closed += state.OnClosed;
         AccountScopeChanged += state.OnAccountChanged;
-        if (order is not null) window.Loaded += state.OnReloadClicked;
+        if (order is not null) window.Loaded += state.OnWindowLoaded;
         state.RenderActions();
         window.ShowDialog();
         if (state.closeForHistory) Navigate("orders");
@@ -322,7 +322,7 @@ internal sealed partial class  WorkspaceViews : IDisposable
             needsPaymentReview = true;
         }
 
-        internal async void OnReloadClicked(object? _, System.Windows.RoutedEventArgs _2) => await LoadOrderAsync();
+        internal async void OnWindowLoaded(object? sender, System.Windows.RoutedEventArgs e) => await LoadOrderAsync();
     }
 
     private sealed partial class CancelOrderFlow
