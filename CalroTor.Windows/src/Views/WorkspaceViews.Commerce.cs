@@ -200,7 +200,7 @@ internal sealed partial class WorkspaceViews
         {
             panel.token = panel.cancellation.Token;
             panel.window.Closed += panel.OnCancelRequested;
-            panel.window.Loaded += panel.OnRetryClicked;
+            panel.window.Loaded += panel.OnWindowLoaded;
             panel.window.ShowDialog();
         }
         finally { panel.cancellation.Dispose(); }

@@ -211,7 +211,7 @@ internal sealed partial class WorkspaceViews
             cancellation.Cancel();
         }
 
-        internal async void OnRetryClicked(object sender, RoutedEventArgs e)
+        internal async void OnWindowLoaded(object sender, RoutedEventArgs e)
         {
             await LoadPageAsync();
         }
