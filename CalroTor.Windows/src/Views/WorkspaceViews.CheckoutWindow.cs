@@ -117,9 +117,9 @@ internal sealed partial class  WorkspaceViews : IDisposable
                     {
                         selectedMethod = SelectedRef<PanelPaymentMethod>(methodPicker);
                         if (selectedMethod is null) { fee.Text = ""; return; }
-                        decimal usd = MethodFee(selectedMethod, order.AmountDue);
-                        string total = Owner6.Money(order.AmountDue + usd, "CNY");
-                        fee.Text = Owner6.Localize($"支付手续费 {Owner6.Money(usd, "CNY")} · 合计 {total}", $"Fee {Owner6.Money(usd, "CNY")} · Total {total}");
+                        decimal methodFee = MethodFee(selectedMethod, order.AmountDue);
+                        string total = Owner6.Money(order.AmountDue + methodFee, "CNY");
+                        fee.Text = Owner6.Localize($"支付手续费 {Owner6.Money(methodFee, "CNY")} · 合计 {total}", $"Fee {Owner6.Money(methodFee, "CNY")} · Total {total}");
                     }
                     Add(root, Card(Column(
                         WorkspaceStyle.WorkspaceSectionHeader("\uE8C7", Owner6.Localize("支付方式", "Payment method")),
