@@ -365,9 +365,9 @@ internal sealed partial class WorkspaceViews
         badge.HorizontalAlignment = System.Windows.HorizontalAlignment.Right;
         var amountLine = LayoutFactory.Row(LayoutFactory.Text(Localize("应付金额", "Amount due"), 11, "MutedBrush", false), LayoutFactory.Text(Money(order.AmountDue, "CNY"), 18, "TextBrush", true).Gap(0, 6, 0, 0));
         amountLine.HorizontalAlignment = System.Windows.HorizontalAlignment.Right;
-        var status_only = LayoutFactory.Stack(badge, amountLine.Gap(7, 0, 0, 0));
-        var content = Across(identity, status_only);
-        status_only.VerticalAlignment = VerticalAlignment.Top;
+        var statusColumn = LayoutFactory.Stack(badge, amountLine.Gap(7, 0, 0, 0));
+        var content = Across(identity, statusColumn);
+        statusColumn.VerticalAlignment = VerticalAlignment.Top;
         return content;
     }
     /// <summary>
