@@ -94,7 +94,7 @@ internal sealed partial class WorkspaceViews
             if (records.Records.Count == 0) Add(section, Note(Localize("暂无佣金明细。", "No commission records on this page.")), 10);
             else
             {
-                // The header row is a CommcommissionRow with header set, on its own card; every
+                // The header row is a CommissionRow with header set, on its own card; every
                 // record is preceded by a divider.
                 var list = LayoutFactory.Stack(LayoutFactory.Card(CommissionRow(Localize("订单号", "Order number"), Localize("日期", "Date"), Localize("订单金额", "Order amount"), Localize("佣金", "Commission"), true), 0, "SurfaceAltBrush", 9));
                 foreach (var record in records.Records)
