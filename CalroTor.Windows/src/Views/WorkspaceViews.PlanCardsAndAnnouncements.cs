@@ -302,7 +302,7 @@ internal sealed partial class WorkspaceViews
             catch (OperationCanceledException) when (token.IsCancellationRequested)
             {
             }
-            catch (PanelException session) when (session.Kind == PanelErrorKind.Unauthorized)
+            catch (PanelException exception) when (exception.Kind == PanelErrorKind.Unauthorized)
             {
                 // An unauthorized error replaces the panel with a session-expired message. Setting
                 // showingDetail keeps the finally block from redrawing the list over it.
@@ -311,7 +311,7 @@ internal sealed partial class WorkspaceViews
                     showingDetail = true;
                     // Surface the session error even when an earlier announcements
                     // read populated the overview, instead of keeping stale entries beside it.
-                    Failure(root, Context.Localize("登录已过期", "Session expired"), Context.ApiMessage(session), Context.SignInButton(window), null);
+                    Failure(root, Context.Localize("登录已过期", "Session expired"), Context.ApiMessage(exception), Context.SignInButton(window), null);
                 }
             }
             catch (Exception read)
