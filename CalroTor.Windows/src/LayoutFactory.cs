@@ -178,7 +178,7 @@ internal static class LayoutFactory
     /// </summary>
     public static void ApplyTheme(string theme)
     {
-        string[] value = theme switch
+        string[] palette = theme switch
         {
             "blue" => ["#F1F6FB", "#E7F0F9", "#F4F8FC", "#DCE7F2", "#142B40", "#485F76", "#DDEBF8", "#25557D", "#3976A4", "#D3E5F6", "#EFF7FE", "#DDECF9", "#E6F1FB"],
             "violet" => ["#F7F3FA", "#F1EAF7", "#F8F5FB", "#E9DFF0", "#2C1C3E", "#645475", "#EDE2F6", "#573D7D", "#7956A2", "#E8DBF3", "#F8F2FC", "#EFE1F8", "#F3EAF9"],
@@ -186,14 +186,14 @@ internal static class LayoutFactory
         };
         var names = new[] { "Window", "Sidebar", "SurfaceAlt", "Border", "Text", "Muted", "AccentSoft", "Accent", "Signal", "Selection" };
         var resources = Application.Current.Resources;
-        // Index i pairs names[i] with value[i], so i = 0 stores value[0] as WindowBrush. Replacing
+        // Index i pairs names[i] with palette[i], so i = 0 stores palette[0] as WindowBrush. Replacing
         // entries repaints every dynamic reference.
-        for (var i = 0; i < names.Length; i++) resources[names[i] + "Brush"] = Color(value[i]);
+        for (var i = 0; i < names.Length; i++) resources[names[i] + "Brush"] = Color(palette[i]);
         // AccentTextBrush is the same brush object as AccentBrush. It is set after the loop so it
         // picks up the new accent.
         resources["AccentTextBrush"] = resources["AccentBrush"];
         // A diagonal gradient from top left to bottom right, with the middle stop 56 percent of
         // the way along.
-        resources["HeroBrush"] = new LinearGradientBrush(new GradientStopCollection { new GradientStop(Color(value[10]).Color, 0), new GradientStop(Color(value[11]).Color, 0.56), new GradientStop(Color(value[12]).Color, 1) }, new Point(0, 0), new Point(1, 1));
+        resources["HeroBrush"] = new LinearGradientBrush(new GradientStopCollection { new GradientStop(Color(palette[10]).Color, 0), new GradientStop(Color(palette[11]).Color, 0.56), new GradientStop(Color(palette[12]).Color, 1) }, new Point(0, 0), new Point(1, 1));
     }
 }
