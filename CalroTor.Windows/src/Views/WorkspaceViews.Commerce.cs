@@ -94,7 +94,7 @@ internal sealed partial class WorkspaceViews
             if (records.Records.Count == 0) Add(section, Note(Localize("暂无佣金明细。", "No commission records on this page.")), 10);
             else
             {
-                // The header row is a CommcommissionRow with header set, on its own card; every
+                // The header row is a CommissionRow with header set, on its own card; every
                 // record is preceded by a divider.
                 var list = LayoutFactory.Stack(LayoutFactory.Card(CommissionRow(Localize("订单号", "Order number"), Localize("日期", "Date"), Localize("订单金额", "Order amount"), Localize("佣金", "Commission"), true), 0, "SurfaceAltBrush", 9));
                 foreach (var record in records.Records)
@@ -200,7 +200,7 @@ internal sealed partial class WorkspaceViews
         {
             panel.token = panel.cancellation.Token;
             panel.window.Closed += panel.OnCancelRequested;
-            panel.window.Loaded += panel.OnRetryClicked;
+            panel.window.Loaded += panel.OnWindowLoaded;
             panel.window.ShowDialog();
         }
         finally { panel.cancellation.Dispose(); }
@@ -365,9 +365,9 @@ internal sealed partial class WorkspaceViews
         badge.HorizontalAlignment = System.Windows.HorizontalAlignment.Right;
         var amountLine = LayoutFactory.Row(LayoutFactory.Text(Localize("应付金额", "Amount due"), 11, "MutedBrush", false), LayoutFactory.Text(Money(order.AmountDue, "CNY"), 18, "TextBrush", true).Gap(0, 6, 0, 0));
         amountLine.HorizontalAlignment = System.Windows.HorizontalAlignment.Right;
-        var status_only = LayoutFactory.Stack(badge, amountLine.Gap(7, 0, 0, 0));
-        var content = Across(identity, status_only);
-        status_only.VerticalAlignment = VerticalAlignment.Top;
+        var statusColumn = LayoutFactory.Stack(badge, amountLine.Gap(7, 0, 0, 0));
+        var content = Across(identity, statusColumn);
+        statusColumn.VerticalAlignment = VerticalAlignment.Top;
         return content;
     }
     /// <summary>

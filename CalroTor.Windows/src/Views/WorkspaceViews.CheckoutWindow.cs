@@ -40,7 +40,7 @@ internal sealed partial class  WorkspaceViews : IDisposable
         window.Closing += state.OnClosing;
         window.Closed += state.OnClosed;
         AccountScopeChanged += state.OnAccountChanged;
-        if (order is not null) window.Loaded += state.OnReloadClicked;
+        if (order is not null) window.Loaded += state.OnWindowLoaded;
         state.RenderActions();
         window.ShowDialog();
         if (state.closeForHistory) Navigate("orders");
@@ -117,9 +117,9 @@ internal sealed partial class  WorkspaceViews : IDisposable
                     {
                         selectedMethod = SelectedRef<PanelPaymentMethod>(methodPicker);
                         if (selectedMethod is null) { fee.Text = ""; return; }
-                        decimal usd = MethodFee(selectedMethod, order.AmountDue);
-                        string total = Workspace.Money(order.AmountDue + usd, "CNY");
-                        fee.Text = Workspace.Localize($"支付手续费 {Workspace.Money(usd, "CNY")} · 合计 {total}", $"Fee {Workspace.Money(usd, "CNY")} · Total {total}");
+                        decimal methodFee = MethodFee(selectedMethod, order.AmountDue);
+                        string total = Workspace.Money(order.AmountDue + methodFee, "CNY");
+                        fee.Text = Workspace.Localize($"支付手续费 {Workspace.Money(methodFee, "CNY")} · 合计 {total}", $"Fee {Workspace.Money(methodFee, "CNY")} · Total {total}");
                     }
                     Add(root, Card(Column(
                         WorkspaceStyle.WorkspaceSectionHeader("\uE8C7", Workspace.Localize("支付方式", "Payment method")),
@@ -306,7 +306,7 @@ internal sealed partial class  WorkspaceViews : IDisposable
 
         internal async Task CancelOrderAsync()
         {
-            var flow = new CancelOrderFlow { Owner14 = this };
+            var flow = new CancelOrderFlow { Checkout = this };
             // Rechecked at click time because the check can change after the button was drawn.
             if (order is null || CurrentStatus() != PanelOrderStatus.Pending || !CanCancelPending(PanelOrderStatus.Pending, check)) return;
             flow.activeOrder = order;
@@ -322,7 +322,7 @@ internal sealed partial class  WorkspaceViews : IDisposable
             needsPaymentReview = true;
         }
 
-        internal async void OnReloadClicked(object? _, System.Windows.RoutedEventArgs _2) => await LoadOrderAsync();
+        internal async void OnWindowLoaded(object? sender, System.Windows.RoutedEventArgs e) => await LoadOrderAsync();
     }
 
     private sealed partial class CancelOrderFlow
@@ -332,6 +332,6 @@ internal sealed partial class  WorkspaceViews : IDisposable
         /// </summary>
         public PanelOrder activeOrder = null!;
         public bool cancelled;
-        public CheckoutState Owner14 = null!;
+        public CheckoutState Checkout = null!;
     }
 }
