@@ -100,12 +100,12 @@ internal sealed partial class WorkspaceViews : IDisposable
         }
 
         /// <summary>
-        /// The title language follows PreferChineseMessages, and a click opens the store for this
+        /// The title language follows PreferEnglishMessages, and a click opens the store for this
         /// action; each call appends one more button row to planBody with 12 units of spacing.
         /// </summary>
         internal void AddPurchaseButton(SubscriptionPurchaseAction action)
         {
-            Add(planBody, Actions(ButtonFor(action.Title(Workspace.PreferChineseMessages()), delegate
+            Add(planBody, Actions(ButtonFor(action.Title(Workspace.PreferEnglishMessages()), delegate
             {
                 Workspace.OpenPlanStore(action);
             }, isPrimary: true)), 12.0);
@@ -140,7 +140,7 @@ internal sealed partial class WorkspaceViews : IDisposable
     /// </summary>
     private void OpenPlanStore(SubscriptionPurchaseAction action)
     {
-        var (window, _) = Dialog(System.Windows.Application.Current?.MainWindow, action.Title(PreferChineseMessages()), 860, 680);
+        var (window, _) = Dialog(System.Windows.Application.Current?.MainWindow, action.Title(PreferEnglishMessages()), 860, 680);
         window.Content = Store(action);
         window.ShowDialog();
     }

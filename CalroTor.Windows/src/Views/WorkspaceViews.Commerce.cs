@@ -326,7 +326,7 @@ internal sealed partial class WorkspaceViews
         }
         var body = Column(WorkspaceStyle.WorkspaceSectionHeader("\uE719", plan.Name, null, chip));
         var price = Column(Text(Money(amount, "CNY"), 27, "AccentTextBrush", true));
-        if (period is { } visiblePeriod) Add(price, Note(PanelPeriods.Title(visiblePeriod, PreferChineseMessages())), 4);
+        if (period is { } visiblePeriod) Add(price, Note(PanelPeriods.Title(visiblePeriod, PreferEnglishMessages())), 4);
         Add(body, LayoutFactory.Card(price, 12, "AccentSoftBrush", 10), 12);
         if (plan.TransferGb is > 0) Add(body, CommerceDetail("\uE9D2", Localize($"套餐流量 {plan.TransferGb} GB", $"{plan.TransferGb} GB allowance"), true), 11);
         foreach (var line in PlanLines(plan.Content).Take(maximumHighlights)) Add(body, CommerceDetail("\uE73E", line), 7);
@@ -358,7 +358,7 @@ internal sealed partial class WorkspaceViews
         // The time is converted to local time and formatted with a pattern that depends on the
         // display language.
         if (order.CreatedAt is { } createdAt) facts.Children.Add(LayoutFactory.Text(createdAt.ToLocalTime().ToString(Localize("yyyy年M月d日 HH:mm", "MMM d, yyyy h:mm tt"), UiCulture), 12, "MutedBrush", false).Gap(0, 0, 10, 0));
-        if (order.Period is { } period) facts.Children.Add(LayoutFactory.Text(PanelPeriods.Title(period, PreferChineseMessages()), 12, "MutedBrush", false).Gap(0, 0, 10, 0));
+        if (order.Period is { } period) facts.Children.Add(LayoutFactory.Text(PanelPeriods.Title(period, PreferEnglishMessages()), 12, "MutedBrush", false).Gap(0, 0, 10, 0));
         if (order.BalanceApplied > 0) facts.Children.Add(LayoutFactory.Text(Localize("余额抵扣 " + Money(order.BalanceApplied, "CNY"), "Balance applied " + Money(order.BalanceApplied, "CNY")), 12, "MutedBrush", false));
         if (facts.Children.Count > 0) Add(identity, facts.Gap(3, 0, 0, 0));
         var badge = OrderStatusBadge(status, true);
@@ -382,7 +382,7 @@ internal sealed partial class WorkspaceViews
         Add(financial, Text(Money(order.AmountDue, "CNY"), 26, "AccentTextBrush", true), 4);
         Add(body, LayoutFactory.Card(financial, 12, "AccentSoftBrush", 10), 11);
         var facts = new WrapPanel();
-        if (order.Period is { } period) facts.Children.Add(CommerceDetail("\uE787", PanelPeriods.Title(period, PreferChineseMessages())).Gap(0, 0, 16, 4));
+        if (order.Period is { } period) facts.Children.Add(CommerceDetail("\uE787", PanelPeriods.Title(period, PreferEnglishMessages())).Gap(0, 0, 16, 4));
         if (order.BalanceApplied > 0) facts.Children.Add(CommerceDetail("\uE8AB", Localize("余额抵扣 " + Money(order.BalanceApplied, "CNY"), "Balance applied " + Money(order.BalanceApplied, "CNY"))).Gap(0, 0, 0, 4));
         if (facts.Children.Count > 0) Add(body, facts, 10);
         return body;

@@ -280,7 +280,7 @@ internal sealed partial class WorkspaceViews
                 selectedPeriod = preferredPeriod ?? periods[0];
             var renewal = purchase?.Kind == SubscriptionPurchaseKind.Renew;
             var emptyText = renewal && preferredPeriod is null ? views.L("当前套餐暂无可续费周期。", "Renewal is unavailable for your current plan.") : null;
-            var picker = Choice(periods.Select(period => (PanelPeriods.Title(period, views.PreferChineseMessages()), period)), selectedPeriod.Value);
+            var picker = Choice(periods.Select(period => (PanelPeriods.Title(period, views.PreferEnglishMessages()), period)), selectedPeriod.Value);
             var pickerLabel = LayoutFactory.Gap(LayoutFactory.Text(views.L("计费周期", "Billing period"), 12, "MutedBrush"), 0, 0, 8, 0);
             // The combo box gets an accessible name because its visible label is a separate text
             // element.

@@ -49,9 +49,9 @@ internal sealed partial class WorkspaceViews
     private string L(string zh, string en) => Localize(zh, en);
 
     /// <summary>
-    /// Every caller passes this to a parameter named english, so it returns whether English is shown.
+    /// Whether English is shown: every caller passes it to a parameter named english.
     /// </summary>
-    private bool PreferChineseMessages() => UiLanguage.IsEnglish(language());
+    private bool PreferEnglishMessages() => UiLanguage.IsEnglish(language());
 
     private (PanelClient Client, AccountSession Session)? CurrentAccount()
         => ClientProvider() is { } client && AccountProvider() is { } session ? (client, session) : null;

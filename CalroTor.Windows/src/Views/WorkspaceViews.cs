@@ -159,7 +159,7 @@ internal sealed partial class WorkspaceViews : IDisposable
     private string ApiMessage(Exception error) => error switch
     {
         PanelException { Kind: PanelErrorKind.Unauthorized } => Localize("登录已过期，请重新登录。", "Your session expired. Sign in again."),
-        PanelException panel => panel.LocalizedMessage(PreferChineseMessages()),
+        PanelException panel => panel.LocalizedMessage(PreferEnglishMessages()),
         HttpRequestException => Localize("暂时无法连接服务，请稍后重试。", "Couldn't reach the service. Try again shortly."),
         TimeoutException or TaskCanceledException => Localize("请求超时，请稍后重试。", "The request timed out. Try again shortly."),
         _ => error.Message
