@@ -127,7 +127,7 @@ internal sealed partial class MainWindow : Window
                 // delay becomes the lowest.
                 orderDuringTest ??= baseline
                     .Select((node, index) => (node.Id, index))
-                    .ToDictionary(pair => pair.Item1, pair => pair.Item2);
+                    .ToDictionary(pair => pair.Id, pair => pair.index);
                 // Nodes missing from the captured map rank int.MaxValue and go last; OrderBy is
                 // stable, so ties keep source order.
                 nodes = source.OrderBy(GetTestOrder).ToArray();

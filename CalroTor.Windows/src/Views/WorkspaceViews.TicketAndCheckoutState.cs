@@ -570,9 +570,9 @@ internal sealed partial class WorkspaceViews : IDisposable
         internal void OnAccountChanged()
         {
             var account = Workspace.CurrentAccount();
-            // If CurrentAccount returns null, Item2 is null and fails to match, so the session is
+            // If CurrentAccount returns null, Session is null and fails to match, so the session is
             // treated as expired.
-            if (account?.Item2 == activeSession)
+            if (account?.Session == activeSession)
             {
                 return;
             }
