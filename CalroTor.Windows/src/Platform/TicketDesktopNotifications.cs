@@ -259,8 +259,8 @@ internal sealed partial class TicketDesktopNotifications : IDisposable
     [ComVisible(true)]
     [ClassInterface(ClassInterfaceType.None)]
     sealed class Callback :
-        ITicketNotificationContinuation,
-        ITicketNotificationClick
+        IQueryContinue,
+        IUserNotificationCallback
     {
         readonly TicketDesktopNotifications owner;
         readonly Notification item;
@@ -330,10 +330,10 @@ internal sealed partial class TicketDesktopNotifications : IDisposable
         [PreserveSig]
         int Show(
             [MarshalAs(UnmanagedType.Interface)]
-            ITicketNotificationContinuation continuation,
+            IQueryContinue continuation,
             uint pollInterval,
             [MarshalAs(UnmanagedType.Interface)]
-            ITicketNotificationClick callback);
+            IUserNotificationCallback callback);
 
         [PreserveSig]
         int PlaySound(

@@ -12,7 +12,7 @@ namespace CalroTor.Windows.Platform;
 [ComVisible(true)]
 [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
 [Guid("19108294-0441-4AFF-8013-FA0A730B0BEA")]
-public interface ITicketNotificationClick
+public interface IUserNotificationCallback
 {
     [PreserveSig]
     int OnBalloonUserClick(IntPtr point);
@@ -27,7 +27,7 @@ public interface ITicketNotificationClick
 [ComVisible(true)]
 [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
 [Guid("7307055C-B24A-486B-9F25-163E597A28A9")]
-public interface ITicketNotificationContinuation
+public interface IQueryContinue
 {
     [PreserveSig]
     int QueryContinue();
